@@ -1,0 +1,25 @@
+using System.CodeDom.Compiler;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace DaltaNor.Views.Pages
+{
+	public partial class CalCheckCalibratorEditDetailPage : ContentPage
+	{
+	    /// <summary>
+	    /// Hides the navigation bar when this page is shown inside a NavigationPage.
+	    /// </summary>
+	    public CalCheckCalibratorEditDetailPage()
+	    {
+	        InitializeComponent();
+            NavigationPage.SetHasNavigationBar(this, false);
+	    }
+
+        /// <summary>
+        /// Focus events reach this handler and cause no action.
+        /// </summary>
+        private void OnFocused(object sender, FocusEventArgs e)
+        {
+        }
+	}
+}
