@@ -15,6 +15,7 @@ using MessagingCenter = Xamarin.Forms.MessagingCenter;
 using Device = Xamarin.Forms.Device;
 using Path = System.IO.Path;
 using Acr.IO;
+using DaltaNor.Views.Pages;
 
 namespace DaltaNor
 {

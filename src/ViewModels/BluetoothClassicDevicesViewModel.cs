@@ -10,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.Settings;
-using DaltaNor.Models;
 using Xamarin.Forms;
 using Acr.UserDialogs;
 

@@ -1,15 +1,12 @@
 using Acr.IO;
 using DaltaNor.DependencyObjects;
 using DaltaNor.TextResources;
-using DaltaNor.Utils;
 using DaltaNor.Views;
 using GalaSoft.MvvmLight;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using Xamarin.Forms;
 using Acr.UserDialogs;
-using DaltaNor.Database;
-using DaltaNor.DependentDevices;
 using System.IO;
 
 namespace DaltaNor.ViewModels

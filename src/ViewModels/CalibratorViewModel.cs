@@ -1,7 +1,5 @@
 using Acr.UserDialogs;
 using DaltaNor.Bluetooth;
-using DaltaNor.Data;
-using DaltaNor.Localization;
 using GalaSoft.MvvmLight;
 using System;
 using System.Runtime.CompilerServices;

@@ -14,7 +14,6 @@ using Rg.Plugins.Popup.Extensions;
 
 using DaltaNor.HartEngine;
 using DaltaNor.Views;
-using DaltaNor.Service;
 using DaltaNor.Bluetooth;
 using DaltaNor.Controls;
 using DaltaNor.Views.Pages;
@@ -23,7 +22,6 @@ using DaltaNor.TextResources;
 using DaltaNor.Localize;
 using DaltaNor.DependencyObjects;
 using System.Globalization;
-using Plugin.Version;
 
 namespace DaltaNor.ViewModels
 {

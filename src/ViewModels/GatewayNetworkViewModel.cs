@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using DaltaNor.DependencyObjects;
-using DaltaNor.PortableClasses;
 using DaltaNor.Style;
 using DaltaNor.TextResources;
 using Acr.UserDialogs;

@@ -9,7 +9,6 @@ using Xamarin.Forms;
 
 using DaltaNor.HartEngine;
 using DaltaNor;
-using DaltaNor.App;
 using DaltaNor.Style;
 using DaltaNor.TextResources;
 using System.ComponentModel;

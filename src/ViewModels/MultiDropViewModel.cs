@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
-using DaltaNor.Extensions;
 using GalaSoft.MvvmLight;
 using Xamarin.Forms;
 using Acr.UserDialogs;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
-using DaltaNor.Models;
 using DaltaNor.Style;
 using GalaSoft.MvvmLight;
 using Xamarin.Forms;
@@ -16,7 +15,6 @@ using Rg.Plugins.Popup.Extensions;
 using Rg.Plugins.Popup;
 using Acr.IO;
 using Plugin.Messaging;
-using Plugin.InAppBilling;
 
 
 namespace DaltaNor.ViewModels

@@ -5,6 +5,16 @@ namespace DaltaNor.Views.Pages
 {
     public partial class DeviceExplorerPage : ContentPage
     {
+        /// <summary>
+        /// Engine commands for the device session's error handling
+        /// </summary>
+        public enum MenuCommands : uint
+        {
+            ConfigErr = 30,
+            DownloadError = 31,
+            ErrorMsgsOff = 32
+        }
+
         public DeviceExplorerPage()
         {
             InitializeComponent();
