@@ -43,7 +43,7 @@ namespace DaltaNor.ViewModels
             this.SaveCommand = new Command(CalPointSave);
             this.QuitCommand = new Command(CalQuit);
 
-            MessagingCenter.Subscribe<Bluetooth.IBluetoothService, string>(this, "BtStateChange",
+            MessagingCenter.Subscribe<Bluetooth.IBluetoothService, string>(this, "BTStateChange",
                 (sender, state) => BtStateChange(state));
         }
         public string Points { get; set; }
@@ -293,7 +293,7 @@ namespace DaltaNor.ViewModels
             if (state != "Connected")
             {
                 App.Hart.Service.KillDeviceObject();
-                MessagingCenter.Unsubscribe<Bluetooth.IBluetoothService, string>(this, "BtStateChange");
+                MessagingCenter.Unsubscribe<Bluetooth.IBluetoothService, string>(this, "BTStateChange");
                 HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);
                 if (HomePage.Instance.SelectedPage == HomePage.MenuPages.DeviceExplorer)
                     HomePage.Instance.SetDetailPage(HomePage.MenuPages.BluetoothDevices);

@@ -72,7 +72,7 @@ namespace DaltaNor.ViewModels
             _inCommit = false;
             _menuText = string.Empty;
 
-            MessagingCenter.Subscribe<DaltaNor.Bluetooth.IBluetoothService, string>(this, "BtStateChange", (DaltaNor.Bluetooth.IBluetoothService sender, string state) => BtStateChange(state));
+            MessagingCenter.Subscribe<DaltaNor.Bluetooth.IBluetoothService, string>(this, "BTStateChange", (DaltaNor.Bluetooth.IBluetoothService sender, string state) => BtStateChange(state));
         }
 
         public bool MenuVisible => _deviceInitDone;
@@ -1185,7 +1185,7 @@ namespace DaltaNor.ViewModels
                 {
                     MenuControl = null;
                     App.Hart.Service.KillDeviceObject();
-                    MessagingCenter.Unsubscribe<IBluetoothService, string>(this, "BtStateChange");
+                    MessagingCenter.Unsubscribe<IBluetoothService, string>(this, "BTStateChange");
                     HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);
                     if (HomePage.Instance.SelectedPage == HomePage.MenuPages.DeviceExplorer)
                         HomePage.Instance.SetDetailPage(HomePage.MenuPages.BluetoothDevices);
