@@ -3,6 +3,7 @@
 using DaltaNor.Bluetooth;
 using DaltaNor.DependencyObjects;
 using DaltaNor.Ethernet;
+using DaltaNor.HartEngine;
 using DaltaNor.Licensing;
 using DaltaNor.Localize;
 using DaltaNor.USB;
@@ -28,6 +29,7 @@ namespace Host
             DependencyService.Register<IBluetoothService, BluetoothService>();
             DependencyService.Register<IUSBService, USBService>();
             DependencyService.Register<IEthernetService, EthernetService>();
+            DependencyService.Register<IHartEngine, HartEngine>();
         }
     }
 }
