@@ -318,7 +318,7 @@ namespace DaltaNor.ViewModels
                             {
                                 cData[i] = (char) bData3[i];
                             }
-                            sTag = new string(cData);
+                            sTag = new string(cData, 0, 8);
                         }
                         else
                             sTag = "Error Reading Tag";
@@ -338,7 +338,7 @@ namespace DaltaNor.ViewModels
                             {
                                 cData[i] = (char)bData3[i];
                             }
-                            sTag = new string(cData);
+                            sTag = new string(cData, 0, 8);
                         }
                         else
                             sTag = "Error Reading Tag";

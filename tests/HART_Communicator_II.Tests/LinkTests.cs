@@ -1,0 +1,219 @@
+using System.Linq;
+using Acr.Settings;
+using Acr.UserDialogs;
+using DaltaNor;
+using DaltaNor.ViewModels;
+using DaltaNor.Views;
+using DaltaNor.Views.Pages;
+using Host;
+using Xunit;
+
+namespace HART_Communicator_II.Tests
+{
+    public class LinkTests : AppTest
+    {
+        [Fact]
+        public void TheSetupWizardStoresTheChosenLink()
+        {
+            new App();
+            var wizard = (SetupWizardViewModel)new SetupWizardPage().BindingContext;
+
+            wizard.TCPIPChecked = true;
+            wizard.ContinueCommand.Execute(null);
+            Assert.Equal((byte)2, Settings.Current.Get<byte>("ModemType"));
+            Assert.True(Settings.Current.Get<bool>("HARTIPEnabled"));
+
+            wizard.USBChecked = true;
+            wizard.ContinueCommand.Execute(null);
+            Assert.Equal((byte)3, Settings.Current.Get<byte>("ModemType"));
+            Assert.False(Settings.Current.Get<bool>("HARTIPEnabled"));
+            Assert.False(Settings.Current.Get<bool>("ismobiLink"));
+
+            wizard.BluetoothLEChecked = true;
+            wizard.ContinueCommand.Execute(null);
+            Assert.Equal((byte)1, Settings.Current.Get<byte>("ModemType"));
+            Assert.True(App.Bluetooth.Service.IsBle);
+            // No library yet: the code sends the user to the DD library page, which the refused
+            // licence keeps closed.
+            Assert.Equal(DaltaNor.TextResources.TextResource.DDLibraryErrorID, UserDialogs.Instance.Shown.Last().Title);
+            Assert.Equal(HomePage.MenuPages.Licensing, HomePage.Instance.SelectedPage);
+        }
+
+        [Fact]
+        public void TheClassicPageScansConnectsAndDisconnects()
+        {
+            new App();
+            var page = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            page.Active();
+
+            page.ScanCommand.Execute(null);
+            Assert.Contains(page.Devices, d => d.Name == SimulatedModem.Classic.Name && d.Online);
+
+            var modem = page.Devices.Single(d => d.Name == SimulatedModem.Classic.Name);
+            page.SelectCommand.Execute(modem);
+            WaitFor(() => modem.Connected);
+            Assert.Equal(SimulatedModem.Classic.Name + "|" + SimulatedModem.Classic.Address, Settings.Current.Get<string>("DefaultModem"));
+            Assert.True(App.Bluetooth.ValidConnection);
+            Assert.True(page.DisconnectEnabled);
+
+            page.DisconnectCommand.Execute(null);
+            Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
+            Assert.False(page.DisconnectEnabled);
+        }
+
+        [Fact]
+        public void TheBlePageShowsTheModemsSerialNumberAndBattery()
+        {
+            Settings.Current.Set("ModemType", (byte)1);
+            new App();
+            App.Bluetooth.Service.IsBle = true;
+            var page = (BluetoothDevicesViewModel)new BluetoothDevicesPage_BLE().BindingContext;
+            page.Active();
+            page.ScanCommand.Execute(null);
+            WaitFor(() => page.Devices.Any(d => d.Name == SimulatedModem.Ble.Name));
+
+            var modem = page.Devices.Single(d => d.Name == SimulatedModem.Ble.Name);
+            page.SelectedDevice = modem;
+            WaitFor(() => modem.Connected);
+            page.Active();
+
+            WaitFor(() => modem.SerialNumber == SimulatedModem.Ble.SerialNumber && modem.BatteryLevel == SimulatedModem.Ble.BatteryLevel + "%");
+            Assert.Equal(SimulatedModem.Ble.Name + "|" + SimulatedModem.Ble.Address, Settings.Current.Get<string>("DefaultModem"));
+        }
+
+        [Fact]
+        public void AMobiLinkModemCarriesHartFramesInItsOwnFraming()
+        {
+            new App();
+            var page = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            page.Active();
+            var modem = page.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+            page.SelectCommand.Execute(modem);
+            WaitFor(() => modem.Connected);
+            Assert.True(Settings.Current.Get<bool>("ismobiLink"));
+
+            Assert.True(App.Hart.mobiLinkInit());
+            var reply = App.Hart.HartSendDiscoveryMulti(0);
+
+            // The command-0 reply, taken out of the mobiLink packet: the device id ends it.
+            var device = HartLoop.Devices[0];
+            Assert.Equal(new[] { (byte)(device.DeviceId >> 16), (byte)(device.DeviceId >> 8), (byte)device.DeviceId },
+                reply.Skip(15).Take(3));
+        }
+
+        [Fact]
+        public void TheUsbPageConnectsAndDisconnectsTheUsbModem()
+        {
+            Settings.Current.Set("ModemType", (byte)3);
+            new App();
+            var page = (USBDevicesViewModel)new USBDevicesPage().BindingContext;
+            page.Active();
+            var modem = page.Devices.Single();
+
+            page.SelectCommand.Execute(modem);
+            WaitFor(() => Settings.Current.Get<string>("DefaultModem") == App.USBPort.Service.TAG);
+            Assert.True(App.USBPort.ValidConnection);
+
+            // The code's disconnect forgets the stored modem and says so.
+            page.DisconnectCommand.Execute(null);
+            Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
+            Assert.Equal(DaltaNor.TextResources.TextResource.DisconnectFromModemID, UserDialogs.Instance.Shown.Last().Message);
+        }
+
+        [Fact]
+        public void TheIpSetupPageStoresAddressPortAndHartAddress()
+        {
+            new App();
+            var settings = (SettingsViewModel)new SettingsPage().BindingContext;
+            var setup = (IPSetupViewModel)new IPSetupPage().BindingContext;
+            setup.IPAddress = " 127.0.0.1 ";
+            setup.Port = "5094";
+            setup.HARTAddress = "2";
+
+            setup.SaveCommand.Execute(null);
+
+            Assert.Equal("127.0.0.1", Settings.Current.Get<string>("IPAddress"));
+            Assert.Equal("5094", Settings.Current.Get<string>("Port"));
+            Assert.Equal("2", Settings.Current.Get<string>("HARTAddress"));
+            Assert.True(settings.bResetRequired);
+        }
+
+        [Fact]
+        public void TheGatewayPageListsTheNetworkAndHandsThePickedDeviceToHart()
+        {
+            Settings.Current.Set("IPAddress", "127.0.0.1");
+            Settings.Current.Set("Port", "5094");
+            new App();
+            new DeviceExplorerPage();
+            var page = new GatewayNetworkPage();
+            var gateway = (GatewayNetworkViewModel)page.BindingContext;
+
+            Tap(page, Assert.Single(gateway.Items));
+            var device = HartLoop.Devices[1];
+            Assert.Contains(gateway.Items, i => i.DeviceName == device.LongTag);
+
+            Tap(page, gateway.Items.Single(i => i.DeviceName == device.LongTag));
+
+            Assert.Equal((byte)(device.DeviceId & 0xFF), App.Hart.nInstDeviceID_3);
+            Assert.Equal((byte)(device.ExpandedDeviceType & 0xFF), App.Hart.nInstDeviceType);
+            Assert.True(DeviceExplorerViewModel.Instance.bDeviceSelected);
+        }
+
+        [Fact]
+        public void AnUnreachableGatewayAddressIsReported()
+        {
+            Settings.Current.Set("IPAddress", "127.0.0.2");
+            new App();
+
+            var gateway = (GatewayNetworkViewModel)new GatewayNetworkPage().BindingContext;
+
+            Assert.Empty(gateway.Items);
+            Assert.Equal("Retry", gateway.ButtonText);
+            Assert.Equal("Error opening socket. Check the IP Address", UserDialogs.Instance.Shown.Last().Message);
+        }
+
+        [Fact]
+        public void TheMultidropPagePollsTheAddressesAndStoresThePickedOne()
+        {
+            Settings.Current.Set("PollStart", "0");
+            Settings.Current.Set("PollStop", "1");
+            new App();
+            ConnectClassicModem();
+            new DeviceExplorerPage();
+            var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+
+            multidrop.Active();
+            WaitFor(() => multidrop.Items.Count == 2 && UserDialogs.Instance.Shown.All(d => d.Kind != "Loading" || !UserDialogs.Instance.IsLoading), 30000);
+
+            var second = multidrop.Items[1];
+            Assert.Equal(HartLoop.Devices[1].Tag, second.Tag.Trim());
+            Assert.Equal("1", second.Addr);
+            Assert.Equal(HartLoop.Devices[1].DeviceId.ToString(), second.DeviceID);
+
+            multidrop.Item = second;
+            Assert.Equal((byte)1, Settings.Current.Get<byte>("PollAddress"));
+        }
+
+        [Fact]
+        public void APollStartPastPollStopFindsNothingAndTextIsRefused()
+        {
+            new App();
+            var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+
+            multidrop.PollStart = "5";
+            multidrop.PollStop = "2";
+            multidrop.PollCommand.Execute(null);
+            WaitFor(() => UserDialogs.Instance.Shown.Any(d => d.Message == "No devices found!"));
+            Assert.Empty(multidrop.Items);
+
+            multidrop.PollStart = "five";
+            Assert.Throws<System.FormatException>(() => multidrop.PollCommand.Execute(null));
+        }
+
+        private static void ConnectClassicModem()
+        {
+            var modem = App.Bluetooth.Service.Devices.Single(d => d.Name == SimulatedModem.Classic.Name);
+            Assert.True(App.Bluetooth.Service.Connect(modem));
+        }
+    }
+}
