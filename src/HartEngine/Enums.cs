@@ -60,7 +60,8 @@ namespace DaltaNor.HartEngine
     public enum DrawingStyles
     {
         Method,
-        EditDisplay
+        EditDisplay,
+        Menu
     }
 
     public enum FieldType

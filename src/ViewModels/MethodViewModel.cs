@@ -168,6 +168,7 @@ namespace DaltaNor.ViewModels
 
         private void UpdateScreen()
         {
+            _textMessage = methodData.TextMessage;
             RaisePropertyChanged(() => TextMessage);         
         }
 

@@ -308,9 +308,11 @@ namespace Host
 
             if (Read(0))
             {
-                foreach (var (command, name) in Reads)
-                    if (!Read(command))
+                foreach (var read in Reads)
+                {
+                    if (!Read(read.command))
                         break;
+                }
             }
             if (_closed)
                 return;

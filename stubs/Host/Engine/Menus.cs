@@ -101,11 +101,6 @@ namespace Host
     /// </summary>
     public class MenuItem : IMenuItem
     {
-        /// <summary>
-        /// Neither Method nor EditDisplay: the button's own colours
-        /// </summary>
-        private const DrawingStyles PlainButton = (DrawingStyles)2;
-
         private readonly uint _id;
         private readonly string _label;
         private readonly bool _readOnly;
@@ -138,7 +133,7 @@ namespace Host
         public uint WaoId => 0;
         public string Label => _label;
         public ItemType ItemType { get; }
-        public DrawingStyles Style => ItemType == ItemType.Method ? DrawingStyles.Method : PlainButton;
+        public DrawingStyles Style => ItemType == ItemType.Method ? DrawingStyles.Method : DrawingStyles.Menu;
         public FieldType FormatType => Variable?.Type ?? FieldType.String;
         public int FormatMaxWidth => Variable?.MaxWidth ?? 0;
         public bool IsValid => Variable?.IsValid ?? true;

@@ -151,6 +151,7 @@ namespace Host
                 Message(title, "The message is longer than 32 characters.");
             }
 
+            Send(title, MethodDlgCodes.MethodUpdate, "Writing the message to the device...");
             byte[] reply = _session.Write(17, HartFrame.Pack(entry.CurrentText, 24));
             if (reply == null)
                 Message(title, "No response from the device.");
@@ -234,11 +235,20 @@ namespace Host
 
         private void Message(string title, string text)
         {
+            Send(title, MethodDlgCodes.MessageBox, text);
+        }
+
+        /// <summary>
+        /// A step that needs no answer: a message box, or an update of the method's text
+        /// </summary>
+        private void Send(string title, MethodDlgCodes op, string text)
+        {
             if (_cancelled)
                 return;
-            MethodStep box = Step(MethodDlgCodes.MessageBox, title);
-            box.MessageBoxSting = text;
-            _session.Engine.MethodData(box);
+            MethodStep step = Step(op, title);
+            step.MessageBoxSting = text;
+            step.TextMessage = text;
+            _session.Engine.MethodData(step);
         }
 
         private void End(string title)
