@@ -60,6 +60,7 @@ namespace Host
                     break;
                 case '#':
                     CalVariable = path.Substring(1);
+                    _session?.CalibrationVariableChosen(CalVariable);
                     break;
                 default:
                     LibraryPath = path;

@@ -11,7 +11,7 @@ using DaltaNor.HartEngine;
 
 namespace Host
 {
-    public class MenuControl : IMenuControl
+    public partial class MenuControl : IMenuControl
     {
         /// <summary>
         /// What Start reads after polling, with the name its status line gives each
@@ -58,13 +58,48 @@ namespace Host
                 case 1:
                     Close();
                     break;
-                default:
-                    // 6 save configuration, 8 list the library, 10 add a DD file, 12 write a
-                    // configuration, 18 calibration variables, HartCmds, DeviceExplorerPage.MenuCommands:
-                    // later issues.
+                case 6:
+                    SaveConfiguration();
+                    break;
+                case 8:
+                    ListLibrary();
+                    break;
+                case 10:
+                    AddDDFile();
+                    break;
+                case 12:
+                    WriteConfiguration();
+                    break;
+                case 18:
+                    ReadCalibrationVariables();
+                    break;
+                case DaltaNor.HartCmds.Read_PVAO:
+                    StreamPVAndLoopCurrent();
+                    break;
+                case DaltaNor.HartCmds.Read_Dynamic:
+                    StopStream();
                     break;
             }
         }
+
+        // The commands of the configuration, library and calibration-check jobs, each in its own file
+        partial void SaveConfiguration();
+        partial void WriteConfiguration();
+        partial void ListLibrary();
+        partial void AddDDFile();
+        partial void ReadCalibrationVariables();
+        partial void StreamPVAndLoopCurrent();
+        partial void StopStream();
+
+        /// <summary>
+        /// SetStoragePath("#id"): the calibration check's variable; it starts the record
+        /// </summary>
+        public void CalibrationVariableChosen(string id)
+        {
+            StartCalibrationRecord(id);
+        }
+
+        partial void StartCalibrationRecord(string id);
 
         /// <summary>
         /// A fresh menu; the path of menus opened goes back to id if it was opened before
