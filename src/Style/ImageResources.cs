@@ -1,7 +1,8 @@
 namespace DaltaNor.Style
 {
     /// <summary>
-    /// The file names of the app's images; a menu image is { selected, not selected }
+    /// The file names of the app's images (blank placeholders in Resources/Images); a menu image is
+    /// { selected, not selected }
     /// </summary>
     public static class ImageResources
     {
