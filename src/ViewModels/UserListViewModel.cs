@@ -223,10 +223,10 @@ namespace DaltaNor.ViewModels
                     GroupAdminViewModel.Instance._state = _selectedItem._state;
                     GroupAdminViewModel.Instance._pending = _selectedItem._pending;
                     GroupAdminViewModel.Instance.UserEmail = _selectedItem.Email;
-                    // Only GroupName and UserEmail raise change notifications. The other values
-                    // are assigned directly.
                     GroupAdminViewModel.Instance.RaisePropertyChanged(() => GroupAdminViewModel.Instance.GroupName);
                     GroupAdminViewModel.Instance.RaisePropertyChanged(() => GroupAdminViewModel.Instance.UserEmail);
+                    GroupAdminViewModel.Instance.RaisePropertyChanged(() => GroupAdminViewModel.Instance.State);
+                    GroupAdminViewModel.Instance.RaisePropertyChanged(() => GroupAdminViewModel.Instance.IsPendingVisible);
                 }
                 else
                     UserDialogs.Instance.Alert("Only an Admin can access this data", "User List");
