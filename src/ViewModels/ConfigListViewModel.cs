@@ -1213,7 +1213,7 @@ namespace DaltaNor.ViewModels
 			StreamWriter fout;
 			// A file that already has content is appended to without a BOM, so no second BOM lands
 			// mid-file. A new or empty file is started with one.
-			if (aFile.Length > 0)
+			if (aFile.Exists && aFile.Length > 0)
 			{
 				System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding(false);
 				fout = new StreamWriter(FileSystem.Current.AppData.GetFile(databasePath + "ConfigurationData.txt").OpenWrite(), encoding);
