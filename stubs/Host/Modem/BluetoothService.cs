@@ -39,7 +39,8 @@ namespace Host
 
         public ObservableCollection<IBTDevice> Devices => IsBle ? _scanned : _paired;
         public bool IsBle { get; set; }
-        public bool IsBleSupported => true;
+        // Set false to play a phone without BLE.
+        public bool IsBleSupported { get; set; } = true;
         public bool IsTegam { get; set; }
         public byte HartMaster { get; set; }
         public bool bHold { get; set; }
