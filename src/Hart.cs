@@ -217,7 +217,7 @@ namespace DaltaNor
                         if (!target.Directory.Exists)
                             target.Directory.Create();
 
-                        Stream streamOut = target.OpenWrite();
+                        Stream streamOut = target.Create();
 
                         streamIn.CopyTo(streamOut);
                         streamIn.Dispose();

@@ -164,8 +164,7 @@ namespace DaltaNor.ViewModels
 
             IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
             string extPath = DDPath.ExternalStoragePath;
-            // The initial library location is always internal storage. Active and GetDDLibraryRev
-            // rebuild the same path.
+            // The initial library location is always internal storage.
             libraryPath = extPath + StringResources.DDLibraryDirectory;
             App.Hart.Service.SetStoragePath(libraryPath);
         }
@@ -391,11 +390,6 @@ namespace DaltaNor.ViewModels
 
             IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
             
-            // This reassigns libraryPath to internal storage every time it runs. DDVersion,
-            // LibChange and Active all reach this method, so a path chosen on the SD card does not
-            // survive the next revision read.
-            libraryPath = DDPath.ExternalStoragePath + StringResources.DDLibraryDirectory;
-
             string filePath = libraryPath + "/DD Library Rev.dvm";
 
             if(! FileSystem.Current.AppData.FileExists(filePath))
@@ -595,6 +589,7 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged(() => SDCardText);
 
             RaisePropertyChanged(() => DDVersion);
+            DDLibraryLocation = libraryPath;
             RaisePropertyChanged(() => DDLibraryLocation);
             GetDDLibraryRev();
 
@@ -665,9 +660,9 @@ namespace DaltaNor.ViewModels
             {
                 var streamRev = ddRev.OpenRead();
                 byte[] convByte = new byte[ddRev.Length];
-                // A single Read call is trusted to fill the buffer, and the stream is not disposed
-                // here.
+                // A single Read call is trusted to fill the buffer.
                 streamRev.Read(convByte, 0, (int)ddRev.Length);
+                streamRev.Dispose();
                 string fileText = string.Empty;
                 // Each byte is widened straight to a char, which is exact only for single-byte
                 // text. The header line is then removed so only the revision text is shown in the

@@ -343,7 +343,7 @@ namespace DaltaNor.ViewModels
             Stream webStream = inf.OpenWebStream(uri, ref length);
             string filePath = appStorePath + "com.zenrotra.daltanor.apk";
             IFile file = FileSystem.Current.GetFile(filePath);
-            Stream destStream = file.OpenWrite();
+            Stream destStream = file.Create();
 
             int length1 = Convert.ToInt32(length);
             if (length1 < 1000)

@@ -600,6 +600,7 @@ namespace DaltaNor.ViewModels
                 if (App.Bluetooth.Service.IsBleSupported == false)
                 {
                     _modemType = type;
+                    App.Bluetooth.Service.IsBle = false;
                     RaisePropertyChanged(() => this.SelectedModemType);
                     UserDialogs.Instance.Alert(TextResource.SettingsPage_BleNotSupportedID, TextResource.SettingsPage_SettingsErrorID);
                     return;
