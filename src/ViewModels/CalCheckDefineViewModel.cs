@@ -172,19 +172,19 @@ namespace DaltaNor.ViewModels
             // Sends menu command 18 on a worker thread; the reply is expected to set CalVarsDone.
             Task.Run(() => DeviceExplorerViewModel.MenuControl.Command(18));
             int i = 0;
-            // This spins on the calling thread for up to ten million iterations, with no delay
-            // between checks, so how long the wait lasts depends on CPU speed.
+            // This waits on the calling thread for up to five seconds, checking every 10 ms.
             while (!CalVarsDone)
             {
                 i++;
-                if (i == 10000000)
+                if (i == 500)
                 {
                     break;
                 }
+                System.Threading.Thread.Sleep(10);
             }
             // Reaching the iteration limit means the device never replied, so the user is sent
             // back to the check list.
-            if (i == 10000000)
+            if (i == 500)
             {
                 UserDialogs.Instance.Alert(TextResource.CalCheckDefine_ProbDevConnectID, TextResource.CalCheckListPage_CalCheckErrorID);
                 HomePage.Instance.SetDetailPage(HomePage.MenuPages.CalCheckList);
@@ -207,6 +207,16 @@ namespace DaltaNor.ViewModels
                 // so a second check started within the same second gets the same name.
                 FileLocation = StringResources.DocumentDeviceDirectory + App.Hart.Tag + "_" + str + "_" + str2;
                 RaisePropertyChanged(() => FileLocation);
+
+                // Each entry is "id,label,units".
+                for (int k = 0; k < App.Hart._strCalVarEntry.Count; k++)
+                {
+                    string[] entry = App.Hart._strCalVarEntry[k].Split(',');
+                    _pvID[k] = Convert.ToUInt64(entry[0]);
+                    _pvLabels[k] = entry[1];
+                    _pvUnits[k] = entry[2];
+                }
+                Units = _pvUnits[_pvIndex];
 
                 // Inactive, Return and the navigation commands all remove this subscription again,
                 // so only one subscription stays active.

@@ -1,0 +1,225 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Acr.Settings;
+using Acr.UserDialogs;
+using DaltaNor;
+using DaltaNor.Bluetooth;
+using DaltaNor.DependencyObjects;
+using DaltaNor.TextResources;
+using DaltaNor.ViewModels;
+using DaltaNor.Views.Pages;
+using Host;
+using UglyToad.PdfPig;
+using Xamarin.Forms;
+using Xunit;
+
+namespace HART_Communicator_II.Tests
+{
+    /// <summary>
+    /// The calibration check jobs. The refused licence keeps HomePage from switching pages, so each
+    /// test builds the page the app would open next and calls its Active, as HomePage would.
+    /// </summary>
+    public class CalCheckTests : AppTest, IDisposable
+    {
+        private static FieldDevice Device => HartLoop.Devices[0];
+
+        private string External => Path.Combine(Storage, "external");
+
+        private string IndexFile => Path.Combine(External, "ZenroTra", "CalibrationData.txt");
+
+        private string CalibratorFile => Path.Combine(External, "ZenroTra", "CalibratorData.txt");
+
+        /// <summary>
+        /// The record's path without its extension, as the index and the report name it
+        /// </summary>
+        private string Record => External + Settings.Current.Get<string>("CalFileLocation");
+
+        private static string[] Lines(string path) => File.ReadAllLines(path);
+
+        /// <summary>
+        /// The list's New on the attached device, then the define page filled in
+        /// </summary>
+        private CalCheckDefineViewModel Define(string points)
+        {
+            var list = (CalCheckListViewModel)new CalCheckListPage().BindingContext;
+            list.Active();
+            list.CalCommand.Execute(null);
+            list.Inactive();
+            var define = (CalCheckDefineViewModel)new CalCheckDefinePage().BindingContext;
+            define.Active();
+            define.Tech = "J. Tech";
+            define.Notes = "Bench 2";
+            define.NumPoints = points;
+            return define;
+        }
+
+        /// <summary>
+        /// Start on the define page, then the check page it opens
+        /// </summary>
+        private CalCheckViewModel Start(CalCheckDefineViewModel define)
+        {
+            define.CalCommand.Execute(null);
+            define.Inactive();
+            var check = (CalCheckViewModel)new CalCheckPage().BindingContext;
+            check.Active();
+            return check;
+        }
+
+        /// <summary>
+        /// At each point the calibrator applies the value to the device; once the page shows it,
+        /// Save. The last Save asks As Found or As Left (OK = As Left) and opens the signature page.
+        /// </summary>
+        private SignatureViewModel Run(CalCheckViewModel check, bool asLeft, params float[] applied)
+        {
+            SignatureViewModel signature = null;
+            for (int k = 0; k < applied.Length; k++)
+            {
+                Device.PV = applied[k];
+                string shown = "PV = " + applied[k].ToString("0.000", CultureInfo.InvariantCulture) + " kPa";
+                WaitFor(() => check.PVReading == shown, 15000, () => check.PVReading);
+                if (k == applied.Length - 1)
+                {
+                    signature = (SignatureViewModel)new SignaturePage().BindingContext;
+                    UserDialogs.Instance.ConfirmAnswers.Enqueue(asLeft);
+                }
+                check.SaveCommand.Execute(null);
+            }
+            check.Inactive();
+            signature.Active();
+            return signature;
+        }
+
+        /// <summary>
+        /// Accept (a name) or decline (null) on the signature page, which opens the report
+        /// </summary>
+        private CalCheckViewViewModel Sign(SignatureViewModel signature, string name)
+        {
+            var report = (CalCheckViewViewModel)new CalCheckViewPage().BindingContext;
+            if (name == null)
+                signature.CancelCommand.Execute(null);
+            else
+            {
+                signature.SignatureName = name;
+                signature.AcceptCommand.Execute(null);
+            }
+            report.Active();
+            return report;
+        }
+
+        /// <summary>
+        /// A whole check of three points (0.5, 49 and 100 kPa read at 0, 50 and 100 kPa) signed
+        /// As Left
+        /// </summary>
+        private CalCheckViewViewModel Check(string signer)
+        {
+            var check = Start(Define("3"));
+            return Sign(Run(check, true, 0.5f, 49f, 100f), signer);
+        }
+
+        private static string PdfText(string path)
+        {
+            using (var pdf = PdfDocument.Open(path))
+                return string.Join(" ", pdf.GetPages().SelectMany(p => p.GetWords()).Select(w => w.Text));
+        }
+
+        private static NativeServices Native => (NativeServices)DependencyService.Get<INativeServices>();
+
+        /// <summary>
+        /// The check page's view model stays in its static Instance and listens for the Bluetooth
+        /// state, so the next test's disconnect would reach it
+        /// </summary>
+        void IDisposable.Dispose()
+        {
+            if (CalCheckViewModel.Instance != null)
+                MessagingCenter.Unsubscribe<IBluetoothService, string>(CalCheckViewModel.Instance, "BTStateChange");
+            Dispose();
+        }
+
+        [Fact]
+        public void DefineFillsTheRangeFromTheDeviceAndStartCreatesTheRecordAndOpensTheCheck()
+        {
+            AttachDevice();
+
+            var define = Define("5");
+
+            Assert.Equal("100 kPa", define.URV);
+            Assert.Equal("0 kPa", define.LRV);
+            Assert.Equal("PV", define.SelectedPV);
+            Assert.Equal("kPa", define.Units);
+            Assert.StartsWith("/ZenroTra/PT-101_", define.FileLocation);
+
+            var check = Start(define);
+
+            Assert.Equal(new[] { define.FileLocation, "J. Tech", "Bench 2", "100 kPa", "0 kPa", "5" },
+                new[] { "CalFileLocation", "Tech", "Notes", "URV", "LRV", "NumPoints" }.Select(k => Settings.Current.Get<string>(k)));
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
+            Assert.True(File.Exists(Record + ".txt"));
+            Assert.Equal("Point 1 of 5", check.Points);
+            Assert.Equal("PV = 42.700 kPa", check.PVReading);
+            Assert.Equal("AO = 10.832 mA", check.AOReading);
+            check.QuitCommand.Execute(null);
+        }
+
+        [Fact]
+        public void RunningRecordsEachPointAndAsksAsFoundOrAsLeft()
+        {
+            AttachDevice();
+            var check = Start(Define("3"));
+
+            Device.PV = 0.5f;
+            WaitFor(() => check.PVReading == "PV = 0.500 kPa");
+            Assert.Equal(TextResource.CalCheckPage_ApplyID + "0.000 kPa", check.Apply);
+            check.SaveCommand.Execute(null);
+            Assert.Equal("Point 2 of 3", check.Points);
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "50.000 kPa");
+            var signature = Run(check, false, 49f, 100f);
+
+            string[] lines = Lines(Record + ".txt");
+            Assert.Equal(new[]
+            {
+                "Calibration Check File, Rev 1.0",
+                "File: " + Record,
+                "Tag: PT-101  ",
+                "LongTag/Msg: PT-101 Inlet Pressure Line 1",
+                "Model: Device 2571 rev 1",
+                "Device ID: 3C0101",
+                DateTime.Now.ToString("'Date: 'yyyy-MM-dd")
+            }, lines.Take(7));
+            Assert.Equal(new[]
+            {
+                "Technician: J. Tech", "Notes: Bench 2", "URV: 100 kPa", "LRV: 0 kPa", "Number of Points: 3", "Calibrator: ",
+                "PV=0.500 kPa,AO=4.080 mA", "PV=49.000 kPa,AO=11.840 mA", "PV=100.000 kPa,AO=20.000 mA"
+            }, lines.Skip(8));
+            var asked = UserDialogs.Instance.Shown.Last();
+            Assert.Equal(TextResource.CalCheckPage_CalibrationTypeID, asked.Title);
+            Assert.Equal(TextResource.CalCheckPage_FoundID, signature.asFound);
+        }
+
+        [Fact]
+        public void SigningWritesTheIndexLineAndTheReportWithEachPointsError()
+        {
+            AttachDevice();
+
+            var report = Check("Jane Signer");
+
+            string date = DateTime.Now.ToString("yyyy-MM-dd");
+            Assert.Equal(new[] { $"PT-101  ,Device 2571 rev 1,{date},PT-101 Inlet Pressure Line 1,{Record},Bench 2,Left,Jane Signer" },
+                Lines(IndexFile));
+            Assert.Equal(new[] { "1|0.000 kPa|0.500 kPa|0.50%", "2|50.000 kPa|49.000 kPa|1.00%", "3|100.000 kPa|100.000 kPa|0.00%" },
+                report.ItemsPV.Select(r => r.Index + "|" + r.Expected + "|" + r.Read + "|" + r.Error));
+            Assert.Equal(new[] { "1|4.000 mA|4.080 mA|0.50%", "2|12.000 mA|11.840 mA|1.00%", "3|20.000 mA|20.000 mA|0.00%" },
+                report.ItemsAO.Select(r => r.Index + "|" + r.Expected + "|" + r.Read + "|" + r.Error));
+            Assert.Equal("Calibration Type: As Left", report.AsFoundAsLeft);
+
+            Assert.Contains("LaunchPDFViewer " + Record + ".pdf", Native.Requests);
+            string text = PdfText(Record + ".pdf");
+            Assert.Contains("Device Calibration Check: Rev 1.0", text);
+            Assert.Contains("Technician: J. Tech", text);
+            Assert.Contains("1 0.000 kPa 0.500 kPa 0.50% 4.000 mA 4.080 mA 0.50%", text);
+            Assert.Contains("2 50.000 kPa 49.000 kPa 1.00% 12.000 mA 11.840 mA 1.00%", text);
+            Assert.Contains("Signed by: Jane Signer " + date, text);
+        }
+    }
+}
