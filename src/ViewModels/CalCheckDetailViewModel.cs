@@ -25,6 +25,7 @@ namespace DaltaNor.ViewModels
         public string Notes { get; set; } = string.Empty;
         public string CurrentCal { get; set; } = string.Empty;
         public string AsFoundLeft { get; set; } = string.Empty;
+        public string Signature { get; set; } = string.Empty;
         /// <summary>
         /// View and delete stay enabled only while a device connection is up.
         /// </summary>
@@ -140,6 +141,8 @@ namespace DaltaNor.ViewModels
             CalCheckViewViewModel.Instance.CalRecordFileName = FileName;
             CalCheckViewViewModel.Instance.AsFoundAsLeft = "Calibration Type: " + AsFoundLeft;
             CalCheckViewViewModel.Instance.bCreatePDF = false;
+            CalCheckViewViewModel.Instance.Signature = Signature;
+            CalCheckViewViewModel.Instance.SignatureDate = Date;
             CalCheckViewViewModel.Instance.Update();
         }
 

@@ -291,6 +291,7 @@ namespace DaltaNor.ViewModels
                 CalCheckDetailViewModel.Instance.FileName = _selectedItem.FileName;
                 CalCheckDetailViewModel.Instance.Notes = _selectedItem.Notes;
                 CalCheckDetailViewModel.Instance.AsFoundLeft = _selectedItem.AsFoundLeft;
+                CalCheckDetailViewModel.Instance.Signature = _selectedItem.Signature;
                 // Builds a caption such as "<label> 3: TAG(date)" from the localized label, the
                 // row index, the tag and the date.
                 CalCheckDetailViewModel.Instance.CurrentCal = TextResource.CalCheckListPage_CalCheckID + " " +

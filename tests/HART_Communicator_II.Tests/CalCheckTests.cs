@@ -221,5 +221,51 @@ namespace HART_Communicator_II.Tests
             Assert.Contains("2 50.000 kPa 49.000 kPa 1.00% 12.000 mA 11.840 mA 1.00%", text);
             Assert.Contains("Signed by: Jane Signer " + date, text);
         }
+
+        [Fact]
+        public void TheListShowsEachCheckAndItsDetailViewsItAgainOrDeletesIt()
+        {
+            AttachDevice();
+            Check("Jane Signer");
+            string first = Record;
+            var define = Define("2");
+            define.FileLocation = "/ZenroTra/PT-101_second";
+            Sign(Run(Start(define), false, 0f, 100f), "Joe Second");
+            string date = DateTime.Now.ToString("yyyy-MM-dd");
+
+            var listPage = new CalCheckListPage();
+            var list = (CalCheckListViewModel)listPage.BindingContext;
+            list.Active();
+            Assert.Equal(new[] { first + "|As Left|Jane Signer", Record + "|As Found|Joe Second" },
+                list.Items.Select(r => r.FileName + "|" + r.AsFoundLeft + "|" + r.Signature));
+            var detail = (CalCheckDetailViewModel)new CalCheckDetailPage().BindingContext;
+            Tap(listPage, list.Items[0]);
+            list.Inactive();
+            detail.Active();
+            Assert.Equal(new[] { "PT-101  ", "PT-101 Inlet Pressure Line 1", "Device 2571 rev 1", date, "Bench 2", "As Left" },
+                new[] { detail.Tag, detail.LongTag, detail.DeviceType, detail.Date, detail.Notes, detail.AsFoundLeft });
+
+            // Its PDF is gone from the phone's storage: viewing it again offers to make it anew
+            File.Delete(first + ".pdf");
+            var view = (CalCheckViewViewModel)new CalCheckViewPage().BindingContext;
+            detail.ViewCommand.Execute(null);
+            detail.Inactive();
+            view.Active();
+            Assert.Equal(new[] { "0.50%", "1.00%", "0.00%" }, view.ItemsPV.Select(r => r.Error));
+            Assert.Equal("Calibration Type: As Left", view.AsFoundAsLeft);
+            Assert.False(File.Exists(first + ".pdf"));
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            view.PDFCommand.Execute(null);
+            Assert.Contains("Signed by: Jane Signer " + date, PdfText(first + ".pdf"));
+
+            view.Inactive();
+            detail.Active();
+            detail.DeleteCommand.Execute(null);
+
+            Assert.False(File.Exists(first + ".txt"));
+            Assert.False(File.Exists(first + ".pdf"));
+            list.Active();
+            Assert.Equal(new[] { "PT-101  |" + Record }, list.Items.Select(r => r.Tag + "|" + r.FileName));
+        }
     }
 }
