@@ -33,9 +33,9 @@ namespace DaltaNor.ViewModels
 
             IFileServices FileSys = DependencyService.Get<IFileServices>();
             string sExtStorageDirectory = FileSys.ExternalStoragePath;
-            // The vendor data folder is built once from the external storage root. Update expects
-            // the calibrator file directly inside it.
-            databasePath = sExtStorageDirectory + "/VendorData/";
+            // The ZenroTra folder, where the edit page saves calibrators, is built once from the
+            // external storage root. Update expects the calibrator file directly inside it.
+            databasePath = sExtStorageDirectory + "/ZenroTra/";
 
             _selectedItem = null;
 

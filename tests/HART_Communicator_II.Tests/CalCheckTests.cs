@@ -267,5 +267,66 @@ namespace HART_Communicator_II.Tests
             list.Active();
             Assert.Equal(new[] { "PT-101  |" + Record }, list.Items.Select(r => r.Tag + "|" + r.FileName));
         }
+
+        /// <summary>
+        /// New on the calibrator list, the four fields, Save (which opens the calibrator's detail),
+        /// then Back to the list
+        /// </summary>
+        private static void AddCalibrator(CalCheckCalibratorViewModel list, CalCheckCalibratorDetailEditViewModel edit,
+            CalCheckCalibratorDetailViewModel detail, string manufacturer, string model, string serial, string due)
+        {
+            list.NewCommand.Execute(null);
+            list.Inactive();
+            edit.Active();
+            edit.Manufacturer = manufacturer;
+            edit.Model = model;
+            edit.SerialNum = serial;
+            edit.ExpDate = due;
+            edit.EditCommand.Execute(null);
+            edit.Inactive();
+            detail.Active();
+            detail.BackCommand.Execute(null);
+            list.Active();
+        }
+
+        [Fact]
+        public void CalibratorsAreAddedEditedAndDeletedAndTheOneInUseIsInTheNextRecord()
+        {
+            AttachDevice();
+            var define = Define("2");
+            define.CalibratorCommand.Execute(null);
+            var listPage = new CalCheckCalibratorPage();
+            var list = (CalCheckCalibratorViewModel)listPage.BindingContext;
+            var edit = (CalCheckCalibratorDetailEditViewModel)new CalCheckCalibratorEditDetailPage().BindingContext;
+            var detail = (CalCheckCalibratorDetailViewModel)new CalCheckCalibratorDetailPage().BindingContext;
+            list.Active();
+            Assert.Empty(list.Items);
+
+            AddCalibrator(list, edit, detail, "Fluke", "754", "1234567", "2027-01-31");
+            AddCalibrator(list, edit, detail, "Beamex", "MC6", "77001", "2026-06-30");
+            Assert.Equal(new[] { "Fluke|754|1234567|2027-01-31", "Beamex|MC6|77001|2026-06-30" },
+                list.Items.Select(r => (r.Manufacturer + "|" + r.Model + "|" + r.SerialNum + "|" + r.ExpDate).TrimStart('\uFEFF')));
+
+            Tap(listPage, list.Items[1]);
+            detail.EditCommand.Execute(null);
+            edit.ExpDate = "2027-06-30";
+            edit.EditCommand.Execute(null);
+            list.Active();
+            Tap(listPage, list.Items[0]);
+            detail.EditCommand.Execute(null);
+            edit.DeleteCommand.Execute(null);
+            list.Active();
+            Assert.Equal(new[] { "Beamex,MC6,77001,2027-06-30" }, Lines(CalibratorFile));
+            Assert.Equal("MC6", list.Items.Single().Model);
+
+            Tap(listPage, list.Items[0]);
+            detail.UseCommand.Execute(null);
+            define.Active();
+            Assert.Equal("Beamex MC6, SN: 77001, Cal Due: 2027-06-30", define.CurrentCalibrator);
+            // Back on the page, it shows the stored (or first) values again
+            define.NumPoints = "2";
+            Run(Start(define), true, 0f, 100f);
+            Assert.Equal("Calibrator: Beamex MC6, SN: 77001, Cal Due: 2027-06-30", Lines(Record + ".txt")[13]);
+        }
     }
 }
