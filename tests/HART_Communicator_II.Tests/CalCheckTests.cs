@@ -328,5 +328,20 @@ namespace HART_Communicator_II.Tests
             Run(Start(define), true, 0f, 100f);
             Assert.Equal("Calibrator: Beamex MC6, SN: 77001, Cal Due: 2027-06-30", Lines(Record + ".txt")[13]);
         }
+
+        [Fact]
+        public void TheCalibratorPageConnectsTheCalibratorInTheSettingAndShowsItsSerialNumber()
+        {
+            new App();
+            Settings.Current.Set("Calibrator", Calibrator.Tegam.Name + "|" + Calibrator.Tegam.Address);
+
+            var page = (CalibratorViewModel)new CalibratorPage().BindingContext;
+            page.Active();
+            page.BackCommand.Execute(null);
+            WaitFor(() => App.Bluetooth.SNModem == Calibrator.Tegam.SerialNumber);
+            page.BackCommand.Execute(null);
+
+            Assert.Equal(Calibrator.Tegam.SerialNumber, page.SN);
+        }
     }
 }

@@ -1,7 +1,9 @@
 // Stand-in for the phone's Bluetooth radio (Classic and BLE): a simulated radio with three modems in
 // range (a Classic modem, a BLE modem that reports its serial number and battery, and a mobiLink
 // found by both scans). What the app writes goes to the connected modem; its reply comes back on
-// a background thread through "BTBytesReceived", as the radio delivers bytes.
+// a background thread through "BTBytesReceived", as the radio delivers bytes. With IsTegam set it
+// also links the simulated calibrator, beside the modem, and hands its answers back through
+// "SNReceived".
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -24,6 +26,8 @@ namespace Host
 
         private SimulatedModem _modem;
         private IBTDevice _device;
+        private Calibrator _calibrator;
+        private Task _calibratorReplies = Task.CompletedTask;
 
         public BluetoothService()
         {
@@ -35,6 +39,8 @@ namespace Host
 
             MessagingCenter.Subscribe<IBluetoothService>(this, "GetSN", sender => SendSerialNumber(), this);
             MessagingCenter.Subscribe<IBluetoothService>(this, "GetBatteryLevel", sender => SendBatteryLevel(), this);
+            MessagingCenter.Subscribe<IBluetoothService>(this, "GetTegamModel", sender => AskCalibrator("GetTegamModel"), this);
+            MessagingCenter.Subscribe<IBluetoothService>(this, "GetTegamSN", sender => AskCalibrator("GetTegamSN"), this);
         }
 
         public ObservableCollection<IBTDevice> Devices => IsBle ? _scanned : _paired;
@@ -75,6 +81,12 @@ namespace Host
         /// </summary>
         public bool Connect(IBTDevice device)
         {
+            if (IsTegam && device.Address == Calibrator.Tegam.Address)
+            {
+                _calibrator = Calibrator.Tegam;
+                device.Connected = true;
+                return true;
+            }
             SimulatedModem modem = SimulatedModem.Bluetooth.FirstOrDefault(m => m.Address == device.Address && m.Reachable(IsBle));
             if (modem == null)
                 return false;
@@ -103,6 +115,7 @@ namespace Host
                 device = _device;
                 _modem = null;
                 _device = null;
+                _calibrator = null;
             }
             if (device == null)
                 return;
@@ -131,6 +144,24 @@ namespace Host
             SimulatedModem modem = _modem;
             if (modem?.BatteryLevel != null)
                 Later(() => MessagingCenter.Send<IBluetoothService, string>(this, "BatteryReceived", modem.BatteryLevel.ToString()));
+        }
+
+        /// <summary>
+        /// The linked calibrator's answer, after the answers to what was asked before it
+        /// </summary>
+        private void AskCalibrator(string request)
+        {
+            string answer = _calibrator?.Answer(request);
+            if (answer == null)
+                return;
+            lock (_lock)
+            {
+                _calibratorReplies = _calibratorReplies.ContinueWith(async previous =>
+                {
+                    await Task.Delay(SimulatedModem.ReplyDelay);
+                    MessagingCenter.Send<IBluetoothService, string>(this, "SNReceived", answer);
+                }).Unwrap();
+            }
         }
 
         private static void Later(Action action)
