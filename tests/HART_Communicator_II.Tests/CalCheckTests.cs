@@ -81,6 +81,7 @@ namespace HART_Communicator_II.Tests
                 WaitFor(() => check.PVReading == shown, 15000, () => check.PVReading);
                 if (k == applied.Length - 1)
                 {
+                    // The last Save opens the signature page and then sets its As Found or As Left
                     signature = (SignatureViewModel)new SignaturePage().BindingContext;
                     UserDialogs.Instance.ConfirmAnswers.Enqueue(asLeft);
                 }
@@ -342,6 +343,70 @@ namespace HART_Communicator_II.Tests
             page.BackCommand.Execute(null);
 
             Assert.Equal(Calibrator.Tegam.SerialNumber, page.SN);
+        }
+
+        [Fact]
+        public void DecliningToSignIndexesAndReportsTheCheckAsNotSigned()
+        {
+            AttachDevice();
+
+            Check(null);
+
+            Assert.EndsWith(",Bench 2,Left,Not Signed", Lines(IndexFile).Single());
+            Assert.Contains("Signed by: Not Signed", PdfText(Record + ".pdf"));
+        }
+
+        [Fact]
+        public void StartOverAnExistingRecordAsksAndGoesOnOnlyAfterYes()
+        {
+            AttachDevice();
+            var define = Define("3");
+            string path = External + define.FileLocation + ".txt";
+            File.WriteAllText(path, "an earlier check\n");
+
+            define.CalCommand.Execute(null);
+
+            Assert.Equal(TextResource.FileOverwriteID, UserDialogs.Instance.Shown.Last().Title);
+            Assert.Equal("an earlier check\n", File.ReadAllText(path));
+            Assert.False(Settings.Current.Contains("CalFileLocation"));
+
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            var check = Start(define);
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
+            Assert.Equal(define.FileLocation, Settings.Current.Get<string>("CalFileLocation"));
+            Assert.NotEqual("an earlier check\n".Length, new FileInfo(path).Length);
+            check.QuitCommand.Execute(null);
+        }
+
+        [Fact]
+        public void APointCountThatIsNoNumberStopsTheCheckPage()
+        {
+            AttachDevice();
+            var define = Define("three");
+            define.CalCommand.Execute(null);
+            var check = (CalCheckViewModel)new CalCheckPage().BindingContext;
+
+            Assert.Throws<FormatException>(() => check.Active());
+
+            // The engine has written the record's header all the same
+            WaitFor(() => File.Exists(Record + ".txt") && new FileInfo(Record + ".txt").Length > 0);
+        }
+
+        [Fact]
+        public void WhenTheDeviceDoesNotAnswerTheDefinePageSaysSoAndLeavesTheRangeEmpty()
+        {
+            AttachDevice();
+            lock (HartLoop.Devices)
+                HartLoop.Devices.Clear();
+            // OK on the explorer's communication error: no new attempt to attach
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+
+            var define = Define("3");
+
+            WaitFor(() => UserDialogs.Instance.Shown.Any(d => d.Title == TextResource.CommunicationErrorID));
+            Assert.Contains(UserDialogs.Instance.Shown, d => d.Title == TextResource.CalCheckListPage_CalCheckErrorID
+                && d.Message == TextResource.CalCheckDefine_ProbDevConnectID);
+            Assert.Equal("", define.URV);
         }
     }
 }
