@@ -342,7 +342,7 @@ namespace DaltaNor.ViewModels
 
                 file = FileSystem.Current.GetFile(longDocPath + ".pdf");
                 // The PDF is copied before the companion files are checked. If either companion is
-                // missing, only this PDF copy is deleted again, further down.
+                // missing, the copies are deleted again, further down.
                 file.CopyTo(shortDocPath + filename + ".pdf");
 
                 file = FileSystem.Current.GetFile(longDocPath + ".dc");
@@ -413,11 +413,12 @@ namespace DaltaNor.ViewModels
                 if (MissFilesError)
                 {
                     UserDialogs.Instance.Alert(TextResource.BrowseFilePage_FilesMissingID, TextResource.BrowseFilePage_TitleID);
-                    // This removes only the copied PDF. Any .dc or .txt copy made above stays in
-                    // the folder.
+                    // This removes the copies made above.
                     file = FileSystem.Current.GetFile(shortDocPath + filename + ".pdf");
                     if (file.Exists)
                         file.Delete();
+                    FileSystem.Current.GetFile(shortDocPath + filename + ".dc").DeleteIfExists();
+                    FileSystem.Current.GetFile(shortDocPath + filename + ".txt").DeleteIfExists();
                 }
                 else  // Save file
                 {
