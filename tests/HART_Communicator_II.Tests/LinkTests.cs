@@ -79,6 +79,8 @@ namespace HART_Communicator_II.Tests
 
             WaitFor(() => modem.SerialNumber == SimulatedModem.Ble.SerialNumber && modem.BatteryLevel == SimulatedModem.Ble.BatteryLevel + "%");
             Assert.Equal(SimulatedModem.Ble.Name + "|" + SimulatedModem.Ble.Address, Settings.Current.Get<string>("DefaultModem"));
+            // The page reorders the modem list after each reply: let the last one finish.
+            System.Threading.Thread.Sleep(4 * SimulatedModem.ReplyDelay);
         }
 
         [Fact]

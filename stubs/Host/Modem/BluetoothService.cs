@@ -27,7 +27,6 @@ namespace Host
         private SimulatedModem _modem;
         private IBTDevice _device;
         private Calibrator _calibrator;
-        private Task _calibratorReplies = Task.CompletedTask;
 
         public BluetoothService()
         {
@@ -155,23 +154,24 @@ namespace Host
             string answer = _calibrator?.Answer(request);
             if (answer == null)
                 return;
-            lock (_lock)
-            {
-                _calibratorReplies = _calibratorReplies.ContinueWith(async previous =>
-                {
-                    await Task.Delay(SimulatedModem.ReplyDelay);
-                    MessagingCenter.Send<IBluetoothService, string>(this, "SNReceived", answer);
-                }).Unwrap();
-            }
+            Later(() => MessagingCenter.Send<IBluetoothService, string>(this, "SNReceived", answer));
         }
 
+        private static readonly object DeliveryLock = new object();
+        private static Task _deliveries = Task.CompletedTask;
+
+        /// <summary>
+        /// What the radio receives reaches the app after the reply delay, one message after the
+        /// other, in the order sent
+        /// </summary>
         private static void Later(Action action)
         {
-            Task.Run(async () =>
-            {
-                await Task.Delay(SimulatedModem.ReplyDelay);
-                action();
-            });
+            lock (DeliveryLock)
+                _deliveries = _deliveries.ContinueWith(async _ =>
+                {
+                    await Task.Delay(SimulatedModem.ReplyDelay);
+                    action();
+                }).Unwrap();
         }
     }
 }
