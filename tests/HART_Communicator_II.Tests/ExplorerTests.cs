@@ -29,6 +29,21 @@ namespace HART_Communicator_II.Tests
             MessagingCenter.Subscribe<IHartEngine, IMethodData>(this, "HARTMethodData", (s, d) => _methodEnded |= d.Op == MethodDlgCodes.EndDialog);
         }
 
+        /// <summary>
+        /// Starts the "Set message" method and opens its page, as HomePage would
+        /// </summary>
+        private MethodViewModel StartSetMessage(DeviceExplorerViewModel explorer)
+        {
+            MethodViewModel.methodData = null;
+            WatchForTheMethodsEnd();
+            Row<ButtonItemViewModel>(explorer, "Set message").ClickCommand.Execute(null);
+            WaitFor(() => MethodViewModel.methodData != null);
+            explorer.Inactive();
+            var method = (MethodViewModel)new MethodPage().BindingContext;
+            method.Active();
+            return method;
+        }
+
         [Fact]
         public void AttachingShowsTheDeviceAndItsRootMenu()
         {
@@ -159,18 +174,12 @@ namespace HART_Communicator_II.Tests
         public void AMethodShowsEachStepAndWritesItsValue()
         {
             var explorer = AttachDevice();
-            MethodViewModel.methodData = null;
-            WatchForTheMethodsEnd();
-            Row<ButtonItemViewModel>(explorer, "Set message").ClickCommand.Execute(null);
-            WaitFor(() => MethodViewModel.methodData != null);
-            explorer.Inactive();
-            var method = (MethodViewModel)new MethodPage().BindingContext;
-            method.Active();
+            var method = StartSetMessage(explorer);
             Assert.Equal("This method writes a new message to the device.", method.TextMessage);
             Assert.True(method.LayoutAbortOkHelp);
 
             method.HelpCommand.Execute(null);
-            var help = new ItemHelpViewModel();
+            var help = (ItemHelpViewModel)new ItemHelpPage().BindingContext;
             Assert.Equal(MethodViewModel.methodData.Help, help.Description);
 
             method.OkCommand.Execute(null);
@@ -188,13 +197,7 @@ namespace HART_Communicator_II.Tests
         {
             var explorer = AttachDevice();
             var before = Device.Message;
-            MethodViewModel.methodData = null;
-            WatchForTheMethodsEnd();
-            Row<ButtonItemViewModel>(explorer, "Set message").ClickCommand.Execute(null);
-            WaitFor(() => MethodViewModel.methodData != null);
-            explorer.Inactive();
-            var method = (MethodViewModel)new MethodPage().BindingContext;
-            method.Active();
+            var method = StartSetMessage(explorer);
 
             method.AbortCommand.Execute(null);
 
