@@ -4,6 +4,7 @@ using System.Linq;
 using Acr.Settings;
 using Acr.UserDialogs;
 using DaltaNor.DependencyObjects;
+using DaltaNor.Localize;
 using DaltaNor.Services;
 using DaltaNor.Style;
 using DaltaNor.TextResources;
@@ -136,6 +137,25 @@ namespace HART_Communicator_II.Tests
                     Assert.Contains(shown, pdf.GetPage(2).Text);
                 Assert.Contains("Page 1", pdf.GetPage(1).Text);
             }
+        }
+
+        [Theory]
+        [InlineData(LanguageType.Russian, "Давление")]
+        [InlineData(LanguageType.S_Chinese, "壓力")]
+        public void AReportInRussianOrChineseIsDrawnWithItsOwnFont(LanguageType language, string label)
+        {
+            Settings.Current.Set("DDLanguage", (byte)language);
+            Settings.Current.Set("FileLocation", StringResources.DocumentDeviceDirectory + "translated");
+
+            ConfigureService.ConfigStart("", "007e25/2571/0101");
+            foreach (var header in new[] { "Tag: PT-101", "LongTag/Msg: Translated", "Model: Device 2571 rev 1", "Device ID: 3C0101" })
+                ConfigureService.ConfigHeader(header);
+            ConfigureService.ConfigData("L>Variable,V>Value,U>Units");
+            ConfigureService.ConfigData($"L>{label},V>42.7,U>kPa");
+            ConfigureService.ConfigEnd("xxxxx");
+
+            using (var pdf = PdfDocument.Open(Path.Combine(Documents, "translated.pdf")))
+                Assert.Contains(label, pdf.GetPage(1).Text);
         }
 
         /// <summary>
