@@ -103,7 +103,7 @@ namespace HART_Communicator_II.Tests
         /// modem, the app started and the explorer page built and attached, as the start would
         /// do it on a licensed phone
         /// </summary>
-        protected DeviceExplorerViewModel AttachDevice(bool deviceFolder = true)
+        protected DeviceExplorerViewModel AttachDevice(bool deviceFolder = true, Action pickDevice = null)
         {
             var library = Path.Combine(Storage, "external/ZenroTra/DDLibrary");
             Directory.CreateDirectory(library);
@@ -117,6 +117,7 @@ namespace HART_Communicator_II.Tests
             Settings.Current.Set("DefaultModem", SimulatedModem.Classic.Name + "|" + SimulatedModem.Classic.Address);
             new App();
             var explorer = (DeviceExplorerViewModel)new DeviceExplorerPage().BindingContext;
+            pickDevice?.Invoke();
             explorer.Active();
             if (deviceFolder)
                 WaitFor(() => explorer.StatusText == "Device Fully Read" && explorer.MenuItems.Count > 0, 15000,

@@ -59,6 +59,24 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void AttachingThroughTheGatewayReadsThePickedDevice()
+        {
+            Acr.Settings.Settings.Current.Set("HARTIPEnabled", true);
+            Acr.Settings.Settings.Current.Set("IPAddress", "127.0.0.1");
+            var device = HartLoop.Devices[1];
+
+            var explorer = AttachDevice(pickDevice: () =>
+            {
+                var page = new GatewayNetworkPage();
+                var gateway = (GatewayNetworkViewModel)page.BindingContext;
+                Tap(page, gateway.Items.Single());
+                Tap(page, gateway.Items.Single(i => i.DeviceName == device.LongTag));
+            });
+
+            Assert.Equal(string.Format(TextResource.TagID, device.Tag), explorer.Tag);
+        }
+
+        [Fact]
         public void WithoutTheDevicesFolderTheCodesOwnErrorShows()
         {
             var explorer = AttachDevice(deviceFolder: false);
@@ -120,6 +138,7 @@ namespace HART_Communicator_II.Tests
             var date = Row<DateTimeItemViewModel>(explorer, "Date");
             Assert.Equal(0, date.CheckPostEdit(menu.PostEdit(date.ExternalId, "14/12/2026", 10), true));
             Row<BitItemViewModel>(explorer, "High alarm").ClickCommand.Execute(null);
+            Assert.Equal("On", Row<BitItemViewModel>(explorer, "High alarm").ButtonText);
 
             Row<PickerItemViewModel>(explorer, "PV units").ClickCommand.Execute(null);
             var picker = (PickerPopupViewModel)PopupNavigation.Instance.PopupStack.Last().BindingContext;
@@ -142,6 +161,7 @@ namespace HART_Communicator_II.Tests
             Assert.Equal(1, Device.BitVariable);
             Assert.Equal(UnitCodes.Bar, Device.PVUnits);
             Assert.Equal("FT-900", Row<StringItemViewModel>(explorer, "Tag").EditText);
+            Assert.Equal(string.Format(TextResource.TagID, "FT-900"), explorer.Tag);
             Assert.Equal("On", Row<BitItemViewModel>(explorer, "High alarm").ButtonText);
 
             menu = explorer.CurrentMenu;

@@ -179,6 +179,7 @@ namespace Host
             }
             v.PendingText = text;
             Engine.Status(StatusTypes.DeviceChange, v.Label);
+            Engine.UpdateValue(v.Id);
             return 0;
         }
 
@@ -214,6 +215,7 @@ namespace Host
             }
             v.PendingVal = value;
             Engine.Status(StatusTypes.DeviceChange, v.Label);
+            Engine.UpdateValue(v.Id);
             return 0;
         }
 
@@ -347,6 +349,8 @@ namespace Host
                 {
                     if (!Read(read.command))
                         break;
+                    if (read.command == 13)
+                        Engine.Status(StatusTypes.Name, Menus.Tag.Text);
                 }
             }
             if (_closed)

@@ -1,6 +1,9 @@
 // Stand-in for the phone's HART-IP link: a simulated connection to the gateway at the IPAddress and
-// Port settings (no socket is opened). What the app writes goes to the simulated gateway; its
-// reply comes back on a background thread through "ETBytesReceived".
+// Port settings (no socket is opened). What the app writes goes to the simulated gateway; the
+// instrument's own long-frame reply, taken out of the gateway's command 77 reply, comes back on a
+// background thread through "ETBytesReceived".
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Acr.Settings;
 using DaltaNor.Ethernet;
@@ -40,7 +43,7 @@ namespace Host
         public void Write(byte[] bytes)
         {
             Gateway gateway = _gateway;
-            byte[] reply = gateway?.Receive(bytes);
+            byte[] reply = SubDeviceReply(gateway?.Receive(bytes));
             if (reply == null)
                 return;
             Task.Run(async () =>
@@ -48,6 +51,20 @@ namespace Host
                 await Task.Delay(SimulatedModem.ReplyDelay);
                 MessagingCenter.Send<IEthernetService, byte[]>(this, "ETBytesReceived", reply);
             });
+        }
+
+        /// <summary>
+        /// The instrument's frame out of the gateway's command 77 reply (response code, status,
+        /// card, channel, then the frame without its checksum), its checksum added; null when the
+        /// gateway refused or nothing answered on the channel
+        /// </summary>
+        private static byte[] SubDeviceReply(byte[] reply)
+        {
+            if (reply == null || reply[6] != 77 || reply[8] != 0 || reply[7] < 4)
+                return null;
+            List<byte> frame = reply.Skip(12).Take(reply[7] - 4).ToList();
+            frame.Add(HartFrame.Checksum(frame, 0, frame.Count));
+            return frame.ToArray();
         }
     }
 }
