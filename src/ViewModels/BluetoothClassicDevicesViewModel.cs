@@ -171,6 +171,7 @@ namespace DaltaNor.ViewModels
                 // The default is cleared before SelectedDevice is set to null, so the setter finds
                 // no stored address and marks every device disconnected.
                 Settings.Current.Set<string>("DefaultModem", ModemSelect);
+                App.Bluetooth.Service.Disconnect();
                 SelectedDevice = null;
                 RaisePropertyChanged(() => SelectedDevice);
                 UserDialogs.Instance.Alert(TextResource.DisconnectFromModemID, TextResource.WirelessID);

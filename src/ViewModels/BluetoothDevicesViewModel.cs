@@ -344,6 +344,8 @@ namespace DaltaNor.ViewModels
                 string str = string.Empty;
                 Acr.Settings.Settings.Current.Set<string>("DefaultModem", str);
                 Acr.Settings.Settings.Current.Set<string>("SNModem", str);
+                App.Bluetooth.Service.Disconnect();
+                SelectedDevice = null;
                 UserDialogs.Instance.Alert(TextResource.DisconnectFromModemID, TextResource.WirelessID);
 
             }

@@ -195,9 +195,12 @@ namespace DaltaNor.ViewModels
             }
         }
 
+        /// <summary>
+        /// Deletes the configuration shown as the list's delete does, then returns to the list
+        /// </summary>
         private void DeleteConfig()
         {
-
+            ConfigListViewModel.Instance.ConfirmDelete(ConfigListViewModel.Instance.Item, Return);
         }
 
         /// <summary>

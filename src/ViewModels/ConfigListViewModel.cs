@@ -267,26 +267,33 @@ namespace DaltaNor.ViewModels
 				return new Command((object e) =>
 				{
 					var item = e as DirFile;
-					ConfirmConfig text;
 					if (_manageMode)
-					{
-						text = new ConfirmConfig()
-						{
-							Title = "Configuration Delete",
-							CancelText = TextResource.NoID,
-							OkText = TextResource.YesID,
-							Message = "Are you sure?",
-							OnAction = (exit) => {
-								ExitConform(exit, item);
-							}
-						};
-						UserDialogs.Instance.Confirm(text);
-					}
+						ConfirmDelete(item, null);
 				});
 			}
 			private set
 			{
 			}
+		}
+
+		/// <summary>
+		/// Asks before deleting the configuration; after a yes the delete starts and deleted runs.
+		/// </summary>
+		public void ConfirmDelete(DirFile item, Action deleted)
+		{
+			ConfirmConfig text = new ConfirmConfig()
+			{
+				Title = "Configuration Delete",
+				CancelText = TextResource.NoID,
+				OkText = TextResource.YesID,
+				Message = "Are you sure?",
+				OnAction = (exit) => {
+					ExitConform(exit, item);
+					if (exit)
+						deleted?.Invoke();
+				}
+			};
+			UserDialogs.Instance.Confirm(text);
 		}
 
 		public ICommand FileCommand
@@ -976,9 +983,8 @@ namespace DaltaNor.ViewModels
 			while (!fin.EndOfStream)
 			{
 				temp = fin.ReadLine();
-				// Every line containing the file name as a substring is dropped, not just an exact
-				// match.
-				if (!temp.Contains(item.FileName))
+				// Only the line whose stored file name is this one goes, bare or after a path.
+				if (!System.Text.RegularExpressions.Regex.IsMatch(temp, "\"filename\":\"([^\"]*/)?" + System.Text.RegularExpressions.Regex.Escape(item.FileName) + "\""))
 				{
 					//check for leading comma
 					if (leadingComma)

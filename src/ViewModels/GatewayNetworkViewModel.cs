@@ -35,14 +35,7 @@ namespace DaltaNor.ViewModels
             // page shows the network error path and hides Back.
             if (devicedec.GetIsConnected())
             {
-                bool bOK = devicedec.FillNetwork();
-                if (bOK) Update();
-                else
-                {
-                    UserDialogs.Instance.Alert("Error opening socket. Check the IP Address", TextResource.GatewayNetworkPage_ErrorID, null);
-                    ButtonText = "Retry";
-                    RaisePropertyChanged(() => ButtonText);
-                }
+                ShowNetwork(devicedec.FillNetwork());
             }
             else
             {
@@ -255,6 +248,21 @@ namespace DaltaNor.ViewModels
         }
 
 
+        /// <summary>
+        /// Lists the network FillNetwork found; when it found none, says the gateway can't be
+        /// reached and offers Retry
+        /// </summary>
+        private void ShowNetwork(bool bOK)
+        {
+            if (bOK) Update();
+            else
+            {
+                UserDialogs.Instance.Alert("Error opening socket. Check the IP Address", TextResource.GatewayNetworkPage_ErrorID, null);
+                ButtonText = "Retry";
+                RaisePropertyChanged(() => ButtonText);
+            }
+        }
+
         private void Back()
         {
             // From the top level Back leaves the page. From inside a master it returns to the
@@ -281,9 +289,7 @@ namespace DaltaNor.ViewModels
             if (devicedec.GetIsConnected())
             {
                 bOK = devicedec.FillNetwork();
-                // Update runs even when FillNetwork reports failure, so it relies on entry 0 being
-                // present.
-                Update();
+                ShowNetwork(bOK);
             }
             else
             {

@@ -59,10 +59,9 @@ namespace DaltaNor.ViewModels
 
                     foreach (var d in Devices)
                     {
-                        // A null assignment marks every device as connected, so the getter's
-                        // SingleOrDefault only yields a device while the list has exactly one
-                        // entry; with two or more it throws.
-                        d.Connected = true;
+                        // A null assignment marks the device connected only while the USB link
+                        // is up.
+                        d.Connected = App.USBPort.ValidConnection;
                     }
 
                     RaisePropertyChanged(() => Devices);
@@ -151,6 +150,8 @@ namespace DaltaNor.ViewModels
         void DisconnectMsg()
         {
             Disconnect();
+            App.USBPort.Service.Disconnect();
+            SelectedDevice = null;
             string st = string.Empty;
             // The saved modem is cleared by storing empty strings, and the keys stay present in
             // settings.

@@ -481,6 +481,9 @@ namespace DaltaNor.ViewModels
                     if (root.DataData.Email == Email)
                     {
                         _userLoggedIn = true;
+                        _origEmail = Email;
+                        _origPassword = Password;
+                        _origLicenseID = LicenseID;
                         SaveUserInfo();
                     }
                     else

@@ -171,7 +171,7 @@ namespace HART_Communicator_II.Tests
 
             Device.PV = 0.5f;
             WaitFor(() => check.PVReading == "PV = 0.500 kPa");
-            Assert.Equal(TextResource.CalCheckPage_ApplyID + "0.000 kPa", check.Apply);
+            Assert.Equal("Apply 0.000 kPa", check.Apply);
             check.SaveCommand.Execute(null);
             Assert.Equal("Point 2 of 3", check.Points);
             WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "50.000 kPa");

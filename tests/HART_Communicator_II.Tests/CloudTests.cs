@@ -177,6 +177,24 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void AUserLoggedInOnThisVisitIsUpdated()
+        {
+            new App();
+            Cloud.AddUser(Ann, Password, LicenceId);
+            var user = OpenUserPage();
+            user.Email = Ann;
+            user.Password = Password;
+            user.LogCommand.Execute(null);
+            WaitFor(() => user.Status == "User Logged In" && !Dialogs.IsLoading);
+
+            user.Password = "new-secret";
+            user.UserCommand.Execute(null);
+
+            WaitFor(() => Alerted("Update User Successful"));
+            Assert.Equal("new-secret", Account(Ann).Password);
+        }
+
+        [Fact]
         public void TheCopyPickerStoresCopyLocal()
         {
             new App();

@@ -350,7 +350,7 @@ namespace HART_Communicator_II.Tests
         {
             AttachDevice();
             var first = Save("PT101_a");
-            var second = Save("PT101_b", "second save");
+            var second = Save("PT101_a_site", "second save");
             var (_, list) = OpenList();
             list.Button1Command.Execute(null);
             UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
@@ -360,7 +360,21 @@ namespace HART_Communicator_II.Tests
             Assert.False(File.Exists(first + ".pdf") || File.Exists(first + ".dc") || File.Exists(first + ".txt"));
             Assert.True(File.Exists(second + ".pdf") && File.Exists(second + ".dc") && File.Exists(second + ".txt"));
             Assert.Equal(second, (string)JObject.Parse(Assert.Single(File.ReadAllLines(Index)))["filename"]);
-            Assert.Equal("PT101_b", Assert.Single(list.Items).FileName);
+            Assert.Equal("PT101_a_site", Assert.Single(list.Items).FileName);
+        }
+
+        [Fact]
+        public void DeleteOnTheDetailPageRemovesTheConfigurationShown()
+        {
+            AttachDevice();
+            var file = Save("PT101_config");
+            var detail = OpenDetail();
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+
+            detail.DeleteCommand.Execute(null);
+
+            Assert.False(File.Exists(file + ".pdf") || File.Exists(file + ".dc") || File.Exists(file + ".txt"));
+            Assert.False(File.Exists(Index));
         }
     }
 }

@@ -58,7 +58,7 @@ namespace HART_Communicator_II.Tests
 
             page.DisconnectCommand.Execute(null);
             Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
-            Assert.False(page.DisconnectEnabled);
+            Assert.False(page.DisconnectEnabled || App.Bluetooth.ValidConnection);
         }
 
         [Fact]
@@ -81,6 +81,9 @@ namespace HART_Communicator_II.Tests
             Assert.Equal(SimulatedModem.Ble.Name + "|" + SimulatedModem.Ble.Address, Settings.Current.Get<string>("DefaultModem"));
             // The page reorders the modem list after each reply: let the last one finish.
             System.Threading.Thread.Sleep(4 * SimulatedModem.ReplyDelay);
+
+            page.DisconnectCommand.Execute(null);
+            Assert.False(modem.Connected || App.Bluetooth.ValidConnection);
         }
 
         [Fact]
@@ -111,6 +114,7 @@ namespace HART_Communicator_II.Tests
             var page = (USBDevicesViewModel)new USBDevicesPage().BindingContext;
             page.Active();
             var modem = page.Devices.Single();
+            Assert.False(modem.Connected);
 
             page.SelectCommand.Execute(modem);
             WaitFor(() => Settings.Current.Get<string>("DefaultModem") == App.USBPort.Service.TAG);
@@ -120,6 +124,7 @@ namespace HART_Communicator_II.Tests
             page.DisconnectCommand.Execute(null);
             Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
             Assert.Equal(DaltaNor.TextResources.TextResource.DisconnectFromModemID, UserDialogs.Instance.Shown.Last().Message);
+            Assert.False(modem.Connected || App.USBPort.ValidConnection);
         }
 
         [Fact]
@@ -172,6 +177,9 @@ namespace HART_Communicator_II.Tests
             Assert.Empty(gateway.Items);
             Assert.Equal("Retry", gateway.ButtonText);
             Assert.Equal("Error opening socket. Check the IP Address", UserDialogs.Instance.Shown.Last().Message);
+
+            gateway.ScanCommand.Execute(null);
+            Assert.Equal(2, UserDialogs.Instance.Shown.Count(d => d.Message == "Error opening socket. Check the IP Address"));
         }
 
         [Fact]
