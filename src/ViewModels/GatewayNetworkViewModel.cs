@@ -281,15 +281,12 @@ namespace DaltaNor.ViewModels
 
         private void Scan()
         {
-            bool bOK = false;
-
             App.Hart._strGatewayNetwork.Clear();
 
             INativeServices devicedec = DependencyService.Get<INativeServices>();
             if (devicedec.GetIsConnected())
             {
-                bOK = devicedec.FillNetwork();
-                ShowNetwork(bOK);
+                ShowNetwork(devicedec.FillNetwork());
             }
             else
             {
