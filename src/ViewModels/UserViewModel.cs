@@ -259,7 +259,8 @@ namespace DaltaNor.ViewModels
             {
                 UserDialogs.Instance.Alert(Operation + " Successful", "User Management");
                 SaveUserInfo();
-                Log();
+                if (!_userLoggedIn)
+                    Log();
             }
         }
         private void Manage()

@@ -164,15 +164,14 @@ namespace HART_Communicator_II.Tests
             user.Email = Dan;
             user.Password = "new-secret";
             user.UserCommand.Execute(null);
-            WaitFor(() => Alerted("Update User Successful") && user.Status == "User Logged Out");
+            WaitFor(() => Alerted("Update User Successful"));
 
             var account = CloudStore.Load().Users.Single();
             Assert.Equal((Dan, "new-secret"), (account.Email, account.Password));
-            // The page logs out after the change; the new credentials log in.
-            user.Email = Dan;
-            user.Password = "new-secret";
-            user.LogCommand.Execute(null);
-            WaitFor(() => user.Status == "User Logged In" && !Dialogs.IsLoading);
+            // The user stays logged in, and the page opens again with the new credentials.
+            user.Active();
+            WaitFor(() => !Dialogs.IsLoading);
+            Assert.Equal(("User Logged In", "Logout", Dan), (user.Status, user.LogFunction, user.Email));
             Assert.Equal(Dan, Settings.Current.Get<string>("UserEmail"));
         }
 
