@@ -251,11 +251,11 @@ namespace DaltaNor.ViewModels
                 // Worked example: in a reply containing "errors":["Bad login"], the search text is
                 // 9 characters long, so _position + 9 is just past '[' and _position + 10 skips
                 // the opening quote. The length stops one short of ']' to drop the closing quote,
-                // giving Bad login. This assumes the first error is a quoted string followed by
-                // "],".
+                // giving Bad login. A reply without that layout (a first error that is no quoted
+                // string followed by "],", or no errors list) is shown whole.
                 _position = _mexresults.IndexOf("errors\":[");
-                _lastposition = _mexresults.IndexOf("],", _position + 9);
-                _error = _mexresults.Substring(_position + 10, _lastposition - _position - 11);
+                _lastposition = _position < 0 ? -1 : _mexresults.IndexOf("],", _position + 9);
+                _error = _lastposition < _position + 11 ? _mexresults : _mexresults.Substring(_position + 10, _lastposition - _position - 11);
                 UserDialogs.Instance.Alert(_error, "Group Admin");
                 // Restores the state the member had before the failed request, so the button label
                 // stays accurate.
@@ -298,8 +298,8 @@ namespace DaltaNor.ViewModels
                 if (!_mexresults.Contains("errors\":[]"))
                 {
                     int _position = _mexresults.IndexOf("errors\":[");
-                    int _lastposition = _mexresults.IndexOf("],", _position + 9);
-                    string _error = _mexresults.Substring(_position + 10, _lastposition - _position - 11);                
+                    int _lastposition = _position < 0 ? -1 : _mexresults.IndexOf("],", _position + 9);
+                    string _error = _lastposition < _position + 11 ? _mexresults : _mexresults.Substring(_position + 10, _lastposition - _position - 11);                
                     UserDialogs.Instance.Alert(_error, "Group Admin");
                     _mexresults = "0";
                     _error = null;
@@ -322,8 +322,8 @@ namespace DaltaNor.ViewModels
                 if (!_mexresults.Contains("errors\":[]"))
                 {
                     int _position = _mexresults.IndexOf("errors\":[");
-                    int _lastposition = _mexresults.IndexOf("],", _position + 9);
-                    string _error = _mexresults.Substring(_position + 10, _lastposition - _position - 11);
+                    int _lastposition = _position < 0 ? -1 : _mexresults.IndexOf("],", _position + 9);
+                    string _error = _lastposition < _position + 11 ? _mexresults : _mexresults.Substring(_position + 10, _lastposition - _position - 11);
                     UserDialogs.Instance.Alert(_error, "Group Admin");
                     _mexresults = "0";
                     _error = null;
@@ -352,8 +352,8 @@ namespace DaltaNor.ViewModels
             if (!_mexresults.Contains("errors\":[]"))
             {
                 int _position = _mexresults.IndexOf("errors\":[");
-                int _lastposition = _mexresults.IndexOf("],", _position + 9);
-                string _error = _mexresults.Substring(_position + 10, _lastposition - _position - 11);
+                int _lastposition = _position < 0 ? -1 : _mexresults.IndexOf("],", _position + 9);
+                string _error = _lastposition < _position + 11 ? _mexresults : _mexresults.Substring(_position + 10, _lastposition - _position - 11);
                 UserDialogs.Instance.Alert(_error, "Group Admin");
                 _mexresults = "0";
                 _error = null;

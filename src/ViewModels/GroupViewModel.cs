@@ -254,11 +254,11 @@ namespace DaltaNor.ViewModels
                 int index = json.IndexOf("errors\":[");
                 // The search for "]," starts past the opening bracket, so the first "]," after the
                 // error list's start ends the message.
-                int index2 = json.IndexOf("],", index + 9);
+                int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
                 // This skips `errors":[` (9 characters) plus the opening quote, and drops the
                 // closing quote. For example, in `errors":["Bad"],` with index 0, "]," is at 14,
                 // so the substring starts at 10 with length 14-0-11=3, giving "Bad".
-                string error = json.Substring(index + 10, index2 - index - 11);
+                string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
 
                 UserDialogs.Instance.Alert(error, "Group Management");
                 error = null;
@@ -312,8 +312,8 @@ namespace DaltaNor.ViewModels
                     {
                         // find the error message
                         int index = json.IndexOf("errors\":[");
-                        int index2 = json.IndexOf("],", index + 9);
-                        string error = json.Substring(index + 10, index2 - index - 11);
+                        int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
+                        string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
                         UserDialogs.Instance.Alert(error, "Group Managment");
                         // "0" marks the reply as failed, so the success block below is skipped.
                         json = "0";
@@ -405,8 +405,8 @@ namespace DaltaNor.ViewModels
 
                             // find the error message
                             int index = json.IndexOf("errors\":[");
-                            int index2 = json.IndexOf("],", index + 9);
-                            string error = json.Substring(index + 10, index2 - index - 11);
+                            int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
+                            string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
                             UserDialogs.Instance.Alert(error, "Group Managment");
                             json = "0";
                             error = null;
@@ -444,8 +444,8 @@ namespace DaltaNor.ViewModels
             {
                 // find the error message
                 int index = json.IndexOf("errors\":[");
-                int index2 = json.IndexOf("],", index + 9);
-                string error = json.Substring(index + 10, index2 - index - 11);
+                int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
+                string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
                 UserDialogs.Instance.Alert(error, "Group Managment");
                 json = "0";
                 error = null;
@@ -486,8 +486,8 @@ namespace DaltaNor.ViewModels
                 {
                     // find the error message
                     int index = json.IndexOf("errors\":[");
-                    int index2 = json.IndexOf("],", index + 9);
-                    string error = json.Substring(index + 10, index2 - index - 11);
+                    int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
+                    string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
                     UserDialogs.Instance.Alert(error, "Group Managment");
                     json = "0";
                     error = null;
@@ -530,8 +530,8 @@ namespace DaltaNor.ViewModels
             {
                 // find the error message
                 int index = json.IndexOf("errors\":[");
-                int index2 = json.IndexOf("],", index + 9);
-                string error = json.Substring(index + 10, index2 - index - 11);
+                int index2 = index < 0 ? -1 : json.IndexOf("],", index + 9);
+                string error = index2 < index + 11 ? json : json.Substring(index + 10, index2 - index - 11);
                 UserDialogs.Instance.Alert(error, "Group Managment");
                 json = "0";
                 error = null;

@@ -337,8 +337,8 @@ namespace DaltaNor.ViewModels
                 // skips the opening quote. s2 is the position of `],`, and the extra -1 drops the
                 // closing quote, which leaves "bad".
                 var s1 = responseAdmin.IndexOf("errors\":[");
-                var s2 = responseAdmin.IndexOf("],", s1+9);
-                var s3 = responseAdmin.Substring(s1 + 10, (s2) - (s1 + 10)-1);
+                var s2 = s1 < 0 ? -1 : responseAdmin.IndexOf("],", s1+9);
+                var s3 = s2 < s1 + 11 ? responseAdmin : responseAdmin.Substring(s1 + 10, (s2) - (s1 + 10)-1);
                 // Errors that mention "admin" are not shown, so a user who is not an administrator
                 // just sees the member list without an alert.
                 if (!s3.Contains("admin"))
@@ -367,8 +367,8 @@ namespace DaltaNor.ViewModels
             if (!response.Contains("errors\":[]"))
             {
                 var s1 = response.IndexOf("errors\":[");
-                var s2 = response.IndexOf("],", s1 + 9);
-                var s3 = response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                var s2 = s1 < 0 ? -1 : response.IndexOf("],", s1 + 9);
+                var s3 = s2 < s1 + 11 ? response : response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                 UserDialogs.Instance.Alert(s3, "User List");
                 response = "0";
             }
@@ -421,8 +421,8 @@ namespace DaltaNor.ViewModels
                 if (!response1.Contains("errors\":[]"))
                 {
                     var s1 = response1.IndexOf("errors\":[");
-                    var s2 = response1.IndexOf("],", s1 + 9);
-                    var s3 = response1.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                    var s2 = s1 < 0 ? -1 : response1.IndexOf("],", s1 + 9);
+                    var s3 = s2 < s1 + 11 ? response1 : response1.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                     UserDialogs.Instance.Alert(s3, "User List");
                 }
                 else
@@ -439,8 +439,8 @@ namespace DaltaNor.ViewModels
                         if (!response2.Contains("errors\":[]"))
                         {
                             var s1 = response2.IndexOf("errors\":[");
-                            var s2 = response2.IndexOf("],", s1 + 9);
-                            var s3 = response2.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                            var s2 = s1 < 0 ? -1 : response2.IndexOf("],", s1 + 9);
+                            var s3 = s2 < s1 + 11 ? response2 : response2.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                             UserDialogs.Instance.Alert(s3, "User List");
                         }
                         else
@@ -524,8 +524,8 @@ namespace DaltaNor.ViewModels
                     // This uses the same first-message extraction as in Update. For example,
                     // `"errors":["x"],` yields "x".
                     var s1 = response.IndexOf("errors\":[");
-                    var s2 = response.IndexOf("],", s1 + 9);
-                    var s3 = response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                    var s2 = s1 < 0 ? -1 : response.IndexOf("],", s1 + 9);
+                    var s3 = s2 < s1 + 11 ? response : response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                     UserDialogs.Instance.Alert(s3, "User Management");
                 }
             }

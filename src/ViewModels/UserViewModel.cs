@@ -213,8 +213,8 @@ namespace DaltaNor.ViewModels
                     {
                         Success = false;
                         var pos1 = result.IndexOf("errors\":[");
-                        var pos2 = result.IndexOf("],", pos1 + 9);
-                        string messages = result.Substring(pos1 + 10, pos2 - pos1 - 11);
+                        var pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                        string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
 
                         UserDialogs.Instance.Alert(messages, "User Management");
                     }
@@ -245,8 +245,8 @@ namespace DaltaNor.ViewModels
                     int pos1 = 0;
                     var pos2 = 0;
                     pos1 = result.IndexOf("errors\":[");
-                    pos2 = result.IndexOf("],", pos1 + 9);
-                    string messages = result.Substring(pos1 + 10, pos2 - pos1 - 11);
+                    pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                    string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
 
                     UserDialogs.Instance.Alert(messages, "User Management");
                 }
@@ -471,8 +471,8 @@ namespace DaltaNor.ViewModels
                     int pos1 = 0;
                     var pos2 = 0;
                     pos1 = result.IndexOf("errors\":[");
-                    pos2 = result.IndexOf("],", pos1 + 9);
-                    string messages = result.Substring(pos1 + 10, pos2 - pos1 - 11);
+                    pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                    string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
 
                     UserDialogs.Instance.Alert(messages, "User Management");
                 }
@@ -502,8 +502,8 @@ namespace DaltaNor.ViewModels
                             int pos11 = 0;
                             var pos22 = 0;
                             pos11 = result2.IndexOf("errors\":[");
-                            pos22 = result2.IndexOf("],", pos11 + 9);
-                            string messages2 = result2.Substring(pos11 + 10, pos22 - pos11 - 11);
+                            pos22 = pos11 < 0 ? -1 : result2.IndexOf("],", pos11 + 9);
+                            string messages2 = pos22 < pos11 + 11 ? result2 : result2.Substring(pos11 + 10, pos22 - pos11 - 11);
                             UserDialogs.Instance.Alert(messages2, "User Management");
                         }
                         else
@@ -533,8 +533,8 @@ namespace DaltaNor.ViewModels
                                 int pos1 = 0;
                                 var pos2 = 0;
                                 pos1 = result.IndexOf("errors\":[");
-                                pos2 = result.IndexOf("],", pos1 + 9);
-                                string messages = result.Substring(pos1 + 10, pos2 - pos1 - 11);
+                                pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                                string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
 
                                 UserDialogs.Instance.Alert(messages, "User Management");
                             }
@@ -633,8 +633,8 @@ namespace DaltaNor.ViewModels
                     int pos1 = 0;
                     var pos2 = 0;
                     pos1 = result.IndexOf("errors\":[");
-                    pos2 = result.IndexOf("],", pos1 + 9);
-                    string messages = result.Substring(pos1 + 10, pos2 - pos1 - 11);
+                    pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                    string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
 
                     UserDialogs.Instance.Alert(messages, "User Management");
                 }
