@@ -322,150 +322,157 @@ namespace DaltaNor.ViewModels
             _items.Clear();
             UserDialogs.Instance.ShowLoading("Generating list...");
             
-            var native = DependencyService.Get<DependencyObjects.INativeServices>();
+            try
+            {
+                var native = DependencyService.Get<DependencyObjects.INativeServices>();
             
-            //Run in background thread
-            var responseAdmin = await Task.Run(() => native.GroupAdminInfo(Email, Password));
+                //Run in background thread
+                var responseAdmin = await Task.Run(() => native.GroupAdminInfo(Email, Password));
 
-            // The server reports success with an empty "errors" array, so any other content means
-            // the call failed. The string "0" then serves as the marker for "no admin data" in the
-            // check below.
-            if (!responseAdmin.Contains("errors\":[]"))
-            {
-                // This cuts the first error message out of the raw text. For example, given
-                // `"errors":["bad"],`, s1 points at `errors":[` (9 characters long), so s1 + 10
-                // skips the opening quote. s2 is the position of `],`, and the extra -1 drops the
-                // closing quote, which leaves "bad".
-                var s1 = responseAdmin.IndexOf("errors\":[");
-                var s2 = s1 < 0 ? -1 : responseAdmin.IndexOf("],", s1+9);
-                var s3 = s2 < s1 + 11 ? responseAdmin : responseAdmin.Substring(s1 + 10, (s2) - (s1 + 10)-1);
-                // Errors that mention "admin" are not shown, so a user who is not an administrator
-                // just sees the member list without an alert.
-                if (!s3.Contains("admin"))
-                    UserDialogs.Instance.Alert(s3, "User List");
-                responseAdmin = "0";
-            }
-
-            // Admin rights depend only on whether this call succeeded. They decide the layout
-            // columns, whether rows can be opened, and whether pending requests are fetched.
-            if (responseAdmin != "0")
-            {
-                _isAdmin = true;
-                var groupData = JsonConvert.DeserializeObject<GroupAdminData>(responseAdmin);
-                // This maps user id strings to a flag. Only the value "yes" marks a member as
-                // enabled in the loop below.
-                GroupUsers = groupData.DataData.GroupUsers;
-            }
-            else
-                _isAdmin = false;
-
-
-            //Run in background thread
-            var response = await Task.Run(() => native.GetGroupMembersAsync(Email, Password));
-            // This uses the same error extraction as the admin call, but every error is shown
-            // here.
-            if (!response.Contains("errors\":[]"))
-            {
-                var s1 = response.IndexOf("errors\":[");
-                var s2 = s1 < 0 ? -1 : response.IndexOf("],", s1 + 9);
-                var s3 = s2 < s1 + 11 ? response : response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
-                UserDialogs.Instance.Alert(s3, "User List");
-                response = "0";
-            }
-
-            if (response != "0")
-            {
-                var cloudList = JsonConvert.DeserializeObject<CloudUsers>(response);
-                var present = false;
-                var pending = false;
-                string value;
-                var i = 0;
-                for(var x=0;x<cloudList.DataData.Count;++x)
+                // The server reports success with an empty "errors" array, so any other content means
+                // the call failed. The string "0" then serves as the marker for "no admin data" in the
+                // check below.
+                if (!responseAdmin.Contains("errors\":[]"))
                 {
-                    // A member is shown as enabled only when an admin map exists and holds "yes"
-                    // for that user id. Users who are not admins therefore always see members as
-                    // disabled.
-                    if (GroupUsers != null)
+                    // This cuts the first error message out of the raw text. For example, given
+                    // `"errors":["bad"],`, s1 points at `errors":[` (9 characters long), so s1 + 10
+                    // skips the opening quote. s2 is the position of `],`, and the extra -1 drops the
+                    // closing quote, which leaves "bad".
+                    var s1 = responseAdmin.IndexOf("errors\":[");
+                    var s2 = s1 < 0 ? -1 : responseAdmin.IndexOf("],", s1+9);
+                    var s3 = s2 < s1 + 11 ? responseAdmin : responseAdmin.Substring(s1 + 10, (s2) - (s1 + 10)-1);
+                    // Errors that mention "admin" are not shown, so a user who is not an administrator
+                    // just sees the member list without an alert.
+                    if (!s3.Contains("admin"))
+                        UserDialogs.Instance.Alert(s3, "User List");
+                    responseAdmin = "0";
+                }
+
+                // Admin rights depend only on whether this call succeeded. They decide the layout
+                // columns, whether rows can be opened, and whether pending requests are fetched.
+                if (responseAdmin != "0")
+                {
+                    _isAdmin = true;
+                    var groupData = JsonConvert.DeserializeObject<GroupAdminData>(responseAdmin);
+                    // This maps user id strings to a flag. Only the value "yes" marks a member as
+                    // enabled in the loop below.
+                    GroupUsers = groupData.DataData.GroupUsers;
+                }
+                else
+                    _isAdmin = false;
+
+
+                //Run in background thread
+                var response = await Task.Run(() => native.GetGroupMembersAsync(Email, Password));
+                // This uses the same error extraction as the admin call, but every error is shown
+                // here.
+                if (!response.Contains("errors\":[]"))
+                {
+                    var s1 = response.IndexOf("errors\":[");
+                    var s2 = s1 < 0 ? -1 : response.IndexOf("],", s1 + 9);
+                    var s3 = s2 < s1 + 11 ? response : response.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                    UserDialogs.Instance.Alert(s3, "User List");
+                    response = "0";
+                }
+
+                if (response != "0")
+                {
+                    var cloudList = JsonConvert.DeserializeObject<CloudUsers>(response);
+                    var present = false;
+                    var pending = false;
+                    string value;
+                    var i = 0;
+                    for(var x=0;x<cloudList.DataData.Count;++x)
                     {
-                        pending = GroupUsers.TryGetValue(cloudList.DataData[x].UserId.ToString(), out value);
-                        if (pending)
+                        // A member is shown as enabled only when an admin map exists and holds "yes"
+                        // for that user id. Users who are not admins therefore always see members as
+                        // disabled.
+                        if (GroupUsers != null)
                         {
-                            if (value == "yes")
-                                present = true;
+                            pending = GroupUsers.TryGetValue(cloudList.DataData[x].UserId.ToString(), out value);
+                            if (pending)
+                            {
+                                if (value == "yes")
+                                    present = true;
+                                else
+                                    present = false;
+                            }
                             else
                                 present = false;
                         }
                         else
                             present = false;
+
+                        // This is overwritten on every row, so after the loop GroupID holds the group
+                        // of the last member listed. It stays unchanged when the list is empty.
+                        GroupID = cloudList.DataData[x].GroupId.ToString();
+                        // The row index is the loop position padded to two digits, so 0 becomes "00"
+                        // and 7 becomes "07". Member rows are never marked pending.
+                        _items.Add(new DirFile(x.ToString("D2"), cloudList.DataData[x].UserId, cloudList.DataData[x].Email, cloudList.DataData[x].ConfigurationsInuse, 
+                            cloudList.DataData[x].TrendsInuse, present, false, _isAdmin));
+                        ++i;
+                    }
+                }
+            
+                // Pending join requests are fetched only for admins, and they are added after all
+                // members.
+                if (_isAdmin)
+                {
+                    //Run in background thread
+                    var response1 = await Task.Run(() => native.GetPendingJoinRequests(Email, Password));
+                    if (!response1.Contains("errors\":[]"))
+                    {
+                        var s1 = response1.IndexOf("errors\":[");
+                        var s2 = s1 < 0 ? -1 : response1.IndexOf("],", s1 + 9);
+                        var s3 = s2 < s1 + 11 ? response1 : response1.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                        UserDialogs.Instance.Alert(s3, "User List");
                     }
                     else
-                        present = false;
-
-                    // This is overwritten on every row, so after the loop GroupID holds the group
-                    // of the last member listed. It stays unchanged when the list is empty.
-                    GroupID = cloudList.DataData[x].GroupId.ToString();
-                    // The row index is the loop position padded to two digits, so 0 becomes "00"
-                    // and 7 becomes "07". Member rows are never marked pending.
-                    _items.Add(new DirFile(x.ToString("D2"), cloudList.DataData[x].UserId, cloudList.DataData[x].Email, cloudList.DataData[x].ConfigurationsInuse, 
-                        cloudList.DataData[x].TrendsInuse, present, false, _isAdmin));
-                    ++i;
-                }
-            }
-            
-            // Pending join requests are fetched only for admins, and they are added after all
-            // members.
-            if (_isAdmin)
-            {
-                //Run in background thread
-                var response1 = await Task.Run(() => native.GetPendingJoinRequests(Email, Password));
-                if (!response1.Contains("errors\":[]"))
-                {
-                    var s1 = response1.IndexOf("errors\":[");
-                    var s2 = s1 < 0 ? -1 : response1.IndexOf("],", s1 + 9);
-                    var s3 = s2 < s1 + 11 ? response1 : response1.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
-                    UserDialogs.Instance.Alert(s3, "User List");
-                }
-                else
-                {
-                    var ulPending = JsonConvert.DeserializeObject<PendingRequests>(response1);
-                    // Each request needs its own user lookup, and these are awaited one after
-                    // another. A failed lookup shows an alert and skips that request, while the
-                    // rest continue.
-                    for (var m = 0; m < ulPending.DataData.Count; ++m)
                     {
-                        //Run in background thread
-                        var response2 = await Task.Run(() => native.GetUserAsync(Email, Password, ulPending.DataData[m].UserId.ToString()));
+                        var ulPending = JsonConvert.DeserializeObject<PendingRequests>(response1);
+                        // Each request needs its own user lookup, and these are awaited one after
+                        // another. A failed lookup shows an alert and skips that request, while the
+                        // rest continue.
+                        for (var m = 0; m < ulPending.DataData.Count; ++m)
+                        {
+                            //Run in background thread
+                            var response2 = await Task.Run(() => native.GetUserAsync(Email, Password, ulPending.DataData[m].UserId.ToString()));
 
-                        if (!response2.Contains("errors\":[]"))
-                        {
-                            var s1 = response2.IndexOf("errors\":[");
-                            var s2 = s1 < 0 ? -1 : response2.IndexOf("],", s1 + 9);
-                            var s3 = s2 < s1 + 11 ? response2 : response2.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
-                            UserDialogs.Instance.Alert(s3, "User List");
-                        }
-                        else
-                        {
-                            var ulUser = JsonConvert.DeserializeObject<UserData>(response2);
-                            // Pending rows continue the numbering from the current item count. For
-                            // example, with 3 members the first pending row is "03". Pending rows
-                            // are always shown as enabled, pending and admin.
-                            _items.Add(new DirFile(_items.Count.ToString("D2"), ulUser.DataData.UserId, ulUser.DataData.Email, ulUser.DataData.ConfigurationsInuse,
-                                ulUser.DataData.TrendsInuse, true, true, true));
+                            if (!response2.Contains("errors\":[]"))
+                            {
+                                var s1 = response2.IndexOf("errors\":[");
+                                var s2 = s1 < 0 ? -1 : response2.IndexOf("],", s1 + 9);
+                                var s3 = s2 < s1 + 11 ? response2 : response2.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                                UserDialogs.Instance.Alert(s3, "User List");
+                            }
+                            else
+                            {
+                                var ulUser = JsonConvert.DeserializeObject<UserData>(response2);
+                                // Pending rows continue the numbering from the current item count. For
+                                // example, with 3 members the first pending row is "03". Pending rows
+                                // are always shown as enabled, pending and admin.
+                                _items.Add(new DirFile(_items.Count.ToString("D2"), ulUser.DataData.UserId, ulUser.DataData.Email, ulUser.DataData.ConfigurationsInuse,
+                                    ulUser.DataData.TrendsInuse, true, true, true));
+                            }
                         }
                     }
                 }
-            }
 
-            // The selection is cleared directly on the field rather than through Item. Going
-            // through Item would navigate away and unsubscribe from the back button.
-            _selectedItem = null;
-            // Col and ColSpan depend on _isAdmin, so the layout bindings are refreshed only after
-            // the admin state is final.
-            RaisePropertyChanged(() => AdminVisible);
-            this.RaisePropertyChanged(() => Items);
-            this.RaisePropertyChanged(() => BackVisible);
-            this.RaisePropertyChanged(() => Col);
-            this.RaisePropertyChanged(() => ColSpan);
+                // The selection is cleared directly on the field rather than through Item. Going
+                // through Item would navigate away and unsubscribe from the back button.
+                _selectedItem = null;
+                // Col and ColSpan depend on _isAdmin, so the layout bindings are refreshed only after
+                // the admin state is final.
+                RaisePropertyChanged(() => AdminVisible);
+                this.RaisePropertyChanged(() => Items);
+                this.RaisePropertyChanged(() => BackVisible);
+                this.RaisePropertyChanged(() => Col);
+                this.RaisePropertyChanged(() => ColSpan);
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.Alert(ex.Message, "User List");
+            }
             // The loading dialog shown at the start is hidden only here, at the end of the whole
             // sequence.
             UserDialogs.Instance.HideLoading();

@@ -457,166 +457,173 @@ namespace DaltaNor.ViewModels
             var native = DependencyService.Get<INativeServices>();
             UserDialogs.Instance.ShowLoading("Logging in...");
             
-            var Change = false;
-            if (Email != string.Empty)
+            try
             {
-                Email = Email.Trim();
-                Password = Password.Trim();
-                string result = await Task.Run(() =>
-                    native.GetUserAsync(Email, Password, ""));
-                if (!result.Contains("errors\":[]"))
+                var Change = false;
+                if (Email != string.Empty)
                 {
-                    _userLoggedIn = false;
-                    Change = true;
-                    int pos1 = 0;
-                    var pos2 = 0;
-                    pos1 = result.IndexOf("errors\":[");
-                    pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
-                    string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
-
-                    UserDialogs.Instance.Alert(messages, "User Management");
-                }
-                else
-                {
-                    var root = JsonConvert.DeserializeObject<UserViewModel.UserData>(result);
-                    if (root.DataData.Email == Email)
+                    Email = Email.Trim();
+                    Password = Password.Trim();
+                    string result = await Task.Run(() =>
+                        native.GetUserAsync(Email, Password, ""));
+                    if (!result.Contains("errors\":[]"))
                     {
-                        _userLoggedIn = true;
-                        _origEmail = Email;
-                        _origPassword = Password;
-                        _origLicenseID = LicenseID;
-                        SaveUserInfo();
+                        _userLoggedIn = false;
+                        Change = true;
+                        int pos1 = 0;
+                        var pos2 = 0;
+                        pos1 = result.IndexOf("errors\":[");
+                        pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                        string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
+
+                        UserDialogs.Instance.Alert(messages, "User Management");
                     }
                     else
                     {
-                        _userLoggedIn = false;
-                        GroupName = "None";
-                    }
-
-                    if (_userLoggedIn)
-                    {
-                        string result2 = await Task.Run(() => native.CheckCloudLicenseAsync(Email, Password, LicenseID, LicensePW));
-                        if (!result2.Contains("errors\":[]"))
+                        var root = JsonConvert.DeserializeObject<UserViewModel.UserData>(result);
+                        if (root.DataData.Email == Email)
                         {
-                            _userStatus = false;
-                            int pos11 = 0;
-                            var pos22 = 0;
-                            pos11 = result2.IndexOf("errors\":[");
-                            pos22 = pos11 < 0 ? -1 : result2.IndexOf("],", pos11 + 9);
-                            string messages2 = pos22 < pos11 + 11 ? result2 : result2.Substring(pos11 + 10, pos22 - pos11 - 11);
-                            UserDialogs.Instance.Alert(messages2, "User Management");
+                            _userLoggedIn = true;
+                            _origEmail = Email;
+                            _origPassword = Password;
+                            _origLicenseID = LicenseID;
+                            SaveUserInfo();
                         }
                         else
                         {
-                            LicenseData licence = new UserViewModel.LicenseData();
-                            licence = JsonConvert.DeserializeObject<UserViewModel.LicenseData>(result2);
-                            if (licence.DataData3.Cloud == "Active")
-                                _userStatus = true;
-                            else
-                                _userStatus = false;
-                            SubEnd = licence.DataData3.CloudExpiration;
-                            licence = null;
-
-                        }
-                        if(SubEnd == "2020-01-01" || SubEnd == null)
-                            _displayDate = false;
-                        else
-                            _displayDate = true;
-
-
-                        if (root.DataData.GroupId != 0 && _userStatus)
-                        {
-                            _adminWait = false;
-                            result = await Task.Run(() => native.GroupInfo(Email, Password, root.DataData.GroupId.ToString()));
-                            if (!result.Contains("errors\":[]"))
-                            {
-                                int pos1 = 0;
-                                var pos2 = 0;
-                                pos1 = result.IndexOf("errors\":[");
-                                pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
-                                string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
-
-                                UserDialogs.Instance.Alert(messages, "User Management");
-                            }
-                            else
-                            {
-                                var root2 = JsonConvert.DeserializeObject<GroupInfo>(result);
-                                GroupName = root2.DataData.GroupName;
-                                root2 = null;
-                            }
-                        }
-                        else
-                        {
+                            _userLoggedIn = false;
                             GroupName = "None";
+                        }
 
-                            if (root.DataData.GroupRequest.Count > 0)
+                        if (_userLoggedIn)
+                        {
+                            string result2 = await Task.Run(() => native.CheckCloudLicenseAsync(Email, Password, LicenseID, LicensePW));
+                            if (!result2.Contains("errors\":[]"))
                             {
-                                GroupName = "Group Membership Requested";
-                                _groupIDRequest = (string) root.DataData.GroupRequest[0];
-                                _membershipRequested = true;
-                                _adminWait = false;
-                                GetGroupName();
+                                _userStatus = false;
+                                int pos11 = 0;
+                                var pos22 = 0;
+                                pos11 = result2.IndexOf("errors\":[");
+                                pos22 = pos11 < 0 ? -1 : result2.IndexOf("],", pos11 + 9);
+                                string messages2 = pos22 < pos11 + 11 ? result2 : result2.Substring(pos11 + 10, pos22 - pos11 - 11);
+                                UserDialogs.Instance.Alert(messages2, "User Management");
                             }
                             else
                             {
-                                _membershipRequested = false;
-                                _groupIDRequest = String.Empty;
-                                _adminWait = false;
-                            }
+                                LicenseData licence = new UserViewModel.LicenseData();
+                                licence = JsonConvert.DeserializeObject<UserViewModel.LicenseData>(result2);
+                                if (licence.DataData3.Cloud == "Active")
+                                    _userStatus = true;
+                                else
+                                    _userStatus = false;
+                                SubEnd = licence.DataData3.CloudExpiration;
+                                licence = null;
 
-                            if (root.DataData.JoinRequest.Count > 0)
-                            {
-                                GroupName = "Group Join Requested";
-                                _adminWait = true;
                             }
+                            if(SubEnd == "2020-01-01" || SubEnd == null)
+                                _displayDate = false;
+                            else
+                                _displayDate = true;
+
+
+                            if (root.DataData.GroupId != 0 && _userStatus)
+                            {
+                                _adminWait = false;
+                                result = await Task.Run(() => native.GroupInfo(Email, Password, root.DataData.GroupId.ToString()));
+                                if (!result.Contains("errors\":[]"))
+                                {
+                                    int pos1 = 0;
+                                    var pos2 = 0;
+                                    pos1 = result.IndexOf("errors\":[");
+                                    pos2 = pos1 < 0 ? -1 : result.IndexOf("],", pos1 + 9);
+                                    string messages = pos2 < pos1 + 11 ? result : result.Substring(pos1 + 10, pos2 - pos1 - 11);
+
+                                    UserDialogs.Instance.Alert(messages, "User Management");
+                                }
+                                else
+                                {
+                                    var root2 = JsonConvert.DeserializeObject<GroupInfo>(result);
+                                    GroupName = root2.DataData.GroupName;
+                                    root2 = null;
+                                }
+                            }
+                            else
+                            {
+                                GroupName = "None";
+
+                                if (root.DataData.GroupRequest.Count > 0)
+                                {
+                                    GroupName = "Group Membership Requested";
+                                    _groupIDRequest = (string) root.DataData.GroupRequest[0];
+                                    _membershipRequested = true;
+                                    _adminWait = false;
+                                    GetGroupName();
+                                }
+                                else
+                                {
+                                    _membershipRequested = false;
+                                    _groupIDRequest = String.Empty;
+                                    _adminWait = false;
+                                }
+
+                                if (root.DataData.JoinRequest.Count > 0)
+                                {
+                                    GroupName = "Group Join Requested";
+                                    _adminWait = true;
+                                }
                            
+                            }
                         }
                     }
                 }
-            }
-            else
-                _userLoggedIn = false;
+                else
+                    _userLoggedIn = false;
             
 
-            _userExists = _userLoggedIn;
+                _userExists = _userLoggedIn;
             
 
 
 
-            if (Email == string.Empty || !_userExists)
-                UserFunction = "Create";
-            else
-            {
-                _buttonEnabled = true;
-                UserFunction = "Update User";
-            }
-            if (_userExists)
-                LogFunction = "Logout";
-            else
-                LogFunction = "Login";
-            if (!_userExists && !Change)
-            {
-                Email = string.Empty;
-                Password = string.Empty;
-            }
-            if (_userLoggedIn)
-                Status = "User Logged In";
-            else
-                Status = "User Logged Out";
+                if (Email == string.Empty || !_userExists)
+                    UserFunction = "Create";
+                else
+                {
+                    _buttonEnabled = true;
+                    UserFunction = "Update User";
+                }
+                if (_userExists)
+                    LogFunction = "Logout";
+                else
+                    LogFunction = "Login";
+                if (!_userExists && !Change)
+                {
+                    Email = string.Empty;
+                    Password = string.Empty;
+                }
+                if (_userLoggedIn)
+                    Status = "User Logged In";
+                else
+                    Status = "User Logged Out";
 
-            //Raise Bindables
-            RaisePropertyChanged(() => Status);
-            RaisePropertyChanged(() => Email);
-            RaisePropertyChanged(() => Password);
-            RaisePropertyChanged(() => UserFunction);
-            RaisePropertyChanged(() => LogFunction);
-            RaisePropertyChanged(() => ButtonEnabled);
-            RaisePropertyChanged(() => ButtonTextColor);
-            RaisePropertyChanged(() => GroupName);
-            RaisePropertyChanged(() => SubStatus);
-            RaisePropertyChanged(() => SubEnd);
-            RaisePropertyChanged(() => PurchButtonEnabled);
-            RaisePropertyChanged(() => SelectedCopy);
+                //Raise Bindables
+                RaisePropertyChanged(() => Status);
+                RaisePropertyChanged(() => Email);
+                RaisePropertyChanged(() => Password);
+                RaisePropertyChanged(() => UserFunction);
+                RaisePropertyChanged(() => LogFunction);
+                RaisePropertyChanged(() => ButtonEnabled);
+                RaisePropertyChanged(() => ButtonTextColor);
+                RaisePropertyChanged(() => GroupName);
+                RaisePropertyChanged(() => SubStatus);
+                RaisePropertyChanged(() => SubEnd);
+                RaisePropertyChanged(() => PurchButtonEnabled);
+                RaisePropertyChanged(() => SelectedCopy);
+            }
+            catch (Exception ex)
+            {
+                UserDialogs.Instance.Alert(ex.Message, "User Management");
+            }
 
             UserDialogs.Instance.HideLoading();
         }
