@@ -387,6 +387,13 @@ namespace DaltaNor.ViewModels
                 catch( Exception msg)
                 {
                     UserDialogs.Instance.Alert(TextResource.DDLibraryPage_StreamErrorID + msg);
+                    inf.DisableIdleTimer(false);
+                    Status = TextResource.DDLibraryPage_DownloadErrorID;
+                    RaisePropertyChanged(() => Status);
+                    ProgressVisible = false;
+                    RaisePropertyChanged(() => ProgressVisible);
+                    destStream.Dispose();
+                    webStream.Dispose();
                     throw;
                 }
                 Status = ("Download Complete");
