@@ -115,10 +115,15 @@ namespace DaltaNor.ViewModels
         public override void Active()
         {
             // Back is handled only while this page is active. The subscription is removed in
-            // Return, so pressing Back once leaves the page.
+            // Return, so pressing Back once leaves the page, and in Inactive.
             MessagingCenter.Subscribe<App>(this, "BackPressed", (sender) => {
                 Return();
             });
+        }
+
+        public override void Inactive()
+        {
+            MessagingCenter.Unsubscribe<App>(this, "BackPressed");
         }
 
         private void Return()

@@ -184,8 +184,8 @@ namespace DaltaNor.ViewModels
         /* Activation routine */
         public override void Active()
         {
-            // Each activation subscribes again, and Return unsubscribes. Leaving this page by
-            // another path keeps the handler attached.
+            // Each activation subscribes again; Return, and Inactive when the page is left by
+            // another path, unsubscribe.
             MessagingCenter.Subscribe<App>(this, "BackPressed", (sender) =>
             {
                 Return();
@@ -213,6 +213,13 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged(() => IsPendingVisible);
             RaisePropertyChanged(() => State);
             RaisePropertyChanged(() => Status);
+        }
+
+
+        /* Deactivation routine */
+        public override void Inactive()
+        {
+            MessagingCenter.Unsubscribe<App>(this, "BackPressed");
         }
 
 

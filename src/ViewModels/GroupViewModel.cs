@@ -114,8 +114,9 @@ namespace DaltaNor.ViewModels
 
         public override void Active()
         {
-            // Return removes this subscription, and so does ViewMembers. Every path that leaves
-            // the page must unsubscribe, or a back press on another page still calls Return here.
+            // Return removes this subscription, and so do ViewMembers and Inactive. Every path
+            // that leaves the page must unsubscribe, or a back press on another page still calls
+            // Return here.
             MessagingCenter.Subscribe<App>(this, "BackPressed", sender => Return());
 
             if (Settings.Current.Contains("LicenseID"))
@@ -177,6 +178,11 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged(() => GroupFunction1);
             RaisePropertyChanged(() => GroupFunction2);
             RaisePropertyChanged(() => Status);
+        }
+
+        public override void Inactive()
+        {
+            MessagingCenter.Unsubscribe<App>(this, "BackPressed");
         }
 
 

@@ -171,6 +171,10 @@ namespace DaltaNor.ViewModels
             CheckForUser();
             
         }
+        public override void Inactive()
+        {
+            MessagingCenter.Unsubscribe<App>(this, "BackPressed");
+        }
         private void Return()
         {
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
