@@ -205,14 +205,14 @@ namespace DaltaNor.ViewModels
             get { return _selectedItem; }
             set
             {
-                // Opening a user leaves this page, so the back-button handler is removed before
-                // navigating away. Active subscribes it again when the page returns.
-                MessagingCenter.Unsubscribe<App>(this, "BackPressed");
                 _selectedItem = value;
                 // Only admins may open a user. Everyone else gets an alert, although the selection
                 // has still been stored.
                 if (AdminVisible)
                 {
+                    // Opening a user leaves this page, so the back-button handler is removed
+                    // before navigating away. Active subscribes it again when the page returns.
+                    MessagingCenter.Unsubscribe<App>(this, "BackPressed");
                     ItemsConfig.Clear();
                     // The detail page is switched before its view model is filled in.
                     // GroupAdminViewModel.Instance is expected to be set by then.
