@@ -487,6 +487,7 @@ namespace DaltaNor.ViewModels
             // new device.
             App.Hart.bFromNew = true;
             HomePage.Instance.SetDetailPage(HomePage.MenuPages.DeviceExplorer);
+            Instance.Update();
         }
         #endregion
     }
