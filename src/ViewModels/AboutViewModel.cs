@@ -190,6 +190,7 @@ namespace DaltaNor.ViewModels
                 // discarded. If the file has fewer lines, ReadLine returns null and the formatted
                 // revision is empty.
                 Rev = reader.ReadLine();
+                reader.Dispose();
             }
             return Rev;
         }
