@@ -654,6 +654,11 @@ namespace DaltaNor.ViewModels
                     var root2 = JsonConvert.DeserializeObject<GroupInfo>(result);
                     GroupName = root2.DataData.GroupName;
                     PendingGroupName = root2.DataData.GroupName;
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        RaisePropertyChanged(() => GroupName);
+                        RaisePropertyChanged(() => PendingGroupName);
+                    });
                     root2 = null;
                 }
 
