@@ -164,7 +164,7 @@ namespace HART_Communicator_II.Tests
             user.Email = Dan;
             user.Password = "new-secret";
             user.UserCommand.Execute(null);
-            WaitFor(() => Alerted("Update User Successful"));
+            WaitFor(() => Alerted("Update User Successful") && Settings.Current.Get<string>("UserPassword") == "new-secret");
 
             var account = CloudStore.Load().Users.Single();
             Assert.Equal((Dan, "new-secret"), (account.Email, account.Password));
