@@ -424,6 +424,7 @@ namespace DaltaNor.Services
                         if (!successtxt) {
                             caption = TextResource.Configuration_ErrorFileTxtID;
                             UserDialogs.Instance.Alert (caption, TextResource.Configuration_ErrorTitleID);
+                            cloudError = true;
                         } else {
                             // Upload pdf file
                             bool successpdf = await Task.Run(() => native.SendConfigurationFileAsync(User, Pw, _fileName + ".pdf", 
@@ -432,6 +433,7 @@ namespace DaltaNor.Services
                                 // Tell user we couldn't save file
                                 caption = TextResource.Configuration_ErrorFilePdfID;
                                 UserDialogs.Instance.Alert (caption, TextResource.Configuration_ErrorTitleID);
+                                cloudError = true;
                             } else {
                                 // Upload dc file
                                 bool successdc = await Task.Run(() => native.SendConfigurationFileAsync(User, Pw, _fileName + ".dc", 
@@ -439,6 +441,7 @@ namespace DaltaNor.Services
                                 if (!successdc) {
                                     caption = TextResource.Configuration_ErrorFileDcID;
                                     UserDialogs.Instance.Alert (caption, TextResource.Configuration_ErrorTitleID);
+                                    cloudError = true;
                                 }
                             }
                         }
@@ -473,9 +476,9 @@ namespace DaltaNor.Services
             // show success if it reaches here and then return
             UserDialogs.Instance.Alert (TextResource.Configuration_SaveCompID, TextResource.Menu_DocumentDeviceID);
 
-            // Local txt, pdf and dc files are removed only when no local copy is wanted and the
-            // cloud save had no error.
-            if (copyLocal == 0 && !cloudError) {
+            // Local txt, pdf and dc files are removed only when they went to the cloud, no local
+            // copy is wanted and the cloud save had no error.
+            if (cloudLicense && connected && copyLocal == 0 && !cloudError) {
                 IFile fileDel = FileSystem.Current.Public.GetFile (ConfigureService._fileName + ".txt");
                 if (fileDel.Exists)
                     fileDel.Delete();
@@ -527,9 +530,10 @@ namespace DaltaNor.Services
             int locVariable = 13;
             int page = 1;
             const int maxlocVariable = 52;
-            // The footer of the last page is drawn at ftHeight. After a page break that is the
-            // footer height used on the previous page.
-            double ftHeight = 50.0;
+            // The footer of the last page is drawn at ftHeight: on a one-page report where a full
+            // page one puts it (40th row at 744, plus two lines), after a page break the footer
+            // height used on the previous page.
+            double ftHeight = 770.0;
 
             var reader = new StreamReader(FileSystem.Current.AppData.GetFile(fileNamePdf + "pdfinput.txt").OpenRead());
             // Create the document, add a page and content

@@ -158,6 +158,24 @@ namespace HART_Communicator_II.Tests
                 Assert.Contains(label, pdf.GetPage(1).Text);
         }
 
+        [Fact]
+        public void WithTheCloudOffASaveKeepsItsFilesThoughNoLocalCopyIsAsked()
+        {
+            Settings.Current.Set("CopyLocal", (byte)0);
+            Settings.Current.Set("FileLocation", StringResources.DocumentDeviceDirectory + "kept");
+            var file = Path.Combine(Documents, "kept");
+
+            ConfigureService.ConfigStart("", "007e25/2571/0101");
+            foreach (var header in new[] { "Tag: PT-101", "LongTag/Msg: Kept", "Model: Device 2571 rev 1", "Device ID: 3C0101" })
+                ConfigureService.ConfigHeader(header);
+            ConfigureService.ConfigData("L>Variable,V>Value,U>Units");
+            ConfigureService.ConfigEnd("xxxxx");
+
+            Assert.True(File.Exists(file + ".pdf") && File.Exists(file + ".dc") && File.Exists(file + ".txt"));
+            Assert.Equal(file, (string)JObject.Parse(Assert.Single(File.ReadAllLines(Index)))["filename"]);
+            Assert.Contains("LaunchPDFViewer " + file + ".pdf", Native.Requests);
+        }
+
         /// <summary>
         /// The numbers of the rows a page shows ("Row 1", "Row 2", …)
         /// </summary>
