@@ -330,7 +330,7 @@ namespace DaltaNor.ViewModels
                 string stemp2b = stemp2a.Replace('\\', '-');
 
                 // check date vs current DD in device
-                if (stemp1a != stemp2b)
+                if (stemp1b != stemp2b)
                 {
                     Acr.UserDialogs.UserDialogs.Instance.Alert(TextResources.TextResource.ConfigDetailPage_DDMatchID, TextResources.TextResource.ConfigDetailPage_WriteConfigID);
                     fileReadDC.Dispose();

@@ -294,6 +294,26 @@ namespace HART_Communicator_II.Tests
             Assert.Equal("PT-999", Device.Tag.Trim());
         }
 
+        [Fact]
+        public void AFileWhoseDDIsWrittenWithBackslashesIsWritten()
+        {
+            AttachDevice();
+            var file = Save("PT101_config");
+            Device.Tag = "PT-999";
+            var detail = OpenDetail();
+            var dc = File.ReadAllLines(file + ".dc");
+            File.WriteAllLines(file + ".dc", new[] { dc[0].Replace('/', '\\') }.Concat(dc.Skip(1)));
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+
+            detail.WriteCommand.Execute(null);
+
+            Assert.False(WasShown(TextResource.ConfigDetailPage_WriteConfigID, TextResource.ConfigDetailPage_DDMatchID));
+            WaitFor(() => WasShown(TextResource.Message_DownloadTitleID));
+            Assert.True(WasShown(TextResource.Message_DownloadTitleID, TextResource.Message_DownloadSuccessID));
+            Assert.Equal("PT-101", Device.Tag.Trim());
+        }
+
         /// <summary>
         /// A saved configuration's three files, moved to a folder under Download as if brought
         /// from another phone
