@@ -136,8 +136,8 @@ namespace DaltaNor.ViewModels
 			set
 			{
 				// In manage mode, row taps are ignored here. Actions go through FileCommand and
-				// DeleteCommand instead.
-				if (_manageMode)
+				// DeleteCommand instead. A cleared selection opens nothing either.
+				if (_manageMode || value == null)
 				{
 					_selectedItem = null;
 				}
@@ -1112,10 +1112,10 @@ namespace DaltaNor.ViewModels
 			var native = DependencyService.Get<INativeServices>();
 			bool isConnected = native.GetIsConnected();
 
-			// When offline, this returns before any delete, whichever option was chosen.
-			if (!isConnected)
+			// When offline, Cloud Only returns before any delete; Local Only goes on below.
+			if (!isConnected && index == 0)
 			{
-				UserDialogs.Instance.Alert("Cloud not available, Only local files deleted", TextResource.ConfigListPage_ConfigErrorID);
+				UserDialogs.Instance.Alert("Cloud not available, Cloud files not deleted", TextResource.ConfigListPage_ConfigErrorID);
 				return;
 			}
 

@@ -20,7 +20,11 @@ namespace Host
             Requests.Add("DownloadDDLibraryApp");
             return true;
         }
-        public bool GetIsConnected() => true;
+        /// <summary>
+        /// Whether the phone has a network connection (it has, unless a test takes it away)
+        /// </summary>
+        public bool Online = true;
+        public bool GetIsConnected() => Online;
         public string GetDeviceSN() => "HOST" + System.Environment.MachineName.GetHashCode().ToString("X8");
     }
 }

@@ -12,6 +12,7 @@ using DaltaNor.ViewModels;
 using DaltaNor.Views.Pages;
 using Host;
 using Newtonsoft.Json.Linq;
+using Rg.Plugins.Popup.Services;
 using UglyToad.PdfPig;
 using Xamarin.Forms;
 using Xunit;
@@ -399,6 +400,33 @@ namespace HART_Communicator_II.Tests
             Assert.True(File.Exists(second + ".pdf") && File.Exists(second + ".dc") && File.Exists(second + ".txt"));
             Assert.Equal(second, (string)JObject.Parse(Assert.Single(File.ReadAllLines(Index)))["filename"]);
             Assert.Equal("PT101_a_site", Assert.Single(list.Items).FileName);
+        }
+
+        [Fact]
+        public void OfflineDeleteAllLocalOnlyDeletesTheLocalFiles()
+        {
+            AttachDevice();
+            Settings.Current.Set("Cloud", (byte)1);
+            Native.Online = false;
+            try
+            {
+                var file = Save("PT101_config");
+                var (_, list) = OpenList();
+                list.Button1Command.Execute(null);
+
+                list.Button2Command.Execute(null);
+                ((PickerPopupViewModel)PopupNavigation.Instance.PopupStack.Last().BindingContext).Item = "Delete All";
+                ((PickerPopupViewModel)PopupNavigation.Instance.PopupStack.Last().BindingContext).Item = "Local Only";
+
+                WaitFor(() => WasShown("Configuration Management"));
+                Assert.True(WasShown("Configuration Management", "Deletes successful"));
+                Assert.False(File.Exists(file + ".pdf") || File.Exists(file + ".dc") || File.Exists(file + ".txt"));
+                Assert.False(File.Exists(Index));
+            }
+            finally
+            {
+                Native.Online = true;
+            }
         }
 
         [Fact]
