@@ -111,7 +111,7 @@ namespace DaltaNor.ViewModels
                 // Choosing a directory opens it rather than selecting it, and the selection is
                 // cleared so the add button stays disabled. Choosing a file only records the
                 // selection.
-                if (value.IsDirectory)
+                if (value != null && value.IsDirectory)
                 {
                     _currentDir = value.Directory;
                     _selectedItem = null;
@@ -373,11 +373,11 @@ namespace DaltaNor.ViewModels
                     // Each value starts two characters after the first colon, which skips the
                     // colon and one space. For example, "Tag: FT-101" gives "FT-101".
                     pos = line.IndexOf(':');
-                    if (pos >= 0)
+                    if (pos >= 0 && line.Length > pos + 2)
                         tag = line.Substring(pos + 2);
                     line = InfoRead.ReadLine(); // Long Tag
                     pos = line.IndexOf(':');
-                    if (pos >= 0)
+                    if (pos >= 0 && line.Length > pos + 2)
                         longtag = line.Substring(pos + 2);
                     line = InfoRead.ReadLine(); // Model
                     // An optional Manufacturer line sits before the model. When it is present, the
@@ -385,13 +385,13 @@ namespace DaltaNor.ViewModels
                     if (line.Contains("Manufacturer:"))
                         line = InfoRead.ReadLine( );
                     pos = line.IndexOf(':');
-                    if (pos >= 0)
+                    if (pos >= 0 && line.Length > pos + 2)
                         model = line.Substring(pos + 2);
                     line = InfoRead.ReadLine();
                     line = InfoRead.ReadLine();
                     line = InfoRead.ReadLine(); // Date
                     pos = line.IndexOf(':');
-                    if (pos >= 0)
+                    if (pos >= 0 && line.Length > pos + 2)
                         saveDate = line.Substring(pos + 2);
                     line = InfoRead.ReadLine();
                     line = InfoRead.ReadLine();

@@ -87,7 +87,7 @@ namespace DaltaNor.ViewModels
                 _selectedItem = value;
                 // Picking a directory navigates into it and clears the selection, so the add
                 // button stays disabled until a file is picked.
-                if (value.IsDirectory)
+                if (value != null && value.IsDirectory)
                 {
                     _currentDir = value.Directory;
                     _selectedItem = null;

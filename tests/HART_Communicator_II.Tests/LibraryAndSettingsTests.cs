@@ -231,6 +231,9 @@ namespace HART_Communicator_II.Tests
             Tap(page, select.Items.Single(i => i.Name == "e0a1"));
             Assert.Equal(new[] { "0301.fm8" }, select.Items.Select(i => i.Name));
             Tap(page, select.Items[0]);
+            Tap(page, null);
+            Assert.False(select.ButtonEnabled);
+            Tap(page, select.Items[0]);
             select.AddFileCommand.Execute(null);
 
             Assert.Equal(file, Engine.UserDDFile);
