@@ -733,9 +733,8 @@ namespace DaltaNor.ViewModels
 
             INativeServices nativeServices = DependencyService.Get<INativeServices>() as INativeServices;
 
-            // The idle timer is held off during the download and unpack, and every exit that
-            // finishes normally turns it back on. The catch block rethrows without turning it back
-            // on.
+            // The idle timer is held off during the download and unpack, and every exit turns it
+            // back on, the catch block before it rethrows.
             nativeServices.DisableIdleTimer(true);
 
             // With no stored licence ID, or no library installed yet, fixed fallback credentials
@@ -838,6 +837,12 @@ namespace DaltaNor.ViewModels
                 }
                 catch (Exception ex)
                 {
+                    zipInputStream.Dispose();
+                    nativeServices.DisableIdleTimer(false);
+                    Status = TextResource.DDLibraryPage_ErrorContactID;
+                    RaisePropertyChanged(() => Status);
+                    ProgressVisible = false;
+                    RaisePropertyChanged(() => ProgressVisible);
                     UserDialogs.Instance.Alert(TextResource.DDLibraryPage_StreamErrorID + ex.ToString());
                     throw;
                 }
@@ -864,6 +869,7 @@ namespace DaltaNor.ViewModels
                     Device.BeginInvokeOnMainThread(() => HomePage.Instance.SetDetailPage(HomePage.MenuPages.SetupWizard));
                 }
             }
+            zipInputStream.Dispose();
             return;
         }
 
@@ -1010,6 +1016,11 @@ namespace DaltaNor.ViewModels
             }
             catch (Exception ex)
             {
+                nativeServices.DisableIdleTimer(false);
+                Status = TextResource.DDLibraryPage_ErrorContactID;
+                RaisePropertyChanged(() => Status);
+                ProgressVisible = false;
+                RaisePropertyChanged(() => ProgressVisible);
                 UserDialogs.Instance.Alert(TextResource.DDLibraryPage_StreamErrorID + ex.ToString());
                 throw;
             }
