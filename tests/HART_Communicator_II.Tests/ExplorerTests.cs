@@ -4,6 +4,7 @@ using DaltaNor;
 using DaltaNor.HartEngine;
 using DaltaNor.TextResources;
 using DaltaNor.ViewModels;
+using DaltaNor.Views.Cells;
 using DaltaNor.Views.Pages;
 using Host;
 using Rg.Plugins.Popup.Services;
@@ -188,6 +189,47 @@ namespace HART_Communicator_II.Tests
             Assert.Equal(2, UserDialogs.Instance.Shown.Count(d => d.Title == TextResource.WarningID));
             Assert.False(explorer.CommitCancelEnabled);
             Assert.Equal(HartLoop.Devices[0].Tag.Trim(), tag.EditText);
+        }
+
+        /// <summary>
+        /// Types into a row's entry as the phone does: focus, the text, then focus leaving
+        /// </summary>
+        private static Entry TypeInto(View cell, string text)
+        {
+            var entry = ((Grid)cell).Children.OfType<Entry>().Single();
+            var platform = (IVisualElementController)entry;
+            platform.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, true);
+            platform.SetValueFromRenderer(Entry.TextProperty, text);
+            platform.SetValueFromRenderer(VisualElement.IsFocusedPropertyKey, false);
+            return entry;
+        }
+
+        [Fact]
+        public void AnEntryTheDeviceRefusesShowsItsValueAgain()
+        {
+            var explorer = AttachDevice();
+            Row<ButtonItemViewModel>(explorer, "Device setup").ClickCommand.Execute(null);
+            var urv = Row<EditTextItemViewModel>(explorer, "Upper range value");
+            var shown = urv.EditText;
+
+            var entry = TypeInto(new EditTextItemCell { BindingContext = urv }, "12x");
+
+            Assert.Equal(shown, entry.Text);
+            Assert.Contains(UserDialogs.Instance.Shown, d => d.Title == TextResource.WarningID);
+            Assert.False(explorer.CommitCancelEnabled);
+        }
+
+        [Fact]
+        public void ADateTheEngineGivesNoValueIsStillSentWhenTyped()
+        {
+            var explorer = AttachDevice();
+            var date = Row<DateTimeItemViewModel>(explorer, "Date");
+            var empty = new MenuItemMappingTests.Item { ExternalId = date.ExternalId, FormatType = FieldType.Date, Value = null };
+
+            TypeInto(new DateTimeItemCell { BindingContext = BaseMenuItemViewModel.CreateMenuItem(empty, explorer) }, "14/12/2026");
+
+            WaitFor(() => explorer.CommitCancelEnabled);
+            Assert.Equal("14/12/2026", Row<DateTimeItemViewModel>(explorer, "Date").EditText);
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace HART_Communicator_II.Tests
 {
     public class MenuItemMappingTests : AppTest
     {
-        private class Item : IMenuItem
+        internal class Item : IMenuItem
         {
             public uint Id { get; set; }
             public uint ExternalId { get; set; }

@@ -34,7 +34,7 @@ namespace DaltaNor.Views.Cells
 
                 // A nonzero pre-edit check stores an empty snapshot, so a later rejected post-edit
                 // blanks the entry.
-                _originalValue = (vm.CheckPreEdit(interfaceStatus, true) == 0 ? entry.Text : String.Empty);
+                _originalValue = (vm.CheckPreEdit(interfaceStatus, true) == 0 ? (entry.Text ?? String.Empty) : String.Empty);
             }
             else
             {
@@ -63,7 +63,7 @@ namespace DaltaNor.Views.Cells
             {
                 // Unchanged text keeps the snapshot set, so the edit stays open and the next focus
                 // skips pre-edit.
-                if (_originalValue == entry.Text)
+                if (_originalValue == (entry.Text ?? String.Empty))
                     return;
 
                 var interfaceStatus = vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length);

@@ -33,11 +33,10 @@ namespace DaltaNor.Views.Cells
                 if(vm.WaoId != 0 && vm.VmDeviceExploerServices.ExecuteWaoMenu(vm.WaoId))
                     return;
 
-                // Pre-edit is started on a worker thread without waiting, and the check below is
-                // given a fixed status of 0.
-                EditTextPreEdit(vm);
+                // Pre-edit runs on a worker thread and is waited for, so the check below gets the
+                // device's status and post-edit can only follow it.
+                var interfaceStatus = EditTextPreEdit(vm);
 
-                const Int32 interfaceStatus = 0;
                 _originalValue = (vm.CheckPreEdit(interfaceStatus, true) == 0 ? entry.Text : String.Empty);
 
                 // Any Focused raised by this call returns at once because the snapshot is now set.
@@ -71,10 +70,9 @@ namespace DaltaNor.Views.Cells
                 if (_originalValue == entry.Text)
                     return;
 
-                const Int32 interfaceStatus = 0;
-                // Post-edit also runs unawaited, and the check uses the fixed status 0 rather than
-                // the device's result.
-                EditTextPostEdit(vm, entry);
+                // Post-edit is waited for too, and a status the device refuses with restores the
+                // text held when editing began.
+                var interfaceStatus = EditTextPostEdit(vm, entry.Text);
 
                 if (vm.CheckPostEdit(interfaceStatus, true) != 0)
                     entry.Text = _originalValue;
@@ -83,14 +81,14 @@ namespace DaltaNor.Views.Cells
             }
         }
 
-        void EditTextPreEdit(EditTextItemViewModel vm)        
+        int EditTextPreEdit(EditTextItemViewModel vm)        
         {
-            Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PreEdit(vm.ExternalId));
+            return Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PreEdit(vm.ExternalId)).Result;
         }
 
-        void EditTextPostEdit(EditTextItemViewModel vm, Entry entry)
+        int EditTextPostEdit(EditTextItemViewModel vm, string text)
         {
-            Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length));
+            return Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, text, text.Length)).Result;
         }
     }
 }
