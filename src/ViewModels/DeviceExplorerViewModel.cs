@@ -272,6 +272,8 @@ namespace DaltaNor.ViewModels
             MessagingCenter.Unsubscribe<IHartEngine, IMethodData>(this, "HARTMethodData");
             MessagingCenter.Unsubscribe<Hart>(this, "NetworkActivity");
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
+            MessagingCenter.Unsubscribe<DaltaNor.Bluetooth.IBluetoothService, bool>(this, "BTBurst");
+            MessagingCenter.Unsubscribe<IBluetoothService, string>(this, "SNReceived");
         }
 
         public override void Refresh()
@@ -409,6 +411,8 @@ namespace DaltaNor.ViewModels
                     if (ret == false)
                     {
                         Device.BeginInvokeOnMainThread(() => HomePage.Instance.SetDetailPage(HomePage.MenuPages.DDLibrary));
+                        _deviceInitDone = true;
+                        RaisePropertyChanged<bool>(() => MenuVisible);
                         return;
                     }
                     

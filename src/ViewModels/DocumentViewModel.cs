@@ -162,6 +162,7 @@ namespace DaltaNor.ViewModels
 				SavePDFInfo ();
 				if (App.ConnectionState) {
 					App.Hart.bConfigSave = true;
+					MessagingCenter.Unsubscribe<App>(this, "BackPressed");
 					HomePage.Instance.SetDetailPage (HomePage.MenuPages.DeviceExplorer);
 					DeviceExplorerViewModel.Instance.ExecuteConfigSave ();
 				}else UserDialogs.Instance.Alert (TextResources.TextResource.ConnectToDeviceID);

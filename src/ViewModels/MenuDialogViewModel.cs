@@ -105,6 +105,8 @@ namespace DaltaNor.ViewModels
 
             MessagingCenter.Unsubscribe<Hart>(this, "NetworkActivity");
 
+            MessagingCenter.Unsubscribe<IBluetoothService, bool>(this, "BTBurst");
+
 		} // public override void Inactive()
 
         public override void Refresh()
