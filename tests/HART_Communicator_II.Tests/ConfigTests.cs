@@ -12,6 +12,7 @@ using DaltaNor.ViewModels;
 using DaltaNor.Views.Pages;
 using Host;
 using Newtonsoft.Json.Linq;
+using Rg.Plugins.Popup.Services;
 using UglyToad.PdfPig;
 using Xamarin.Forms;
 using Xunit;
@@ -158,6 +159,24 @@ namespace HART_Communicator_II.Tests
                 Assert.Contains(label, pdf.GetPage(1).Text);
         }
 
+        [Fact]
+        public void WithTheCloudOffASaveKeepsItsFilesThoughNoLocalCopyIsAsked()
+        {
+            Settings.Current.Set("CopyLocal", (byte)0);
+            Settings.Current.Set("FileLocation", StringResources.DocumentDeviceDirectory + "kept");
+            var file = Path.Combine(Documents, "kept");
+
+            ConfigureService.ConfigStart("", "007e25/2571/0101");
+            foreach (var header in new[] { "Tag: PT-101", "LongTag/Msg: Kept", "Model: Device 2571 rev 1", "Device ID: 3C0101" })
+                ConfigureService.ConfigHeader(header);
+            ConfigureService.ConfigData("L>Variable,V>Value,U>Units");
+            ConfigureService.ConfigEnd("xxxxx");
+
+            Assert.True(File.Exists(file + ".pdf") && File.Exists(file + ".dc") && File.Exists(file + ".txt"));
+            Assert.Equal(file, (string)JObject.Parse(Assert.Single(File.ReadAllLines(Index)))["filename"]);
+            Assert.Contains("LaunchPDFViewer " + file + ".pdf", Native.Requests);
+        }
+
         /// <summary>
         /// The numbers of the rows a page shows ("Row 1", "Row 2", …)
         /// </summary>
@@ -276,6 +295,26 @@ namespace HART_Communicator_II.Tests
             Assert.Equal("PT-999", Device.Tag.Trim());
         }
 
+        [Fact]
+        public void AFileWhoseDDIsWrittenWithBackslashesIsWritten()
+        {
+            AttachDevice();
+            var file = Save("PT101_config");
+            Device.Tag = "PT-999";
+            var detail = OpenDetail();
+            var dc = File.ReadAllLines(file + ".dc");
+            File.WriteAllLines(file + ".dc", new[] { dc[0].Replace('/', '\\') }.Concat(dc.Skip(1)));
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+
+            detail.WriteCommand.Execute(null);
+
+            Assert.False(WasShown(TextResource.ConfigDetailPage_WriteConfigID, TextResource.ConfigDetailPage_DDMatchID));
+            WaitFor(() => WasShown(TextResource.Message_DownloadTitleID));
+            Assert.True(WasShown(TextResource.Message_DownloadTitleID, TextResource.Message_DownloadSuccessID));
+            Assert.Equal("PT-101", Device.Tag.Trim());
+        }
+
         /// <summary>
         /// A saved configuration's three files, moved to a folder under Download as if brought
         /// from another phone
@@ -361,6 +400,33 @@ namespace HART_Communicator_II.Tests
             Assert.True(File.Exists(second + ".pdf") && File.Exists(second + ".dc") && File.Exists(second + ".txt"));
             Assert.Equal(second, (string)JObject.Parse(Assert.Single(File.ReadAllLines(Index)))["filename"]);
             Assert.Equal("PT101_a_site", Assert.Single(list.Items).FileName);
+        }
+
+        [Fact]
+        public void OfflineDeleteAllLocalOnlyDeletesTheLocalFiles()
+        {
+            AttachDevice();
+            Settings.Current.Set("Cloud", (byte)1);
+            Native.Online = false;
+            try
+            {
+                var file = Save("PT101_config");
+                var (_, list) = OpenList();
+                list.Button1Command.Execute(null);
+
+                list.Button2Command.Execute(null);
+                ((PickerPopupViewModel)PopupNavigation.Instance.PopupStack.Last().BindingContext).Item = "Delete All";
+                ((PickerPopupViewModel)PopupNavigation.Instance.PopupStack.Last().BindingContext).Item = "Local Only";
+
+                WaitFor(() => WasShown("Configuration Management"));
+                Assert.True(WasShown("Configuration Management", "Deletes successful"));
+                Assert.False(File.Exists(file + ".pdf") || File.Exists(file + ".dc") || File.Exists(file + ".txt"));
+                Assert.False(File.Exists(Index));
+            }
+            finally
+            {
+                Native.Online = true;
+            }
         }
 
         [Fact]
