@@ -281,12 +281,12 @@ namespace DaltaNor.Services
                         // A reply of "0" is the native layer's failure marker and has no errors
                         // array to parse, so it is handled separately below.
                         int indexStart = result.IndexOf ("errors\":[");
-                        int indexEnd = result.IndexOf ("],", indexStart+9);
+                        int indexEnd = indexStart < 0 ? -1 : result.IndexOf ("],", indexStart+9);
                         // Pulls the first error text out of a JSON reply such as ..."errors":["Bad
                         // login"],... The start skips the 9 characters of errors":[ plus the
                         // opening quote, and the length stops before the closing quote, giving Bad
                         // login.
-                        string substring = result.Substring (indexStart + 10, indexEnd - indexStart - 11);
+                        string substring = indexEnd < indexStart + 11 ? result : result.Substring (indexStart + 10, indexEnd - indexStart - 11);
                         UserDialogs.Instance.Alert (substring, TextResource.Configuration_ErrorTitleID);
                     } else {
                         UserDialogs.Instance.Alert ("User Cloud Login Failed", TextResource.Configuration_ErrorTitleID);
@@ -399,8 +399,8 @@ namespace DaltaNor.Services
                     UserDialogs.Instance.HideLoading ();
                     // There was an error, output it and bail on saving, everything is invalid
                     int indexStart = result.IndexOf ("errors\":[");
-                    int indexEnd = result.IndexOf ("],", indexStart+9);
-                    string substring = result.Substring (indexStart + 10, indexEnd - indexStart - 11);
+                    int indexEnd = indexStart < 0 ? -1 : result.IndexOf ("],", indexStart+9);
+                    string substring = indexEnd < indexStart + 11 ? result : result.Substring (indexStart + 10, indexEnd - indexStart - 11);
                     UserDialogs.Instance.Alert (substring, TextResource.ConfigListPage_ConfigErrorID);
                     cloudError = true;
                 }

@@ -401,8 +401,8 @@ namespace DaltaNor.ViewModels
 						// starting at 0, the "]," is found at 20, the length is 20-0-11=9 and the
 						// result is "Bad login".
 						var startpoint = result.IndexOf("errors\":[");
-						var endpoint = result.IndexOf("],", startpoint + 9);
-						var error = result.Substring(startpoint + 10, endpoint - startpoint - 11);
+						var endpoint = startpoint < 0 ? -1 : result.IndexOf("],", startpoint + 9);
+						var error = endpoint < startpoint + 11 ? result : result.Substring(startpoint + 10, endpoint - startpoint - 11);
 						UserDialogs.Instance.Alert(error, TextResource.ConfigListPage_ConfigErrorID);
 					}
 					else
@@ -1047,8 +1047,8 @@ namespace DaltaNor.ViewModels
 			if (!result.Contains("errors\":[]"))
 			{
 				var startpoint = result.IndexOf("errors\":[");
-				var endpoint = result.IndexOf("],", startpoint + 9);
-				var error = result.Substring(startpoint + 10, endpoint - startpoint - 11);
+				var endpoint = startpoint < 0 ? -1 : result.IndexOf("],", startpoint + 9);
+				var error = endpoint < startpoint + 11 ? result : result.Substring(startpoint + 10, endpoint - startpoint - 11);
 				UserDialogs.Instance.Alert("Delete failed: " + error, TextResource.ConfigListPage_ConfigErrorID);
 				return false;
 			}
@@ -1305,8 +1305,8 @@ namespace DaltaNor.ViewModels
 			if (!result.Contains("errors\":[]"))
 			{
 				var startpoint = result.IndexOf("errors\":[");
-				var endpoint = result.IndexOf("],", startpoint + 9);
-				var error = result.Substring(startpoint + 10, endpoint - startpoint - 11);
+				var endpoint = startpoint < 0 ? -1 : result.IndexOf("],", startpoint + 9);
+				var error = endpoint < startpoint + 11 ? result : result.Substring(startpoint + 10, endpoint - startpoint - 11);
 				UserDialogs.Instance.Alert(error, TextResource.ConfigListPage_ConfigErrorID);
 				return false;
 			}

@@ -508,8 +508,8 @@ namespace DaltaNor.ViewModels
                                 int pos11 = 0;
                                 var pos22 = 0;
                                 pos11 = result2.IndexOf("errors\":[");
-                                pos22 = pos11 < 0 ? -1 : result2.IndexOf("],", pos11 + 9);
-                                string messages2 = pos22 < pos11 + 11 ? result2 : result2.Substring(pos11 + 10, pos22 - pos11 - 11);
+                                pos22 = result2.IndexOf("],", pos11 + 9);
+                                string messages2 = result2.Substring(pos11 + 10, pos22 - pos11 - 11);
                                 UserDialogs.Instance.Alert(messages2, "User Management");
                             }
                             else
