@@ -231,7 +231,7 @@ namespace DaltaNor
                    
                     string prompt = TextResource.Message_DownloadRestartID;
                     UserDialogs.Instance.HideLoading();
-                    _doRestart = false;
+                    _doRestart = true;
                     bConfigWrite = false;
                     if (strMsg.Contains("Download Successful"))
                     {

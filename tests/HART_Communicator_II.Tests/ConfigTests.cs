@@ -218,6 +218,8 @@ namespace HART_Communicator_II.Tests
 
             WaitFor(() => WasShown(TextResource.Message_DownloadTitleID));
             Assert.True(WasShown(TextResource.Message_DownloadTitleID, TextResource.Message_DownloadSuccessID));
+            // The restart the message asks for: the explorer lets the device go, to read it anew.
+            WaitFor(() => !DeviceExplorerViewModel.Instance.AttachedToDevice, 5000);
             Assert.Equal("PT-101", Device.Tag.Trim());
             Assert.Equal("CALIBRATED AT BENCH 2", Device.Message.Trim());
             Assert.Equal(UnitCodes.KPa, Device.PVUnits);
