@@ -146,9 +146,11 @@ namespace DaltaNor.ViewModels
             // The loading dialog stays up until DiscoveryComplete hides it.
             UserDialogs.Instance.ShowLoading(string.Format(TextResource.BluetoothPage_SearchingForID, TextResource.BluetoothPage_DevicesID));
             // The list is reset to the devices the service already knows before discovery starts,
-            // and discovery then adds new ones or marks known ones online.
+            // and discovery then adds new ones or marks known ones online. The stored default modem
+            // is marked connected again.
             _devices.Clear();
             foreach (IBTDevice device in App.Bluetooth.Service.Devices) _devices.Add(new BTDevice(device));
+            SelectedDevice = null;
             App.Bluetooth.Service.DoDiscovery();
             RaisePropertyChanged(() => Devices);
         }
@@ -196,7 +198,7 @@ namespace DaltaNor.ViewModels
                     // "mobiLink1234|00:11:22:33:44:55" yields the address "00:11:22:33:44:55".
                     string ModemSelect = device.Name + '|' + device.Address;
                     Settings.Current.Set<string>("DefaultModem", ModemSelect);
-                    if (device.Name.Contains("mobiLink"))
+                    if (device.Name != null && device.Name.Contains("mobiLink"))
                     {
                         Settings.Current.Set<bool>("ismobiLink", true);
                         App.Hart.bmobiLink = true;
@@ -217,6 +219,8 @@ namespace DaltaNor.ViewModels
                     // page that appears is created after this connection.
                     HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);
                     HomePage.Instance.SetDetailPage(HomePage.MenuPages.DeviceExplorer);
+                    // The flags follow the new default modem, so the one before it is unmarked.
+                    SelectedDevice = null;
                     device.Connected = true;
                     device.Online = true;
                     device.Paired = true;

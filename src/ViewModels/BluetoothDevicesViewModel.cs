@@ -363,7 +363,7 @@ namespace DaltaNor.ViewModels
             Disconnect();
             await Task.Delay(500);
             
-            if(device.Name.Contains("mL") || device.Name.Contains("mobiLink"))
+            if(device.Name != null && (device.Name.Contains("mL") || device.Name.Contains("mobiLink")))
             {
                 Acr.Settings.Settings.Current.Set<bool>("ismobiLink", true);
                 App.Hart.bmobiLink = true;
@@ -378,7 +378,7 @@ namespace DaltaNor.ViewModels
                 Acr.Settings.Settings.Current.Set<string>("SNModem", "");
                 App.Hart.bmobiLink = false;
             }
-            if (device.Name.Contains("Viator"))
+            if (device.Name != null && device.Name.Contains("Viator"))
             {
                 Acr.Settings.Settings.Current.Set<bool>("isViator", true);
                 App.Hart.bViator = true;
@@ -409,8 +409,9 @@ namespace DaltaNor.ViewModels
                 // new connection.
                 HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);
                 HomePage.Instance.SetDetailPage(HomePage.MenuPages.DeviceExplorer);
-                // Connected is set only after a successful connect; the earlier Disconnect() left
-                // every entry unflagged.
+                // Connected is set only after a successful connect. The earlier Disconnect() marked
+                // the old default modem again, so the flags first follow the new default.
+                SelectedDevice = null;
                 device.Connected = true;
                 device.Online = true;
                 device.Paired = true;

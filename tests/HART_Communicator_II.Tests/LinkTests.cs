@@ -1,11 +1,16 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Acr.Settings;
 using Acr.UserDialogs;
 using DaltaNor;
+using DaltaNor.Bluetooth;
 using DaltaNor.ViewModels;
 using DaltaNor.Views;
 using DaltaNor.Views.Pages;
 using Host;
+using Xamarin.Forms;
 using Xunit;
 
 namespace HART_Communicator_II.Tests
@@ -56,9 +61,70 @@ namespace HART_Communicator_II.Tests
             Assert.True(App.Bluetooth.ValidConnection);
             Assert.True(page.DisconnectEnabled);
 
+            // A scan while linked still shows the modem connected and lets it be disconnected.
+            page.ScanCommand.Execute(null);
+            Assert.True(page.Devices.Single(d => d.Name == SimulatedModem.Classic.Name).Connected);
+            Assert.True(page.DisconnectEnabled);
+
             page.DisconnectCommand.Execute(null);
             Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
             Assert.False(page.DisconnectEnabled || App.Bluetooth.ValidConnection);
+        }
+
+        [Fact]
+        public void TheClassicPageSwitchesToAnotherModem()
+        {
+            new App();
+            var page = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            page.Active();
+            var first = page.Devices.Single(d => d.Name == SimulatedModem.Classic.Name);
+            var second = page.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+            page.SelectCommand.Execute(first);
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+            Assert.True(first.Connected);
+            page.Active();
+
+            page.SelectCommand.Execute(second);
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+
+            Assert.False(first.Connected);
+            Assert.Same(second, page.SelectedDevice);
+            page.DisconnectCommand.Execute(null);
+        }
+
+        [Fact]
+        public void AModemThatReportsNoNameConnectsOnEitherPage()
+        {
+            new App();
+            var classic = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            classic.Active();
+            var nameless = new ModemDevice(null, SimulatedModem.Classic.Address);
+            var namelessBle = new ModemDevice(null, SimulatedModem.Ble.Address);
+            try
+            {
+                var row = new BluetoothClassicDevicesViewModel.BTDevice(nameless);
+                classic.SelectCommand.Execute(row);
+                WaitFor(() => !UserDialogs.Instance.IsLoading);
+                Assert.True(row.Connected);
+                Assert.False(Settings.Current.Get<bool>("ismobiLink"));
+                classic.DisconnectCommand.Execute(null);
+
+                App.Bluetooth.Service.IsBle = true;
+                var ble = (BluetoothDevicesViewModel)new BluetoothDevicesPage_BLE().BindingContext;
+                ble.Active();
+                ble.SelectCommand.Execute(namelessBle);
+                WaitFor(() => !UserDialogs.Instance.IsLoading);
+                Assert.True(namelessBle.Connected);
+                Assert.Equal("|" + SimulatedModem.Ble.Address, Settings.Current.Get<string>("DefaultModem"));
+                ble.DisconnectCommand.Execute(null);
+            }
+            finally
+            {
+                // The radio lists what it linked; these stand for modems it already lists.
+                App.Bluetooth.Service.Devices.Remove(namelessBle);
+                App.Bluetooth.Service.IsBle = false;
+                App.Bluetooth.Service.Devices.Remove(nameless);
+            }
         }
 
         [Fact]
@@ -84,6 +150,28 @@ namespace HART_Communicator_II.Tests
 
             page.DisconnectCommand.Execute(null);
             Assert.False(modem.Connected || App.Bluetooth.ValidConnection);
+        }
+
+        [Fact]
+        public void TheBlePageSwitchesToAnotherModem()
+        {
+            Settings.Current.Set("ModemType", (byte)1);
+            new App();
+            var page = (BluetoothDevicesViewModel)new BluetoothDevicesPage_BLE().BindingContext;
+            page.Active();
+            page.ScanCommand.Execute(null);
+            WaitFor(() => page.Devices.Any(d => d.Name == SimulatedModem.MobiLink.Name) && !UserDialogs.Instance.IsLoading);
+            var first = page.Devices.Single(d => d.Name == SimulatedModem.Ble.Name);
+            var second = page.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+            page.SelectedDevice = first;
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+            Assert.True(first.Connected);
+
+            page.SelectedDevice = second;
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+
+            Assert.False(first.Connected);
+            Assert.Same(second, page.SelectedDevice);
         }
 
         [Fact]
