@@ -486,7 +486,7 @@ namespace DaltaNor
                 }
                 else
                 {
-                    if (App.Bluetooth.Service.IsBle && bmobiLink == false)
+                    if (App.Bluetooth.Service.IsBle && bmobiLink == false && i == 0)
                     {
                         var list = poll_ebyte.ToList();
                         list.Insert(0, (byte)list.Count);
@@ -563,6 +563,8 @@ namespace DaltaNor
                         _packetQueue.Dequeue();
                     }
                 }
+                else
+                    break;
 
                 seq++;
                 if (seq > 0x3f)
@@ -673,7 +675,7 @@ namespace DaltaNor
                 }
                 else
                 {
-                    if (App.Bluetooth.Service.IsBle && bmobiLink == false)
+                    if (App.Bluetooth.Service.IsBle && bmobiLink == false && i == 0)
                     {
                         var list = poll_ebyte.ToList();
                         list.Insert(0, (byte)list.Count);
@@ -747,6 +749,8 @@ namespace DaltaNor
                             _packetQueue.Dequeue();
                     }
                 }
+                else
+                    break;
 
                 seq++;
                 if (seq > 0x3f)
@@ -802,7 +806,6 @@ namespace DaltaNor
 
         public void ReceiveBytesFromBluetooth(byte[] bytes)
         {
-            _packet.Clear();
             lock (_receiveLock)
             {
                 foreach (byte b in bytes) _packet.Add(b); 
@@ -894,6 +897,7 @@ namespace DaltaNor
                                     else if (bbyte == 2)
                                     {
                                         App.Bluetooth.Service.bHold = true;
+                                        _packet.Clear();
                                         return;
                                     }
                                     else
@@ -987,12 +991,18 @@ namespace DaltaNor
                         if (App.Bluetooth.Service.HartMaster == 1)
                         {
                             if ((_packet[1] & 0x80) != 0)
+                            {
+                                _packet.Clear();
                                 return;
+                            }
                         }
                         else
                         {
                             if ((_packet[1] & 0x80) != 0x80)
+                            {
+                                _packet.Clear();
                                 return;
+                            }
                         }
 
 
@@ -1363,6 +1373,9 @@ namespace DaltaNor
         private void SendBytesToBluetooth(byte[] bytes)
         {
             MessagingCenter.Send<Hart>(this, "NetworkActivity");
+            // What was received before this request is no part of its reply.
+            lock (_receiveLock)
+                _packet.Clear();
 
 
             if (bTCPIP)

@@ -252,7 +252,7 @@ namespace DaltaNor.ViewModels
                 bFound = false;
                 if (App.Hart.bmobiLink)
                 {
-                    if (bData[3] > 1)
+                    if (bData.Length > 3 && bData[3] > 1)
                         bFound = true;
                 }
                 else

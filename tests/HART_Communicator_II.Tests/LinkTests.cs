@@ -195,6 +195,79 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void ABlePollThatTheFirstTryMissesIsAnsweredOnTheRetry()
+        {
+            Settings.Current.Set("ModemType", (byte)1);
+            new App();
+            App.Bluetooth.Service.DoDiscovery();
+            Assert.True(App.Bluetooth.Service.Connect(App.Bluetooth.Service.Devices.Single(d => d.Name == SimulatedModem.Ble.Name)));
+            var engine = (Host.HartEngine)App.Hart.Service;
+
+            // The device answers at its poll address only after the first try has gone by: the
+            // engine's discovery polls address 0, the multidrop poll address 1.
+            var polls = new (FieldDevice device, System.Func<byte[]> poll)[]
+            {
+                (HartLoop.Devices[0], () => engine.Discover()),
+                (HartLoop.Devices[1], () => App.Hart.HartSendDiscoveryMulti(1))
+            };
+            foreach (var (device, poll) in polls)
+            {
+                byte address = device.PollAddress;
+                device.PollAddress = 9;
+                var reply = Task.Run(poll);
+                Thread.Sleep(1000);
+                device.PollAddress = address;
+                Assert.True(reply.Result.Length > 1);
+            }
+        }
+
+        [Fact]
+        public void AMobiLinkThatStopsAnsweringEndsTheDiscoveryAndTheMultidropPoll()
+        {
+            Settings.Current.Set("ismobiLink", true);
+            Settings.Current.Set("PollStart", "0");
+            Settings.Current.Set("PollStop", "0");
+            // The link drops once the modem has taken the poll, before the app hears of it.
+            MessagingCenter.Subscribe<IBluetoothService, byte[]>(this, "BTBytesReceived", (sender, bytes) => App.Bluetooth.Service.Disconnect());
+            try
+            {
+                new App();
+                var modem = App.Bluetooth.Service.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+                Assert.True(App.Bluetooth.Service.Connect(modem));
+                var discovery = Task.Run(() => ((Host.HartEngine)App.Hart.Service).Discover());
+                Assert.True(discovery.Wait(15000));
+                Assert.Equal(new byte[] { 0 }, discovery.Result);
+
+                Assert.True(App.Bluetooth.Service.Connect(modem));
+                var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+                multidrop.Active();
+                WaitFor(() => UserDialogs.Instance.Shown.ToList().Any(d => d.Message == "No devices found!"));
+                Assert.Empty(multidrop.Items);
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<IBluetoothService, byte[]>(this, "BTBytesReceived");
+            }
+        }
+
+        [Fact]
+        public void AReplyThatArrivesInTwoReadsIsPutTogether()
+        {
+            new App();
+            byte[] request = HartFrame.Build(0x82, HartLoop.Devices[0].LongAddress, 0, new byte[0]);
+            byte[] reply = HartLoop.Transact(HartFrame.Parse(request, 0));
+            uint result = 0;
+
+            // No modem is linked here: the reply comes in two reads, as a radio may hand it over.
+            var answer = Task.Run(() => App.Hart.HartSendBytesOutWithReply(request, 1000, ref result));
+            Thread.Sleep(200);
+            MessagingCenter.Send<IBluetoothService, byte[]>(App.Bluetooth.Service, "BTBytesReceived", reply.Take(6).ToArray());
+            MessagingCenter.Send<IBluetoothService, byte[]>(App.Bluetooth.Service, "BTBytesReceived", reply.Skip(6).ToArray());
+
+            Assert.Equal(reply, answer.Result);
+        }
+
+        [Fact]
         public void TheUsbPageConnectsAndDisconnectsTheUsbModem()
         {
             Settings.Current.Set("ModemType", (byte)3);
