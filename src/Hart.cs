@@ -46,7 +46,7 @@ namespace DaltaNor
         {
 
             _service = DependencyService.Get<HartEngine.IHartEngine>();
-      
+            _packetQueue = new PacketQueue(_receiveLock);
 
             MessagingCenter.Subscribe<HartEngine.IHartEngine, byte[]>
                   (this, "HARTSendBytes",
@@ -346,7 +346,27 @@ namespace DaltaNor
         public IFile UserAddedDDFile { get; set; }
         
 
-        private readonly Queue<PacketEvent> _packetQueue = new Queue<PacketEvent>();
+        /// <summary>
+        /// The senders waiting for a reply. The senders' threads and the receive callback share
+        /// it, so each call holds the receive lock; Dequeue on an empty queue returns null.
+        /// </summary>
+        private class PacketQueue
+        {
+            private readonly Queue<PacketEvent> _queue = new Queue<PacketEvent>();
+            private readonly object _lock;
+
+            public PacketQueue(object lockObject)
+            {
+                _lock = lockObject;
+            }
+
+            public int Count { get { lock (_lock) return _queue.Count; } }
+            public void Enqueue(PacketEvent packetEvent) { lock (_lock) _queue.Enqueue(packetEvent); }
+            public PacketEvent Dequeue() { lock (_lock) return _queue.Count != 0 ? _queue.Dequeue() : null; }
+            public void Clear() { lock (_lock) _queue.Clear(); }
+        }
+
+        private readonly PacketQueue _packetQueue;
         public static bool bSuppressErrMsg = false;
 
         private static void NewDeviceConfirm(bool exit)
