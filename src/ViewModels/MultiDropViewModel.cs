@@ -99,6 +99,7 @@ namespace DaltaNor.ViewModels
         private byte _iStop;
         private bool _bCancel;
         private IProgressDialog progressDialog;
+        private Task _update = Task.CompletedTask;
         #endregion
 
         #region Constructor
@@ -207,7 +208,7 @@ namespace DaltaNor.ViewModels
 
             progressDialog = UserDialogs.Instance.Loading("Performing Multidrop Poll", PollCancel, "Tap to Cancel");
             Device.BeginInvokeOnMainThread(() => progressDialog.Show());
-            Task.Run(() => Update());
+            _update = _update.ContinueWith(t => Update(), TaskScheduler.Default);
 
             MessagingCenter.Subscribe<App>(this, "BackPressed", (sender) =>
             {
@@ -224,7 +225,7 @@ namespace DaltaNor.ViewModels
         #region Private Methods
         private unsafe void Update()
         {
-            _items.Clear();
+            Device.BeginInvokeOnMainThread(() => _items.Clear());
             byte j, k;
             int iIndex = 0;
             int i;
@@ -343,7 +344,8 @@ namespace DaltaNor.ViewModels
                         else
                             sTag = "Error Reading Tag";
                     }
-                    _items.Add(new DirFile(iIndex.ToString(), sTag, j.ToString(), sDeviceID));
+                    DirFile item = new DirFile(iIndex.ToString(), sTag, j.ToString(), sDeviceID);
+                    Device.BeginInvokeOnMainThread(() => _items.Add(item));
                 }
                 iIndex++;
             }
@@ -402,15 +404,20 @@ namespace DaltaNor.ViewModels
 
         private void Poll()
         {
+            if (!byte.TryParse(PollStart, out byte start) || !byte.TryParse(PollStop, out byte stop))
+            {
+                UserDialogs.Instance.Alert("Poll addresses are numbers from 0 to 255", "Multidrop Error");
+                return;
+            }
             Settings.Current.Set<string>("PollStart", PollStart);
             Settings.Current.Set<string>("PollStop", PollStop);
 
-            _iStart = Convert.ToByte(PollStart);
-            _iStop = Convert.ToByte(PollStop);
+            _iStart = start;
+            _iStop = stop;
 
             progressDialog = UserDialogs.Instance.Loading("Performing Multidrop Poll", PollCancel, "Tap to Cancel");
             Device.BeginInvokeOnMainThread(() => progressDialog.Show());
-            Task.Run(() => Update());
+            _update = _update.ContinueWith(t => Update(), TaskScheduler.Default);
         }
         private void PollCancel()
         {

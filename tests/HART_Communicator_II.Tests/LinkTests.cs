@@ -378,7 +378,28 @@ namespace HART_Communicator_II.Tests
             Assert.Empty(multidrop.Items);
 
             multidrop.PollStart = "five";
-            Assert.Throws<System.FormatException>(() => multidrop.PollCommand.Execute(null));
+            multidrop.PollCommand.Execute(null);
+            Assert.Equal("Poll addresses are numbers from 0 to 255", UserDialogs.Instance.Shown.Last().Message);
+            Assert.Equal("5", Settings.Current.Get<string>("PollStart"));
+        }
+
+        [Fact]
+        public void ASecondPollTapWaitsForTheFirstPoll()
+        {
+            new App();
+            ConnectClassicModem();
+            var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+            var rows = new List<string>();
+            multidrop.Items.CollectionChanged += (sender, e) => { lock (rows) rows.AddRange(e.NewItems?.Cast<MultiDropViewModel.DirFile>().Select(i => i.Addr) ?? new string[0]); };
+            multidrop.PollStart = "0";
+            multidrop.PollStop = "1";
+
+            multidrop.PollCommand.Execute(null);
+            multidrop.PollCommand.Execute(null);
+
+            WaitFor(() => { lock (rows) return rows.Count == 4; }, 60000);
+            Assert.Equal(new[] { "0", "1", "0", "1" }, rows);
+            Assert.Equal(new[] { "0", "1" }, multidrop.Items.Select(i => i.Addr));
         }
 
         private static void ConnectClassicModem()
