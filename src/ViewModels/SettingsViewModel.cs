@@ -37,6 +37,7 @@ namespace DaltaNor.ViewModels
 
 		byte _modemType;
 		bool _modemChanged;
+		bool _modemTypeStoredByIP;
 		bool _modemVisible;
 
 		byte _cloud;
@@ -523,6 +524,7 @@ namespace DaltaNor.ViewModels
 			RaisePropertyChanged (() => this.SelectedMaster);
 			RaisePropertyChanged (()=>this.SelectedMultiDrop);
             RaisePropertyChanged(() => this.SelectedStartUp);
+            ((Command)this.ResetCommand).ChangeCanExecute();
             // The BackPressed subscription lasts only while the page is active. Inactive, Return
             // and the navigation handlers all remove it, so handlers do not pile up across
             // activations.
@@ -585,11 +587,13 @@ namespace DaltaNor.ViewModels
 				type = 0;
 
 			// This compares the choice with the stored type before the new type is written below.
-			// That order decides whether the connections are reset further down.
-			if (_modemType != type)
+			// That order decides whether the connections are reset further down. A type that IP
+			// setup stored already (IPHit) is a change too.
+			if (_modemType != type || _modemTypeStoredByIP)
 				_modemChanged = true;
 			else
 				_modemChanged = false;
+			_modemTypeStoredByIP = false;
 
             // Switching to Bluetooth LE on a device without BLE support brings back the stored
             // type and returns early. Everything saved above this point stays saved, but modem
@@ -738,9 +742,8 @@ namespace DaltaNor.ViewModels
 			// Refresh
 			RaisePropertyChanged (() => this.Modem);
 			RaisePropertyChanged (() => this.Mac);
-			// This refresh lets bindings pick up the new CanReset result, which becomes false once
-			// the modem is "None".
-			RaisePropertyChanged (() => this.ResetCommand);
+			// Bindings pick up the new CanReset result, which becomes false once the modem is "None".
+			((Command)this.ResetCommand).ChangeCanExecute();
 		}
 
 		/// <summary>
@@ -833,6 +836,7 @@ namespace DaltaNor.ViewModels
 
 					Settings.Current.Set("HARTIPEnabled", true);
 					Settings.Current.Set("ismobiLink", false);
+					_modemTypeStoredByIP = true;
 				}
 
                 // Leaving for another page removes the BackPressed handler; it comes back when

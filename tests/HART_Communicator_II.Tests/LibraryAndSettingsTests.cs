@@ -333,6 +333,11 @@ namespace HART_Communicator_II.Tests
             settings.IPSetupCommand.Execute(null);
             Assert.Equal((byte)2, Settings.Current.Get<byte>("ModemType"));
             Assert.True(Settings.Current.Get<bool>("HARTIPEnabled"));
+            // Back from IP setup, Save still switches the link over.
+            settings.Active();
+            settings.SaveCommand.Execute(null);
+            Assert.True(App.Hart.bTCPIP);
+            Assert.False(Settings.Current.Contains("DefaultModem"));
 
             settings.UserCommand.Execute(null);
             Assert.Equal("DaltaNor not licensed.  Cloud functions disabled", UserDialogs.Instance.Shown.Last().Message);
