@@ -164,6 +164,7 @@ namespace DaltaNor.Views
                             // Only the first line is read. It is split on '|', and the second
                             // field is the address, so the line must hold at least one '|'.
                             string temp = sr.ReadLine();
+                            sr.Dispose();
                             string[] temps = temp.Split('|');
 
                             // Check if the modem is in the registered list
@@ -332,14 +333,15 @@ namespace DaltaNor.Views
             // We have to keep a BT Classic page and a BLE page. If forward to settings though, must allow user to go back.
             if (menuPage == MenuPages.BluetoothDevices)
             {
-                // On iOS and Android the Bluetooth page is rebuilt on every visit, replacing the
-                // cached one. Other platforms use the cache.
+                // The Bluetooth page is rebuilt on every visit, replacing the cached one: the BLE
+                // page on iOS, elsewhere the page for the stored modem type.
                 switch (Device.OS)
                 {
 					case TargetPlatform.iOS:
 						_pages[index] = new BluetoothDevicesPage_BLE();
                         break;
                     case TargetPlatform.Android:
+                    default:
                         // Check which they selected before opening
                         int ModemType;
                         if (Settings.Current.Contains("ModemType"))
