@@ -46,7 +46,7 @@ namespace DaltaNor
         {
 
             _service = DependencyService.Get<HartEngine.IHartEngine>();
-      
+            _packetQueue = new PacketQueue(_receiveLock);
 
             MessagingCenter.Subscribe<HartEngine.IHartEngine, byte[]>
                   (this, "HARTSendBytes",
@@ -231,7 +231,7 @@ namespace DaltaNor
                    
                     string prompt = TextResource.Message_DownloadRestartID;
                     UserDialogs.Instance.HideLoading();
-                    _doRestart = false;
+                    _doRestart = true;
                     bConfigWrite = false;
                     if (strMsg.Contains("Download Successful"))
                     {
@@ -346,7 +346,27 @@ namespace DaltaNor
         public IFile UserAddedDDFile { get; set; }
         
 
-        private readonly Queue<PacketEvent> _packetQueue = new Queue<PacketEvent>();
+        /// <summary>
+        /// The senders waiting for a reply. The senders' threads and the receive callback share
+        /// it, so each call holds the receive lock; Dequeue on an empty queue returns null.
+        /// </summary>
+        private class PacketQueue
+        {
+            private readonly Queue<PacketEvent> _queue = new Queue<PacketEvent>();
+            private readonly object _lock;
+
+            public PacketQueue(object lockObject)
+            {
+                _lock = lockObject;
+            }
+
+            public int Count { get { lock (_lock) return _queue.Count; } }
+            public void Enqueue(PacketEvent packetEvent) { lock (_lock) _queue.Enqueue(packetEvent); }
+            public PacketEvent Dequeue() { lock (_lock) return _queue.Count != 0 ? _queue.Dequeue() : null; }
+            public void Clear() { lock (_lock) _queue.Clear(); }
+        }
+
+        private readonly PacketQueue _packetQueue;
         public static bool bSuppressErrMsg = false;
 
         private static void NewDeviceConfirm(bool exit)
@@ -486,7 +506,7 @@ namespace DaltaNor
                 }
                 else
                 {
-                    if (App.Bluetooth.Service.IsBle && bmobiLink == false)
+                    if (App.Bluetooth.Service.IsBle && bmobiLink == false && i == 0)
                     {
                         var list = poll_ebyte.ToList();
                         list.Insert(0, (byte)list.Count);
@@ -563,6 +583,8 @@ namespace DaltaNor
                         _packetQueue.Dequeue();
                     }
                 }
+                else
+                    break;
 
                 seq++;
                 if (seq > 0x3f)
@@ -673,7 +695,7 @@ namespace DaltaNor
                 }
                 else
                 {
-                    if (App.Bluetooth.Service.IsBle && bmobiLink == false)
+                    if (App.Bluetooth.Service.IsBle && bmobiLink == false && i == 0)
                     {
                         var list = poll_ebyte.ToList();
                         list.Insert(0, (byte)list.Count);
@@ -747,6 +769,8 @@ namespace DaltaNor
                             _packetQueue.Dequeue();
                     }
                 }
+                else
+                    break;
 
                 seq++;
                 if (seq > 0x3f)
@@ -802,7 +826,6 @@ namespace DaltaNor
 
         public void ReceiveBytesFromBluetooth(byte[] bytes)
         {
-            _packet.Clear();
             lock (_receiveLock)
             {
                 foreach (byte b in bytes) _packet.Add(b); 
@@ -894,6 +917,7 @@ namespace DaltaNor
                                     else if (bbyte == 2)
                                     {
                                         App.Bluetooth.Service.bHold = true;
+                                        _packet.Clear();
                                         return;
                                     }
                                     else
@@ -987,12 +1011,18 @@ namespace DaltaNor
                         if (App.Bluetooth.Service.HartMaster == 1)
                         {
                             if ((_packet[1] & 0x80) != 0)
+                            {
+                                _packet.Clear();
                                 return;
+                            }
                         }
                         else
                         {
                             if ((_packet[1] & 0x80) != 0x80)
+                            {
+                                _packet.Clear();
                                 return;
+                            }
                         }
 
 
@@ -1363,6 +1393,9 @@ namespace DaltaNor
         private void SendBytesToBluetooth(byte[] bytes)
         {
             MessagingCenter.Send<Hart>(this, "NetworkActivity");
+            // What was received before this request is no part of its reply.
+            lock (_receiveLock)
+                _packet.Clear();
 
 
             if (bTCPIP)

@@ -1,11 +1,16 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Acr.Settings;
 using Acr.UserDialogs;
 using DaltaNor;
+using DaltaNor.Bluetooth;
 using DaltaNor.ViewModels;
 using DaltaNor.Views;
 using DaltaNor.Views.Pages;
 using Host;
+using Xamarin.Forms;
 using Xunit;
 
 namespace HART_Communicator_II.Tests
@@ -56,9 +61,70 @@ namespace HART_Communicator_II.Tests
             Assert.True(App.Bluetooth.ValidConnection);
             Assert.True(page.DisconnectEnabled);
 
+            // A scan while linked still shows the modem connected and lets it be disconnected.
+            page.ScanCommand.Execute(null);
+            Assert.True(page.Devices.Single(d => d.Name == SimulatedModem.Classic.Name).Connected);
+            Assert.True(page.DisconnectEnabled);
+
             page.DisconnectCommand.Execute(null);
             Assert.Equal("", Settings.Current.Get<string>("DefaultModem"));
             Assert.False(page.DisconnectEnabled || App.Bluetooth.ValidConnection);
+        }
+
+        [Fact]
+        public void TheClassicPageSwitchesToAnotherModem()
+        {
+            new App();
+            var page = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            page.Active();
+            var first = page.Devices.Single(d => d.Name == SimulatedModem.Classic.Name);
+            var second = page.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+            page.SelectCommand.Execute(first);
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+            Assert.True(first.Connected);
+            page.Active();
+
+            page.SelectCommand.Execute(second);
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+
+            Assert.False(first.Connected);
+            Assert.Same(second, page.SelectedDevice);
+            page.DisconnectCommand.Execute(null);
+        }
+
+        [Fact]
+        public void AModemThatReportsNoNameConnectsOnEitherPage()
+        {
+            new App();
+            var classic = (BluetoothClassicDevicesViewModel)new BluetoothDevicesPage_Classic().BindingContext;
+            classic.Active();
+            var nameless = new ModemDevice(null, SimulatedModem.Classic.Address);
+            var namelessBle = new ModemDevice(null, SimulatedModem.Ble.Address);
+            try
+            {
+                var row = new BluetoothClassicDevicesViewModel.BTDevice(nameless);
+                classic.SelectCommand.Execute(row);
+                WaitFor(() => !UserDialogs.Instance.IsLoading);
+                Assert.True(row.Connected);
+                Assert.False(Settings.Current.Get<bool>("ismobiLink"));
+                classic.DisconnectCommand.Execute(null);
+
+                App.Bluetooth.Service.IsBle = true;
+                var ble = (BluetoothDevicesViewModel)new BluetoothDevicesPage_BLE().BindingContext;
+                ble.Active();
+                ble.SelectCommand.Execute(namelessBle);
+                WaitFor(() => !UserDialogs.Instance.IsLoading);
+                Assert.True(namelessBle.Connected);
+                Assert.Equal("|" + SimulatedModem.Ble.Address, Settings.Current.Get<string>("DefaultModem"));
+                ble.DisconnectCommand.Execute(null);
+            }
+            finally
+            {
+                // The radio lists what it linked; these stand for modems it already lists.
+                App.Bluetooth.Service.Devices.Remove(namelessBle);
+                App.Bluetooth.Service.IsBle = false;
+                App.Bluetooth.Service.Devices.Remove(nameless);
+            }
         }
 
         [Fact]
@@ -87,6 +153,28 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void TheBlePageSwitchesToAnotherModem()
+        {
+            Settings.Current.Set("ModemType", (byte)1);
+            new App();
+            var page = (BluetoothDevicesViewModel)new BluetoothDevicesPage_BLE().BindingContext;
+            page.Active();
+            page.ScanCommand.Execute(null);
+            WaitFor(() => page.Devices.Any(d => d.Name == SimulatedModem.MobiLink.Name) && !UserDialogs.Instance.IsLoading);
+            var first = page.Devices.Single(d => d.Name == SimulatedModem.Ble.Name);
+            var second = page.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+            page.SelectedDevice = first;
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+            Assert.True(first.Connected);
+
+            page.SelectedDevice = second;
+            WaitFor(() => !UserDialogs.Instance.IsLoading);
+
+            Assert.False(first.Connected);
+            Assert.Same(second, page.SelectedDevice);
+        }
+
+        [Fact]
         public void AMobiLinkModemCarriesHartFramesInItsOwnFraming()
         {
             new App();
@@ -104,6 +192,79 @@ namespace HART_Communicator_II.Tests
             var device = HartLoop.Devices[0];
             Assert.Equal(new[] { (byte)(device.DeviceId >> 16), (byte)(device.DeviceId >> 8), (byte)device.DeviceId },
                 reply.Skip(15).Take(3));
+        }
+
+        [Fact]
+        public void ABlePollThatTheFirstTryMissesIsAnsweredOnTheRetry()
+        {
+            Settings.Current.Set("ModemType", (byte)1);
+            new App();
+            App.Bluetooth.Service.DoDiscovery();
+            Assert.True(App.Bluetooth.Service.Connect(App.Bluetooth.Service.Devices.Single(d => d.Name == SimulatedModem.Ble.Name)));
+            var engine = (Host.HartEngine)App.Hart.Service;
+
+            // The device answers at its poll address only after the first try has gone by: the
+            // engine's discovery polls address 0, the multidrop poll address 1.
+            var polls = new (FieldDevice device, System.Func<byte[]> poll)[]
+            {
+                (HartLoop.Devices[0], () => engine.Discover()),
+                (HartLoop.Devices[1], () => App.Hart.HartSendDiscoveryMulti(1))
+            };
+            foreach (var (device, poll) in polls)
+            {
+                byte address = device.PollAddress;
+                device.PollAddress = 9;
+                var reply = Task.Run(poll);
+                Thread.Sleep(1000);
+                device.PollAddress = address;
+                Assert.True(reply.Result.Length > 1);
+            }
+        }
+
+        [Fact]
+        public void AMobiLinkThatStopsAnsweringEndsTheDiscoveryAndTheMultidropPoll()
+        {
+            Settings.Current.Set("ismobiLink", true);
+            Settings.Current.Set("PollStart", "0");
+            Settings.Current.Set("PollStop", "0");
+            // The link drops once the modem has taken the poll, before the app hears of it.
+            MessagingCenter.Subscribe<IBluetoothService, byte[]>(this, "BTBytesReceived", (sender, bytes) => App.Bluetooth.Service.Disconnect());
+            try
+            {
+                new App();
+                var modem = App.Bluetooth.Service.Devices.Single(d => d.Name == SimulatedModem.MobiLink.Name);
+                Assert.True(App.Bluetooth.Service.Connect(modem));
+                var discovery = Task.Run(() => ((Host.HartEngine)App.Hart.Service).Discover());
+                Assert.True(discovery.Wait(15000));
+                Assert.Equal(new byte[] { 0 }, discovery.Result);
+
+                Assert.True(App.Bluetooth.Service.Connect(modem));
+                var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+                multidrop.Active();
+                WaitFor(() => UserDialogs.Instance.Shown.ToList().Any(d => d.Message == "No devices found!"));
+                Assert.Empty(multidrop.Items);
+            }
+            finally
+            {
+                MessagingCenter.Unsubscribe<IBluetoothService, byte[]>(this, "BTBytesReceived");
+            }
+        }
+
+        [Fact]
+        public void AReplyThatArrivesInTwoReadsIsPutTogether()
+        {
+            new App();
+            byte[] request = HartFrame.Build(0x82, HartLoop.Devices[0].LongAddress, 0, new byte[0]);
+            byte[] reply = HartLoop.Transact(HartFrame.Parse(request, 0));
+            uint result = 0;
+
+            // No modem is linked here: the reply comes in two reads, as a radio may hand it over.
+            var answer = Task.Run(() => App.Hart.HartSendBytesOutWithReply(request, 1000, ref result));
+            Thread.Sleep(200);
+            MessagingCenter.Send<IBluetoothService, byte[]>(App.Bluetooth.Service, "BTBytesReceived", reply.Take(6).ToArray());
+            MessagingCenter.Send<IBluetoothService, byte[]>(App.Bluetooth.Service, "BTBytesReceived", reply.Skip(6).ToArray());
+
+            Assert.Equal(reply, answer.Result);
         }
 
         [Fact]
@@ -217,7 +378,28 @@ namespace HART_Communicator_II.Tests
             Assert.Empty(multidrop.Items);
 
             multidrop.PollStart = "five";
-            Assert.Throws<System.FormatException>(() => multidrop.PollCommand.Execute(null));
+            multidrop.PollCommand.Execute(null);
+            Assert.Equal("Poll addresses are numbers from 0 to 255", UserDialogs.Instance.Shown.Last().Message);
+            Assert.Equal("5", Settings.Current.Get<string>("PollStart"));
+        }
+
+        [Fact]
+        public void ASecondPollTapWaitsForTheFirstPoll()
+        {
+            new App();
+            ConnectClassicModem();
+            var multidrop = (MultiDropViewModel)new MultiDropPage().BindingContext;
+            var rows = new List<string>();
+            multidrop.Items.CollectionChanged += (sender, e) => { lock (rows) rows.AddRange(e.NewItems?.Cast<MultiDropViewModel.DirFile>().Select(i => i.Addr) ?? new string[0]); };
+            multidrop.PollStart = "0";
+            multidrop.PollStop = "1";
+
+            multidrop.PollCommand.Execute(null);
+            multidrop.PollCommand.Execute(null);
+
+            WaitFor(() => { lock (rows) return rows.Count == 4; }, 60000);
+            Assert.Equal(new[] { "0", "1", "0", "1" }, rows);
+            Assert.Equal(new[] { "0", "1" }, multidrop.Items.Select(i => i.Addr));
         }
 
         private static void ConnectClassicModem()
