@@ -189,9 +189,9 @@ namespace DaltaNor.ViewModels
             while (!oldfile.EndOfStream)
             {
                 line = oldfile.ReadLine();
-                // This is a substring match, so any line containing the name is dropped, including
-                // lines for other checks whose names contain it.
-                if (!line.Contains(filetodelete))
+                // Only the line whose file field is this name goes, not other checks whose names
+                // contain it.
+                if (!line.Contains("," + filetodelete + ","))
                 {
                     // When the first index line is removed, the leading character of the next kept
                     // line is stripped; the first line carries one extra leading character.

@@ -230,7 +230,8 @@ namespace HART_Communicator_II.Tests
             Check("Jane Signer");
             string first = Record;
             var define = Define("2");
-            define.FileLocation = "/ZenroTra/PT-101_second";
+            // The second check's name holds the first's whole: deleting the first keeps it
+            define.FileLocation = first.Substring(External.Length) + "_second";
             Sign(Run(Start(define), false, 0f, 100f), "Joe Second");
             string date = DateTime.Now.ToString("yyyy-MM-dd");
 
