@@ -133,16 +133,19 @@ namespace DaltaNor.ViewModels
 
         private void CalSaveChoice(bool exit)
         {
-            // Only "Yes" writes anything; "No" just goes back to the list.
-            if (exit == true)
+            // Only "Yes" writes anything; "No" just goes back to the list. An edited calibrator is
+            // saved in place, as the save button does; a new one is appended.
+            if (exit == true && bNewCalibrator == false)
+                SaveIt();
+            else if (exit == true)
             {
                 String strMyPath = "/ZenroTra/";
                 IFileServices SdCard = DependencyService.Get<IFileServices>();
                 string strBasePath = SdCard.ExternalStoragePath;
 
-                StreamWriter file = new StreamWriter(FileSystem.Current.AppData.GetFile(strBasePath + strMyPath + "CalibratorData.txt").OpenWrite(), System.Text.Encoding.UTF8);
+                StreamWriter file = new StreamWriter(FileSystem.Current.AppData.GetFile(strBasePath + strMyPath + "CalibratorData.txt").OpenWrite(), new System.Text.UTF8Encoding(false));
                 // Seeking to the end before writing makes this an append, leaving the existing
-                // lines in place.
+                // lines in place; the writer adds no byte order mark mid-file.
                 file.BaseStream.Seek(0, SeekOrigin.End);
                 // A field containing a comma would split into extra columns when the line is read
                 // back.
@@ -185,11 +188,11 @@ namespace DaltaNor.ViewModels
                 // Every line equal to the record is dropped, so duplicate records all go at once.
                 if (strTemp != strFindIt)
                 {
-                    if (bFirstLine == true)  //get rid of the line feed if the first line is deleted
+                    if (bFirstLine == true)  //get rid of an appended byte order mark if the first line is deleted
                     {
-                        // Substring(1) drops the first character of the line that follows a
-                        // deleted first line; a following empty line would throw here.
-                        strTemp = strTemp.Substring(1);
+                        // The line that follows a deleted first line loses a leading U+FEFF, if
+                        // it has one, and nothing else.
+                        strTemp = strTemp.TrimStart('\uFEFF');
                         bFirstLine = false;
                     }
                     fileTemp.WriteLine(strTemp);
@@ -241,7 +244,7 @@ namespace DaltaNor.ViewModels
             {
                 // A new calibrator is appended to the end without checking for an existing
                 // identical line.
-                StreamWriter fileData = new StreamWriter(FileSystem.Current.AppData.GetFile(strBasePath + strMyPath + "CalibratorData.txt").OpenWrite(), System.Text.Encoding.UTF8);
+                StreamWriter fileData = new StreamWriter(FileSystem.Current.AppData.GetFile(strBasePath + strMyPath + "CalibratorData.txt").OpenWrite(), new System.Text.UTF8Encoding(false));
                 fileData.BaseStream.Seek(0, SeekOrigin.End);
                 fileData.WriteLine(strReplaceIt);
                 fileData.Dispose();
@@ -261,9 +264,9 @@ namespace DaltaNor.ViewModels
                     // is replaced with the new values.
                     if (strTemp != strFindIt)
                     {
-                        if (bFirstLine == true)  //get rid of the line feed if the first line is replaced
+                        if (bFirstLine == true)  //get rid of an appended byte order mark if the first line is replaced
                         {
-                            strTemp = strTemp.Substring(1);
+                            strTemp = strTemp.TrimStart('\uFEFF');
                             bFirstLine = false;
                         }
                         fileTemp.WriteLine(strTemp);

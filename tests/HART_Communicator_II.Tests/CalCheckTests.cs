@@ -314,6 +314,14 @@ namespace HART_Communicator_II.Tests
             edit.ExpDate = "2027-06-30";
             edit.EditCommand.Execute(null);
             list.Active();
+            // The first one edited, then Back and Yes to save it: changed in place, the next whole
+            Tap(listPage, list.Items[0]);
+            detail.EditCommand.Execute(null);
+            edit.Model = "754B";
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            edit.BackCommand.Execute(null);
+            list.Active();
+            Assert.Equal(new[] { "Fluke,754B,1234567,2027-01-31", "Beamex,MC6,77001,2027-06-30" }, Lines(CalibratorFile));
             Tap(listPage, list.Items[0]);
             detail.EditCommand.Execute(null);
             edit.DeleteCommand.Execute(null);
