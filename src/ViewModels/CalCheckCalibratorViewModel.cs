@@ -245,8 +245,12 @@ namespace DaltaNor.ViewModels
 
                 // Each line must hold at least three commas. Manufacturer, model and serial number
                 // take the text between them, and everything after the third comma becomes the
-                // expiry date. With fewer commas IndexOf returns -1 and Substring throws, which
-                // ends the whole load.
+                // expiry date. A line with fewer commas, or a blank one, is skipped.
+                if (sLine.Split(',').Length < 4)
+                {
+                    iID++;
+                    continue;
+                }
                 iIndex = sLine.IndexOf(',');
                 sManufacturer = sLine.Substring(0, iIndex);
 

@@ -328,6 +328,10 @@ namespace HART_Communicator_II.Tests
             list.Active();
             Assert.Equal(new[] { "Beamex,MC6,77001,2027-06-30" }, Lines(CalibratorFile));
             Assert.Equal("MC6", list.Items.Single().Model);
+            // A blank line in the file, as an editor leaves one, is passed over
+            File.AppendAllText(CalibratorFile, Environment.NewLine);
+            list.Active();
+            Assert.Equal("MC6", list.Items.Single().Model);
 
             Tap(listPage, list.Items[0]);
             detail.UseCommand.Execute(null);
