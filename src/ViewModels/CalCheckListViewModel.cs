@@ -409,12 +409,12 @@ namespace DaltaNor.ViewModels
                     // A name may contain one comma. If the first part is under 32 characters and
                     // the next comma is also under 32 characters further on, both parts are joined
                     // into the name. For example, "Pump, A" gives "Pump" and " A", which are
-                    // merged into "Pump, A". Any other field short enough to pass this test is
-                    // merged the same way.
+                    // merged into "Pump, A". The record's file path, which follows the name and
+                    // starts with '/', is never merged, however short.
                     if (name.Length < 32) //30 Char name Max + (,100,100,100)
                     {
                         int at = line.IndexOf(',', pos + 1);
-                        if ((at - pos) < 32)
+                        if ((at - pos) < 32 && line[pos + 1] != '/')
                         {
                             name = line.Substring(start + 1, (at - start) - 1);
                             pos = at;

@@ -270,6 +270,26 @@ namespace HART_Communicator_II.Tests
             Assert.Equal(new[] { "PT-101  |" + Record }, list.Items.Select(r => r.Tag + "|" + r.FileName));
         }
 
+        [Fact]
+        public void AListRowTakesACommaInTheLongTagButNotAShortFilePath()
+        {
+            // Two lines as a phone writes them (its storage root is short): a check filed as
+            // /Cal/PT-101, and one whose long tag holds a comma
+            Directory.CreateDirectory(Path.GetDirectoryName(IndexFile));
+            File.WriteAllText(IndexFile,
+                "PT-101  ,Device 2571 rev 1,2024-01-03,Inlet Line 1,/storage/emulated/0/Cal/PT-101,Bench 2,Left,Jane Signer\r\n" +
+                "\uFEFFPT-102  ,Device 2571 rev 1,2024-01-04,Pump 3, Inlet,/storage/emulated/0/ZenroTra/PT-102_20240104_101500,Bench 3,Found,Not Signed\r\n");
+
+            var list = (CalCheckListViewModel)new CalCheckListPage().BindingContext;
+            list.Active();
+
+            Assert.Equal(new[]
+            {
+                "Inlet Line 1|/storage/emulated/0/Cal/PT-101|Bench 2|As Left|Jane Signer",
+                "Pump 3, Inlet|/storage/emulated/0/ZenroTra/PT-102_20240104_101500|Bench 3|As Found|Not Signed"
+            }, list.Items.Select(r => r.LongTag + "|" + r.FileName + "|" + r.Notes + "|" + r.AsFoundLeft + "|" + r.Signature));
+        }
+
         /// <summary>
         /// New on the calibrator list, the four fields, Save (which opens the calibrator's detail),
         /// then Back to the list
