@@ -292,6 +292,7 @@ namespace DaltaNor.ViewModels
             // come back when the page is shown again.
             if (state != "Connected")
             {
+                _connectionStatus = TextResource.NotConnectedID;
                 App.Hart.Service.KillDeviceObject();
                 MessagingCenter.Unsubscribe<Bluetooth.IBluetoothService, string>(this, "BTStateChange");
                 HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);
