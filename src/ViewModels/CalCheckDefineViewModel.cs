@@ -28,10 +28,10 @@ namespace DaltaNor.ViewModels
         /// </summary>
         public static CalCheckDefineViewModel Instance;
         /// <summary>
-        /// Set by other code once the device has supplied the calibration variables; Active
-        /// busy-waits on it.
+        /// Set by other code, on the engine's thread, once the device has supplied the calibration
+        /// variables; Active waits on it, reading it afresh each time.
         /// </summary>
-        public bool CalVarsDone = false;
+        public volatile bool CalVarsDone = false;
 
         /// <summary>
         /// The three arrays are parallel, indexed by _pvIndex, and each holds 100 entries.
