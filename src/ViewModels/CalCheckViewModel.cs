@@ -156,6 +156,7 @@ namespace DaltaNor.ViewModels
         public override void Inactive()
         {
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
+            MessagingCenter.Unsubscribe<Hart>(this, "NetworkActivity");
         }
 
         public void CalData(string str)
