@@ -189,27 +189,28 @@ namespace DaltaNor.ViewModels
             stdfontHeiseiMin = new PdfStandardFont(PdfStandardFontFace.HeiseiMinW3, 12);
             stdfontHeiseiKakuGothic = new PdfStandardFont(PdfStandardFontFace.HeiseiKakuGothicW5, 12);
             stdfontKozMin = new PdfStandardFont(PdfStandardFontFace.KozMinProRegular, 12);
-            // The font for record text follows the device display-language setting. The culture
-            // switch below may replace it, but only while that setting is 0.
+            // The font for record text follows the device display-language setting, numbered as
+            // LanguageType and the Settings page list it. The culture switch below may replace
+            // it, but only while that setting is 0.
             switch(DisplayLanguageCode)
             {
-                case 1:      // Japanese
-                case 2:      // Chinese
-                case 3:      // Korean
-                case 4:      // Thai
-                case 6:      // Russian
-                case 7:      // Vietnamese
+                case 1:      // English
+                case 2:      // German
+                case 3:      // French
+                case 4:      // Italian
+                case 6:      // Spanish
+                case 7:      // Portuguese
                     fontUser = stdfontRegular;
                     break;
-                case 5:      // Arabic
+                case 5:      // Japanese
                     fontUser = stdfontHeiseiMin;
                     break;
-                case 8:         // Devangari
+                case 8:         // Russian
                     stream = GetEmbeddedResourceStream("Roboto-Light.ttf");
                     ttfFont = new PdfUnicodeTrueTypeFont(stream, 12, true);
                     fontUser = ttfFont;
                     break;
-                case 9:
+                case 9:         // Chinese
                     stream = GetEmbeddedResourceStream("NotoSansCJKtc-Regular.ttf");
                     ttfFont = new PdfUnicodeTrueTypeFont(stream, 12, true);
                     fontUser = ttfFont;
