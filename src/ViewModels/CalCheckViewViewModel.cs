@@ -459,8 +459,9 @@ namespace DaltaNor.ViewModels
             for (;;)
             {
                 // End of stream is checked before each read, so a record with no lines left after
-                // the header gives empty lists without an alert.
-                if (reader.EndOfStream == true)
+                // the header gives empty lists without an alert. A first data line already held
+                // in scratch (see below) is used before that.
+                if (reader.EndOfStream == true && !(bFirstLine && calIndex == -1))
                     break;
                 // If the device-type line did not contain "Calibrator", that line was already a
                 // data line. It is kept in scratch and used as the first point instead of reading
