@@ -104,6 +104,7 @@ namespace DaltaNor.ViewModels
             Apply = string.Empty;
             _pvReading = string.Empty;
             _aoReading = string.Empty;
+            _pvaoData = string.Empty;
             Points = string.Empty;
 
             this.RaisePropertyChanged(() => this.Apply);

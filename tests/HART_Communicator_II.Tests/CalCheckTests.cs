@@ -199,6 +199,31 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void TheNextCheckOnTheSamePageSavesNoReadingBeforeItsOwn()
+        {
+            AttachDevice();
+            var check = Start(Define("2"));
+            Run(check, true, 0f, 100f);
+
+            // The phone keeps the check page and opens it again for the next check
+            var define = Define("2");
+            define.FileLocation = "/ZenroTra/PT-101_second";
+            define.CalCommand.Execute(null);
+            define.Inactive();
+            lock (HartLoop.Devices) // the device has not answered yet
+            {
+                check.Active();
+                check.SaveCommand.Execute(null);
+            }
+
+            Assert.Equal("Not ready to save", UserDialogs.Instance.Shown.Last().Message);
+            Assert.Equal("Point 1 of 2", check.Points);
+            // Its own first reading follows; Quit then stops the readings
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
+            check.QuitCommand.Execute(null);
+        }
+
+        [Fact]
         public void ALostLinkShowsOnTheCheckPage()
         {
             var explorer = AttachDevice();
