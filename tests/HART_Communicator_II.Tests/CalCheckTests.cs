@@ -226,16 +226,17 @@ namespace HART_Communicator_II.Tests
         [Fact]
         public void ALostLinkShowsOnTheCheckPage()
         {
-            var explorer = AttachDevice();
+            AttachDevice();
             var check = Start(Define("3"));
             WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
             Assert.Equal(TextResource.ConnectedID, check.BTState);
+            var session = DeviceExplorerViewModel.MenuControl;
 
-            // What the explorer does with the lost link is its own job, not this page's
-            MessagingCenter.Unsubscribe<IBluetoothService, string>(explorer, "BTStateChange");
             DependencyService.Get<IBluetoothService>().Disconnect();
 
             WaitFor(() => check.BTState == TextResource.NotConnectedID, 15000, () => check.BTState);
+            // The explorer drops its session on the lost link; its detach after the test wants one
+            DeviceExplorerViewModel.MenuControl = session;
         }
 
         [Fact]
