@@ -104,6 +104,7 @@ namespace DaltaNor.ViewModels
             Apply = string.Empty;
             _pvReading = string.Empty;
             _aoReading = string.Empty;
+            _pvaoData = string.Empty;
             Points = string.Empty;
 
             this.RaisePropertyChanged(() => this.Apply);
@@ -156,6 +157,7 @@ namespace DaltaNor.ViewModels
         public override void Inactive()
         {
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
+            MessagingCenter.Unsubscribe<Hart>(this, "NetworkActivity");
         }
 
         public void CalData(string str)
@@ -292,6 +294,7 @@ namespace DaltaNor.ViewModels
             // come back when the page is shown again.
             if (state != "Connected")
             {
+                _connectionStatus = TextResource.NotConnectedID;
                 App.Hart.Service.KillDeviceObject();
                 MessagingCenter.Unsubscribe<Bluetooth.IBluetoothService, string>(this, "BTStateChange");
                 HomePage.Instance.DeleteDetailPage(HomePage.MenuPages.DeviceExplorer);

@@ -199,6 +199,47 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
+        public void TheNextCheckOnTheSamePageSavesNoReadingBeforeItsOwn()
+        {
+            AttachDevice();
+            var check = Start(Define("2"));
+            Run(check, true, 0f, 100f);
+
+            // The phone keeps the check page and opens it again for the next check
+            var define = Define("2");
+            define.FileLocation = "/ZenroTra/PT-101_second";
+            define.CalCommand.Execute(null);
+            define.Inactive();
+            lock (HartLoop.Devices) // the device has not answered yet
+            {
+                check.Active();
+                check.SaveCommand.Execute(null);
+            }
+
+            Assert.Equal("Not ready to save", UserDialogs.Instance.Shown.Last().Message);
+            Assert.Equal("Point 1 of 2", check.Points);
+            // Its own first reading follows; Quit then stops the readings
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
+            check.QuitCommand.Execute(null);
+        }
+
+        [Fact]
+        public void ALostLinkShowsOnTheCheckPage()
+        {
+            AttachDevice();
+            var check = Start(Define("3"));
+            WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
+            Assert.Equal(TextResource.ConnectedID, check.BTState);
+            var session = DeviceExplorerViewModel.MenuControl;
+
+            DependencyService.Get<IBluetoothService>().Disconnect();
+
+            WaitFor(() => check.BTState == TextResource.NotConnectedID, 15000, () => check.BTState);
+            // The explorer drops its session on the lost link; its detach after the test wants one
+            DeviceExplorerViewModel.MenuControl = session;
+        }
+
+        [Fact]
         public void SigningWritesTheIndexLineAndTheReportWithEachPointsError()
         {
             AttachDevice();
@@ -230,7 +271,8 @@ namespace HART_Communicator_II.Tests
             Check("Jane Signer");
             string first = Record;
             var define = Define("2");
-            define.FileLocation = "/ZenroTra/PT-101_second";
+            // The second check's name holds the first's whole: deleting the first keeps it
+            define.FileLocation = first.Substring(External.Length) + "_second";
             Sign(Run(Start(define), false, 0f, 100f), "Joe Second");
             string date = DateTime.Now.ToString("yyyy-MM-dd");
 
@@ -267,6 +309,26 @@ namespace HART_Communicator_II.Tests
             Assert.False(File.Exists(first + ".pdf"));
             list.Active();
             Assert.Equal(new[] { "PT-101  |" + Record }, list.Items.Select(r => r.Tag + "|" + r.FileName));
+        }
+
+        [Fact]
+        public void AListRowTakesACommaInTheLongTagButNotAShortFilePath()
+        {
+            // Two lines as a phone writes them (its storage root is short): a check filed as
+            // /Cal/PT-101, and one whose long tag holds a comma
+            Directory.CreateDirectory(Path.GetDirectoryName(IndexFile));
+            File.WriteAllText(IndexFile,
+                "PT-101  ,Device 2571 rev 1,2024-01-03,Inlet Line 1,/storage/emulated/0/Cal/PT-101,Bench 2,Left,Jane Signer\r\n" +
+                "\uFEFFPT-102  ,Device 2571 rev 1,2024-01-04,Pump 3, Inlet,/storage/emulated/0/ZenroTra/PT-102_20240104_101500,Bench 3,Found,Not Signed\r\n");
+
+            var list = (CalCheckListViewModel)new CalCheckListPage().BindingContext;
+            list.Active();
+
+            Assert.Equal(new[]
+            {
+                "Inlet Line 1|/storage/emulated/0/Cal/PT-101|Bench 2|As Left|Jane Signer",
+                "Pump 3, Inlet|/storage/emulated/0/ZenroTra/PT-102_20240104_101500|Bench 3|As Found|Not Signed"
+            }, list.Items.Select(r => r.LongTag + "|" + r.FileName + "|" + r.Notes + "|" + r.AsFoundLeft + "|" + r.Signature));
         }
 
         /// <summary>
@@ -313,11 +375,23 @@ namespace HART_Communicator_II.Tests
             edit.ExpDate = "2027-06-30";
             edit.EditCommand.Execute(null);
             list.Active();
+            // The first one edited, then Back and Yes to save it: changed in place, the next whole
+            Tap(listPage, list.Items[0]);
+            detail.EditCommand.Execute(null);
+            edit.Model = "754B";
+            UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
+            edit.BackCommand.Execute(null);
+            list.Active();
+            Assert.Equal(new[] { "Fluke,754B,1234567,2027-01-31", "Beamex,MC6,77001,2027-06-30" }, Lines(CalibratorFile));
             Tap(listPage, list.Items[0]);
             detail.EditCommand.Execute(null);
             edit.DeleteCommand.Execute(null);
             list.Active();
             Assert.Equal(new[] { "Beamex,MC6,77001,2027-06-30" }, Lines(CalibratorFile));
+            Assert.Equal("MC6", list.Items.Single().Model);
+            // A blank line in the file, as an editor leaves one, is passed over
+            File.AppendAllText(CalibratorFile, Environment.NewLine);
+            list.Active();
             Assert.Equal("MC6", list.Items.Single().Model);
 
             Tap(listPage, list.Items[0]);
