@@ -441,7 +441,7 @@ namespace DaltaNor.ViewModels
                         // Command 1 is the same call DetachFromDevice uses to shut down the device
                         // session. Here it releases the session after the root menu could not be
                         // built.
-                        MenuControl.Command(1);
+                        MenuControl?.Command(1);
                         return;
                     }
                     
@@ -811,7 +811,8 @@ namespace DaltaNor.ViewModels
 
         /// <summary>
         /// Does nothing unless attached, so repeated KillMe or detach requests are harmless.
-        /// Command 1 ends the device session in the engine before MenuControl is dropped.
+        /// Command 1 ends the device session in the engine before MenuControl is dropped; a lost
+        /// Bluetooth link has dropped it already and left no session to end.
         /// </summary>
         public void DetachFromDevice()
         {
@@ -826,7 +827,7 @@ namespace DaltaNor.ViewModels
                 App.ConnectionState = false;
                 AttachedToDevice = false;
                 bDeviceSelected = false;
-                MenuControl.Command(1);
+                MenuControl?.Command(1);
                 App.Hart.Tag = "";
                 App.Hart.DD = "";
                 App.Hart.DeviceName = "";

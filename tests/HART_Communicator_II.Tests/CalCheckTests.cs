@@ -230,13 +230,14 @@ namespace HART_Communicator_II.Tests
             var check = Start(Define("3"));
             WaitFor(() => check.Apply == TextResource.CalCheckPage_ApplyID + "0.000 kPa");
             Assert.Equal(TextResource.ConnectedID, check.BTState);
-            var session = DeviceExplorerViewModel.MenuControl;
 
             DependencyService.Get<IBluetoothService>().Disconnect();
 
             WaitFor(() => check.BTState == TextResource.NotConnectedID, 15000, () => check.BTState);
-            // The explorer drops its session on the lost link; its detach after the test wants one
-            DeviceExplorerViewModel.MenuControl = session;
+            // The explorer has dropped its session with the link; letting the device go, as the
+            // link pages do before a new connect, ends what is left of it
+            DeviceExplorerViewModel.Instance.DetachFromDevice();
+            Assert.False(DeviceExplorerViewModel.Instance.AttachedToDevice);
         }
 
         [Fact]
