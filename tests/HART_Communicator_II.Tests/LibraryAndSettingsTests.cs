@@ -165,7 +165,7 @@ namespace HART_Communicator_II.Tests
         }
 
         [Fact]
-        public void ADeclinedOverwriteOrAMissingZipLeavesTheLibraryAsItWas()
+        public void ADeclinedOverwriteOrAMissingOrCutOffZipLeavesTheLibraryAsItWas()
         {
             WriteRevision(Library, "5.1");
             PublishLibrary("5.2");
@@ -185,23 +185,15 @@ namespace HART_Communicator_II.Tests
             Assert.Equal(TextResource.DDLibraryPage_ErrorContactID, library.Status);
             Assert.False(library.ProgressVisible);
             Assert.Equal("5.1", Revision(Library));
-        }
 
-        [Fact]
-        public void ACutOffDownloadEndsTheInstallWithAnErrorAndTheIdleTimerOn()
-        {
-            WriteRevision(Library, "5.1");
+            // A zip cut off part-way ends the install with the error, and the idle timer comes back on
             PublishLibrary("5.2", ("DDLibrary/007e25/e0a1/0201.fm8", new string('D', 4000)));
             string zip = Path.Combine(NativeServices.VendorFolder, "DDLibrary.zip");
             File.WriteAllBytes(zip, File.ReadAllBytes(zip).Take(2000).ToArray());
-            new App();
-            var library = Open<DDLibraryViewModel>(new DDLibraryPage());
-            OfferInstallBehindTheLicenceCheck(library);
+            UserDialogs.Instance.Shown.Clear();
             UserDialogs.Instance.ConfirmAnswers.Enqueue(true);
             Native.Requests.Clear();
-
             library.LibraryInstallCommand.Execute(null);
-
             WaitFor(() => UserDialogs.Instance.Shown.Any(d => d.Message.StartsWith(TextResource.DDLibraryPage_StreamErrorID)));
             Assert.Equal(TextResource.DDLibraryPage_ErrorContactID, library.Status);
             Assert.False(library.ProgressVisible);
