@@ -7,8 +7,8 @@ namespace DaltaNor.Views.Cells
     public partial class DateTimeItemCell : Grid
     {
         /// <summary>
-        /// Text held when editing began; null means no edit is open. The date and time entries
-        /// share this one snapshot.
+        /// Text held when editing began; null means no edit is open. The cell's one entry holds
+        /// the date.
         /// </summary>
         string _originalValue = null;
 
