@@ -201,7 +201,7 @@ namespace DaltaNor
                     _strDDLibraryEntry.Add(strMsg);
                     break;
 
-                case HartEngine.StatusTypes.DDLIistDone:
+                case HartEngine.StatusTypes.DDListDone:
                     Views.HomePage.Instance.SetDetailPage(Views.HomePage.MenuPages.DDFileShow);
                     break;
 

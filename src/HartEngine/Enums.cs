@@ -27,7 +27,7 @@ namespace DaltaNor.HartEngine
         ConfigWriteMsg,
         DDListStart,
         DDListData,
-        DDLIistDone,
+        DDListDone,
         DDFileData,
         CalStart,
         CalHeader,

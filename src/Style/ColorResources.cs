@@ -23,6 +23,6 @@ namespace DaltaNor.Style
         public static Color MenuText => Color.Black;
         public static Color MenuDisabledText => Color.Gray;
         public static Color StatusBackground => Color.FromHex("#FFF9C4");
-        public static Color EnabledCellBackgronud => Color.White;
+        public static Color EnabledCellBackground => Color.White;
     }
 }

@@ -281,14 +281,14 @@ namespace DaltaNor.ViewModels
                     Message = TextResource.FileExistID,
                     OnAction = (exit) =>
                     {
-                        ExitConform(exit);
+                        ExitConfirm(exit);
                     }
                 };
                 UserDialogs.Instance.Confirm(confirmConfig);
             }
             else
             {
-                ExitConform(true);
+                ExitConfirm(true);
             }
         }
 
@@ -307,7 +307,7 @@ namespace DaltaNor.ViewModels
         /// <summary>
         /// Called with false when the overwrite prompt is declined, and then nothing happens.
         /// </summary>
-        private void ExitConform(bool exit)
+        private void ExitConfirm(bool exit)
         {
             if (exit)
             {

@@ -723,7 +723,7 @@ namespace DaltaNor.ViewModels
                 };
                     confirmation.OnAction = (exit) =>
                     {
-                        ExitConform(exit);
+                        ExitConfirm(exit);
                     };
 
                 UserDialogs.Instance.Confirm(confirmation);
@@ -749,7 +749,7 @@ namespace DaltaNor.ViewModels
         /// When the user answers yes, bCreatePDF is set and Update runs again, which writes and
         /// opens the PDF. In the code here the flag stays set afterward.
         /// </summary>
-        private void ExitConform( bool exit )
+        private void ExitConfirm( bool exit )
         {
             if (exit)
             {

@@ -288,7 +288,7 @@ namespace DaltaNor.ViewModels
 				OkText = TextResource.YesID,
 				Message = "Are you sure?",
 				OnAction = (exit) => {
-					ExitConform(exit, item);
+					ExitConfirm(exit, item);
 					if (exit)
 						deleted?.Invoke();
 				}
@@ -744,7 +744,7 @@ namespace DaltaNor.ViewModels
 						OkText = TextResource.YesID,
 						Message = "Are you sure?",
 						OnAction = (exit) => {
-							ExitConformDelete(exit);
+							ExitConfirmDelete(exit);
 						}
 					};
 					UserDialogs.Instance.Confirm(text);
@@ -761,7 +761,7 @@ namespace DaltaNor.ViewModels
 		/// <summary>
 		/// This is reached only when cloud is off, and it deletes local files for every row.
 		/// </summary>
-		void ExitConformDelete(bool exit)
+		void ExitConfirmDelete(bool exit)
 		{
 			if (!exit)
 				return;
@@ -1364,7 +1364,7 @@ namespace DaltaNor.ViewModels
 			return !parts.Any(p => p.Trim() == "..");
 		}
 
-		void ExitConform(bool exit, DirFile item)
+		void ExitConfirm(bool exit, DirFile item)
 		{
 			if (!exit)
 				return;

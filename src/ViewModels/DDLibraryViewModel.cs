@@ -677,10 +677,10 @@ namespace DaltaNor.ViewModels
                     CancelText = TextResource.NoID,
                     OkText = TextResource.YesID,
                     Message = fileText + TextResource.DDLibraryPage_LibraryOverwriteQuestID,
-                    OnAction = ExitConform
+                    OnAction = ExitConfirm
                 };
 
-                // Installing continues only from ExitConform when the user confirms, so declining
+                // Installing continues only from ExitConfirm when the user confirms, so declining
                 // leaves the library unchanged.
                 UserDialogs.Instance.Confirm(cfield);
                 return;
@@ -873,7 +873,7 @@ namespace DaltaNor.ViewModels
             return;
         }
 
-        private void ExitConform(bool exit)
+        private void ExitConfirm(bool exit)
         {
             if (exit == true)
             {

@@ -137,12 +137,12 @@ namespace DaltaNor.ViewModels
 					CancelText = TextResources.TextResource.NoID,
 					OkText = TextResources.TextResource.YesID,
 					Message = TextResources.TextResource.FileExistID,
-					OnAction = ExitConform
+					OnAction = ExitConfirm
 				});
 			}
 			else
 			{
-				ExitConform(true);
+				ExitConfirm(true);
 			}
 		}	
 
@@ -155,7 +155,7 @@ namespace DaltaNor.ViewModels
 			Acr.Settings.Settings.Current.Set<string>("Header", Header);
 			Acr.Settings.Settings.Current.Set<string>("Footer", Footer);
 		}
-		void ExitConform(bool exit)
+		void ExitConfirm(bool exit)
 		{
 			if (exit) 
 			{

@@ -416,12 +416,12 @@ namespace DaltaNor.ViewModels
                 CancelText=TextResource.NoID,
                 OkText=TextResource.YesID,
                 Message= string.Format(TextResource.ExitAppTextID, StringResources.Name),
-                OnAction = (exit) => ExitConform(exit)
+                OnAction = (exit) => ExitConfirm(exit)
             };
             UserDialogs.Instance.Confirm(config);
         }
 
-        private static void ExitConform(bool exit)
+        private static void ExitConfirm(bool exit)
         {
             if (!exit)
                 return;

@@ -415,12 +415,12 @@ namespace DaltaNor.ViewModels
 					CancelText = String.Empty,
 					OkText = TextResource.OkID,
 					Message = TextResource.LicensePage_CheckInPromptID,
-					OnAction = ExitConform
+					OnAction = ExitConfirm
 				});
 			}
 		} //License Check-In and End Trial
 
-		void ExitConform(bool exit)
+		void ExitConfirm(bool exit)
 		{
 			INativeServices platformImplementation = DependencyService.Get<INativeServices>();
 			platformImplementation.Shutdown ();

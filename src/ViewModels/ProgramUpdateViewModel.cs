@@ -408,7 +408,7 @@ namespace DaltaNor.ViewModels
             }
         }
 
-        private void ExitConform(bool exit)
+        private void ExitConfirm(bool exit)
         {
             if (exit)
             {

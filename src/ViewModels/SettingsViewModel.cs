@@ -76,7 +76,7 @@ namespace DaltaNor.ViewModels
 		{
 			get
 			{
-				return ColorResources.EnabledCellBackgronud;
+				return ColorResources.EnabledCellBackground;
 			}
 		}
 
@@ -655,7 +655,7 @@ namespace DaltaNor.ViewModels
                     CancelText = string.Empty,
                     OkText = TextResource.OkID,
                     Message = "HART - IP parameters changed, DaltaNor must be restarted",
-                    OnAction = ExitConform
+                    OnAction = ExitConfirm
                 };
 
                 UserDialogs.Instance.Confirm(Info);
@@ -718,7 +718,7 @@ namespace DaltaNor.ViewModels
 		/// <summary>
 		/// Shutdown Application
 		/// </summary>
-		void ExitConform(bool exit)
+		void ExitConfirm(bool exit)
 		{
 			INativeServices nativeServices = DependencyService.Get<INativeServices>();
 			nativeServices.Shutdown();

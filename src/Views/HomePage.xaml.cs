@@ -206,7 +206,7 @@ namespace DaltaNor.Views
             }
         }
 
-        private void ExitConform(bool exit)
+        private void ExitConfirm(bool exit)
         {
             Task.Run(() => ioTimeout());
         }

@@ -214,7 +214,7 @@ namespace HART_Communicator_II.Tests
             library.ShowLibraryCommand.Execute(null);
 
             Assert.Equal(4, App.Hart._strDDLibraryEntry.Count);
-            // The list page opens on DDLIistDone, which the refused licence keeps shut.
+            // The list page opens on DDListDone, which the refused licence keeps shut.
             Assert.Equal(HomePage.MenuPages.Licensing, Selected);
             var page = new DDLibraryShowPage();
             var show = Open<DDLibraryShowViewModel>(page);

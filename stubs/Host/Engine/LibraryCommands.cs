@@ -1,7 +1,7 @@
 // Plain stand-in for the device-description engine: its library commands. Command 8 lists the DD
 // files of the library folder (<manufacturer>/<device type>/<device rev><DD rev>.fm8|.fm6|.fms) as
 // DDListStart, one DDListData a file ("M><manufacturer>,D><device>,R><device rev>,<kind>,<DD rev>")
-// and DDLIistDone. Command 10 places the DD file named with SetStoragePath("$…") in the library:
+// and DDListDone. Command 10 places the DD file named with SetStoragePath("$…") in the library:
 // the file tells its device by the folders it sits in (<manufacturer>/<device type>/, as in the
 // library), and the engine answers DDFileData with the path it belongs at; the app copies it there.
 using System;
@@ -35,7 +35,7 @@ namespace Host
                     }
                 }
             }
-            Engine.Status(StatusTypes.DDLIistDone, string.Empty);
+            Engine.Status(StatusTypes.DDListDone, string.Empty);
         }
 
         /// <summary>
