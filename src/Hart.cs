@@ -206,14 +206,12 @@ namespace DaltaNor
                     break;
 
                 case HartEngine.StatusTypes.DDFileData:
-                    string str = UserAddedDDFile.FullName.Replace("$", "");
-                    IFile source = FileSystem.Current.GetFile(str);
+                    IFile source = FileSystem.Current.GetFile(UserAddedDDFile.FullName.Replace("$", ""));
                     if (source.Exists)
                     {
                         Stream streamIn = source.OpenRead();
 
-                        string strTarget = strMsg;
-                        IFile target = FileSystem.Current.GetFile(strTarget);
+                        IFile target = FileSystem.Current.GetFile(strMsg);
                         if (!target.Directory.Exists)
                             target.Directory.Create();
 
@@ -247,10 +245,7 @@ namespace DaltaNor
                         prompt = TextResource.OkID;
                         _doRestart = false;
                     }
-                    IFileServices services = DependencyService.Get<IFileServices>();
-                    string externalDirectory = services.ExternalStoragePath;
-                    string strDir = StringResources.DocumentDeviceDirectory ?? "";
-                    string strDir1 = externalDirectory + strDir + "DeviceConfig.dc";
+                    string strDir1 = DependencyService.Get<IFileServices>().ExternalStoragePath + StringResources.DocumentDeviceDirectory + "DeviceConfig.dc";
 
                     var device_config_file = FileSystem.Current.Public.GetFile(strDir1);
                     device_config_file.DeleteIfExists();
@@ -434,7 +429,7 @@ namespace DaltaNor
         
         private void HartSendBytesOut(byte[] bytes)
         {
-            SendBytesToBluetooth(bytes);
+            SendBytesToModem(bytes);
         }
            
 
@@ -502,7 +497,7 @@ namespace DaltaNor
                     for (int j = 0; j < 5; j++)
                         bytes[j] = poll_ebyte[15 + j];
 
-                    SendBytesToBluetooth(bytes);
+                    SendBytesToModem(bytes);
                 }
                 else
                 {
@@ -521,14 +516,14 @@ namespace DaltaNor
                         unsafe
                         {
                             fixed (byte* p = poll_afc)
-                            crc = (UInt16)(calc_crc(p, 13));
+                            crc = calc_crc(p, 13);
                         }
                         poll_afc[13] = (byte)(crc & 0xff);
                         poll_afc[14] = (byte)(crc >> 8);
-                        SendBytesToBluetooth(poll_afc);
+                        SendBytesToModem(poll_afc);
                     }
                     else
-                        SendBytesToBluetooth(poll_ebyte);
+                        SendBytesToModem(poll_ebyte);
                 }
 
                 _packetQueue.Enqueue(packetEvent);
@@ -562,13 +557,13 @@ namespace DaltaNor
                 unsafe
                 {
                     fixed (byte* p = poll_ack)
-                        crc = (UInt16)(calc_crc(p, 4));
+                        crc = calc_crc(p, 4);
                 }
 
                 poll_ack[4] = (byte)(crc & 0xff);
                 poll_ack[5] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(poll_ack);
+                SendBytesToModem(poll_ack);
 
                 _packetQueue.Enqueue(packetEvent);
 
@@ -691,7 +686,7 @@ namespace DaltaNor
                     for (int j = 0; j < 5; j++)
                         bytes[j] = poll_ebyte[15 + j];
 
-                    SendBytesToBluetooth(bytes);
+                    SendBytesToModem(bytes);
                 }
                 else
                 {
@@ -708,14 +703,14 @@ namespace DaltaNor
                         unsafe
                         {
                             fixed (byte* p = poll_afc)
-                            crc = (UInt16)(calc_crc(p, 13));
+                            crc = calc_crc(p, 13);
                         }
                         poll_afc[13] = (byte)(crc & 0xff);
                         poll_afc[14] = (byte)(crc >> 8);
-                        SendBytesToBluetooth(poll_afc);
+                        SendBytesToModem(poll_afc);
                     }
                     else
-                        SendBytesToBluetooth(poll_ebyte);
+                        SendBytesToModem(poll_ebyte);
                 }
 
                 _packetQueue.Enqueue(packetEvent);
@@ -748,13 +743,13 @@ namespace DaltaNor
                 unsafe
                 {
                     fixed (byte* p = poll_ack)
-                        crc = (UInt16)(calc_crc(p, 4));
+                        crc = calc_crc(p, 4);
                 }
 
                 poll_ack[4] = (byte)(crc & 0xff);
                 poll_ack[5] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(poll_ack);
+                SendBytesToModem(poll_ack);
 
                 _packetQueue.Enqueue(packetEvent);
 
@@ -824,7 +819,7 @@ namespace DaltaNor
 
    
 
-        public void ReceiveBytesFromBluetooth(byte[] bytes)
+        public void ReceiveBytesFromModem(byte[] bytes)
         {
             lock (_receiveLock)
             {
@@ -1098,12 +1093,12 @@ namespace DaltaNor
                 unsafe
                 {
                     fixed (byte* p = poll_case0)
-                        crc = (UInt16)(calc_crc(p, 4));
+                        crc = calc_crc(p, 4);
                 }
                 poll_case0[4] = (byte)(crc & 0xff);
                 poll_case0[5] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(poll_case0);
+                SendBytesToModem(poll_case0);
 
                 var packetEvent = new PacketEvent();
                 _packetQueue.Enqueue(packetEvent);
@@ -1134,13 +1129,13 @@ namespace DaltaNor
                 unsafe
                 {
                     fixed (byte* p = poll_case0F)
-                        crc = (UInt16)(calc_crc(p, 4));
+                        crc = calc_crc(p, 4);
                 }
 
                 poll_case0F[4] = (byte)(crc & 0xff);
                 poll_case0F[5] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(poll_case0F);
+                SendBytesToModem(poll_case0F);
 
                 var packetEvent = new PacketEvent();
                 _packetQueue.Enqueue(packetEvent);
@@ -1166,12 +1161,12 @@ namespace DaltaNor
                 unsafe
                 {
                     fixed (byte* p = poll_case0D)
-                        crc = (UInt16)(calc_crc(p, 4));
+                        crc = calc_crc(p, 4);
                 }
                 poll_case0D[4] = (byte)(crc & 0xff);
                 poll_case0D[5] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(poll_case0D);
+                SendBytesToModem(poll_case0D);
 
                 var packetEvent = new PacketEvent();
                 _packetQueue.Enqueue(packetEvent);
@@ -1229,11 +1224,11 @@ namespace DaltaNor
                     mybytes[i + 9] = bytes[i];
                 }
                 fixed (byte* p = mybytes)
-                    crc = (UInt16)(calc_crc(p, (uint)(mybytes.Length - 2)));
+                    crc = calc_crc(p, (uint)(mybytes.Length - 2));
                 mybytes[mybytes.Length - 2] = (byte)(crc & 0xff);
                 mybytes[mybytes.Length - 1] = (byte)(crc >> 8);
 
-                SendBytesToBluetooth(mybytes);
+                SendBytesToModem(mybytes);
 
                 PacketEvent packetEvent1 = new PacketEvent();
 
@@ -1268,11 +1263,11 @@ namespace DaltaNor
                     UInt16 crc1;
 
                     fixed (byte* p = poll_ack)
-                        crc1 = (UInt16)(calc_crc(p, 4));
+                        crc1 = calc_crc(p, 4);
                     poll_ack[4] = (byte)(crc1 & 0xff);
                     poll_ack[5] = (byte)(crc1 >> 8);
 
-                    SendBytesToBluetooth(poll_ack);
+                    SendBytesToModem(poll_ack);
 
                     _packetQueue.Clear();
                     _packetQueue.Enqueue(packetEvent1);
@@ -1362,7 +1357,7 @@ namespace DaltaNor
             }
             else
             {
-                SendBytesToBluetooth(bytes);
+                SendBytesToModem(bytes);
 
                 var packetEvent = new PacketEvent();
 
@@ -1390,7 +1385,7 @@ namespace DaltaNor
         }
 
 
-        private void SendBytesToBluetooth(byte[] bytes)
+        private void SendBytesToModem(byte[] bytes)
         {
             MessagingCenter.Send<Hart>(this, "NetworkActivity");
             // What was received before this request is no part of its reply.
@@ -1402,7 +1397,7 @@ namespace DaltaNor
             {
                 byte[] bytes1 = new byte[bytes.Length + 20];
                 bytes1[0] = 130;                                        // Short Dlmpdu
-                bytes1[1] = (byte)(128 | (nManID & 0x3F)); ;                             // Expanded Device Type, Phys Addr, Addr Len 5, Master
+                bytes1[1] = (byte)(128 | (nManID & 0x3F));                               // Expanded Device Type, Phys Addr, Addr Len 5, Master
                 bytes1[2] = nDeviceType;                                  // Device Type
                 bytes1[3] = nDeviceID_1;                                  // Device ID
                 bytes1[4] = nDeviceID_2;                                  // Device ID
@@ -1416,7 +1411,7 @@ namespace DaltaNor
                 bytes1[9] = nInstIOChannel;
                 bytes1[10] = 5;                                     // Dest Data Link Layer Address: Card, Channel
                 bytes1[11] = 130;                          // Source DLL Addr : Expanded Device,Primary Device ,Phys Addr, Addr len5, Slave
-                bytes1[12] = (byte)(nInstManID & 0x3F);         ;                    // Expanded Device Type
+                bytes1[12] = (byte)(nInstManID & 0x3F);                              // Expanded Device Type
                 bytes1[13] = nInstDeviceType;                     // Device Type
                 bytes1[14] = nInstDeviceID_1;                     // device ID
                 bytes1[15] = nInstDeviceID_2;                     // device ID
@@ -1497,29 +1492,28 @@ namespace DaltaNor
 
         private unsafe UInt16 calc_crc(byte* crc_str_ptr, uint nr_bytes)
         {
-            UInt16 frame_crc = 0x00, flag;
+            UInt16 frame_crc = 0x00;
 
             while (nr_bytes-- > 0)
             {
-                byte string_ = *crc_str_ptr++;
+                byte dataByte = *crc_str_ptr++;
                 for (UInt16 i = 0; i < 8; i++)
                 {
-                    if (((string_ ^ frame_crc) & 0x0001) == 0x0001)
+                    if (((dataByte ^ frame_crc) & 0x0001) == 0x0001)
                     {
-                        string_ >>= 1;
+                        dataByte >>= 1;
                         frame_crc >>= 1;
                         frame_crc ^= 0x8408;
                     }
                     else
                     {
-                        string_ >>= 1;
+                        dataByte >>= 1;
                         frame_crc >>= 1;
                     }
                 }
 
             }
-            flag = (UInt16)(~frame_crc);
-            return flag;
+            return (UInt16)(~frame_crc);
         }
     }
 }

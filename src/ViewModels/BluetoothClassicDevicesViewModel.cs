@@ -169,10 +169,9 @@ namespace DaltaNor.ViewModels
             if (DisconnectEnabled)
             {
                 Disconnect();
-                string ModemSelect = string.Empty;
                 // The default is cleared before SelectedDevice is set to null, so the setter finds
                 // no stored address and marks every device disconnected.
-                Settings.Current.Set<string>("DefaultModem", ModemSelect);
+                Settings.Current.Set<string>("DefaultModem", string.Empty);
                 App.Bluetooth.Service.Disconnect();
                 SelectedDevice = null;
                 RaisePropertyChanged(() => SelectedDevice);
@@ -196,8 +195,7 @@ namespace DaltaNor.ViewModels
                     // The default modem is stored as "Name|Address", and the SelectedDevice setter
                     // reads it back by splitting on '|' and taking the second part. For example,
                     // "mobiLink1234|00:11:22:33:44:55" yields the address "00:11:22:33:44:55".
-                    string ModemSelect = device.Name + '|' + device.Address;
-                    Settings.Current.Set<string>("DefaultModem", ModemSelect);
+                    Settings.Current.Set<string>("DefaultModem", device.Name + '|' + device.Address);
                     if (device.Name != null && device.Name.Contains("mobiLink"))
                     {
                         Settings.Current.Set<bool>("ismobiLink", true);
@@ -205,8 +203,7 @@ namespace DaltaNor.ViewModels
                         // The serial is whatever follows the first eight characters of the name,
                         // which is the length of "mobiLink". For example, "mobiLink1234" is stored
                         // as "SN: 1234".
-                        ModemSelect = "SN: " + device.Name.Substring(8);
-                        Settings.Current.Set<string>("SNModem", ModemSelect);
+                        Settings.Current.Set<string>("SNModem", "SN: " + device.Name.Substring(8));
 
                     }
                     else

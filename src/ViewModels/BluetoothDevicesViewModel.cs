@@ -164,11 +164,6 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged(() => Devices);
             RaisePropertyChanged(() => SelectedDevice);
 
-            // i is read from "ModemType" but is not used afterwards in this method.
-            int i = 0;
-            if(Acr.Settings.Settings.Current.Contains("ModemType"))
-                i = Acr.Settings.Settings.Current.Get<byte>("ModemType", (byte)0);
-
             UpdateButtons();
 
             string strDefaultModem = Acr.Settings.Settings.Current.Get<string>("DefaultModem", null);
@@ -222,8 +217,7 @@ namespace DaltaNor.ViewModels
             // Moving the first item to the end and removing its earlier copy gives the list a
             // collection change, so bound views redraw the updated text. On an empty list
             // Devices[0] throws.
-            IBTDevice bd = Devices[0];
-            Devices.Add(bd);
+            Devices.Add(Devices[0]);
             Devices.Remove(Devices[0]);
 
             RaisePropertyChanged(() => Devices);
@@ -242,8 +236,7 @@ namespace DaltaNor.ViewModels
             }
             // This uses the same move of the first item to the end as BatteryLevelReceived to
             // refresh the list; it also throws when Devices is empty.
-            IBTDevice bd = Devices[0];
-            Devices.Add(bd);
+            Devices.Add(Devices[0]);
             Devices.Remove(Devices[0]);
             RaisePropertyChanged(() => Devices);
         }
@@ -369,8 +362,7 @@ namespace DaltaNor.ViewModels
                 App.Hart.bmobiLink = true;
                 // This assumes the serial number starts at character 8 of the device name; a
                 // shorter name throws ArgumentOutOfRangeException.
-                string strSN = "SN: " + device.Name.Substring(8);
-                Acr.Settings.Settings.Current.Set<string>("SNModem", strSN);
+                Acr.Settings.Settings.Current.Set<string>("SNModem", "SN: " + device.Name.Substring(8));
             }
             else
             {
@@ -390,8 +382,7 @@ namespace DaltaNor.ViewModels
 
             }
                 
-            bool result = await Task.Run(() => App.Bluetooth.Service.Connect(device));
-            if (result)
+            if (await Task.Run(() => App.Bluetooth.Service.Connect(device)))
             {
                 // Saved as "Name|Address"; the SelectedDevice setter splits on '|' to read the
                 // address back.

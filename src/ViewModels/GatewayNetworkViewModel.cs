@@ -30,12 +30,12 @@ namespace DaltaNor.ViewModels
             // The network list is cleared before filling, so it holds only the result of this
             // connection attempt. It stays empty if there is no connection.
             App.Hart._strGatewayNetwork.Clear();
-            INativeServices devicedec = DependencyService.Get<INativeServices>();
+            INativeServices nativeServices = DependencyService.Get<INativeServices>();
             // FillNetwork is only attempted when the device reports a connection. Otherwise the
             // page shows the network error path and hides Back.
-            if (devicedec.GetIsConnected())
+            if (nativeServices.GetIsConnected())
             {
-                ShowNetwork(devicedec.FillNetwork());
+                ShowNetwork(nativeServices.FillNetwork());
             }
             else
             {
@@ -159,9 +159,8 @@ namespace DaltaNor.ViewModels
             int j = 0;
             bool bMaster;
             bool bCont=true;
-            string m1;
-            string m2;
-            Hart.NetworkPair kt;
+            string runMaster;
+            Hart.NetworkPair entry;
             if (_currentManuf == "")
             {
                 // At top level, one master is added per run of consecutive entries with the same
@@ -169,20 +168,19 @@ namespace DaltaNor.ViewModels
                 // list already being ordered by master.
                 while(bCont)
                 {               
-                    kt = App.Hart._strGatewayNetwork[j];
+                    entry = App.Hart._strGatewayNetwork[j];
                     // Top-level entries carry the master in both fields, so IsManuf is true for
                     // them.
-                    _items.Add(new DirFile(kt.strMaster, kt.strMaster));
+                    _items.Add(new DirFile(entry.strMaster, entry.strMaster));
 
-                    m2 = kt.strMaster;
+                    runMaster = entry.strMaster;
                     bMaster = false;
                     while(bMaster==false)
                     {
                         if (j < (i - 1))
                         {
-                            kt = App.Hart._strGatewayNetwork[j+1];
-                            m1 = kt.strMaster;
-                            if (m2 != m1)
+                            entry = App.Hart._strGatewayNetwork[j+1];
+                            if (runMaster != entry.strMaster)
                             {
                                 bMaster = true;
                             }
@@ -198,18 +196,14 @@ namespace DaltaNor.ViewModels
             }
             else
             {
-                string m11, m22;
                 while (bCont)
                 {
-                    kt = App.Hart._strGatewayNetwork[j];
-                    m2 = kt.strMaster;
-                    if (m2 == _currentManuf)
+                    entry = App.Hart._strGatewayNetwork[j];
+                    if (entry.strMaster == _currentManuf)
                     {
-                        m11 = kt.strDevice;
-                        m22 = m11;
                         // Device entries get an empty manufacturer, which makes IsManuf false and
                         // routes a tap to device selection.
-                        _items.Add(new DirFile("", m22));
+                        _items.Add(new DirFile("", entry.strDevice));
                     }
                     if (j < (i - 1)) j++;
                     else bCont = false;
@@ -220,8 +214,8 @@ namespace DaltaNor.ViewModels
             {
                 // At top level the path label shows the master of the first entry, and Back is
                 // hidden because there is nothing above this level.
-                kt = App.Hart._strGatewayNetwork[0];
-                CurrentPath = kt.strMaster;
+                entry = App.Hart._strGatewayNetwork[0];
+                CurrentPath = entry.strMaster;
                 BackVisible = false;
 
                 // Sorting copies into a list and re-adds the items, because ObservableCollection
@@ -283,10 +277,10 @@ namespace DaltaNor.ViewModels
         {
             App.Hart._strGatewayNetwork.Clear();
 
-            INativeServices devicedec = DependencyService.Get<INativeServices>();
-            if (devicedec.GetIsConnected())
+            INativeServices nativeServices = DependencyService.Get<INativeServices>();
+            if (nativeServices.GetIsConnected())
             {
-                ShowNetwork(devicedec.FillNetwork());
+                ShowNetwork(nativeServices.FillNetwork());
             }
             else
             {

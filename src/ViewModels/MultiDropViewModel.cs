@@ -381,7 +381,7 @@ namespace DaltaNor.ViewModels
                 iCur = (UInt64)(bTemp[2] * 256 * 256 + bTemp[1] * 256 + bTemp[0]);
                 for (j = 3; j != 255; j--)
                 {
-                    bTemp[j] = (byte)((byte)iCur & 0x3F);
+                    bTemp[j] = (byte)(iCur & 0x3F);
                     if ((bTemp[j] & 0x20) == 0x20)
                         bTemp[j] &= 0xBF;
                     else

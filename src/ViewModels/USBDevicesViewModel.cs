@@ -170,9 +170,7 @@ namespace DaltaNor.ViewModels
             await Task.Delay(500);
             // Connect runs on a worker thread so the UI keeps showing the loading dialog while it
             // blocks.
-            var success = await Task.Run(() =>  App.USBPort.Service.Connect() );
-
-            if (success)
+            if (await Task.Run(() => App.USBPort.Service.Connect()))
             {
 
                 var tag = App.USBPort.TAG;
