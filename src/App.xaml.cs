@@ -237,7 +237,7 @@ namespace DaltaNor
         /// </summary>
         private static void ETBytesReceived(byte[] bytes)
         {
-            App.Hart.ReceiveBytesFromBluetooth(bytes);
+            App.Hart.ReceiveBytesFromModem(bytes);
         }
     }
 
@@ -280,7 +280,7 @@ namespace DaltaNor
 
 		private static void USBBytesReceived(byte[] bytes)
 		{
-			App.Hart.ReceiveBytesFromBluetooth(bytes);
+			App.Hart.ReceiveBytesFromModem(bytes);
 		}
 	}
 
@@ -296,11 +296,11 @@ namespace DaltaNor
         {
         
             _service = DependencyService.Get<IBluetoothService>();
-            // The value 1 sets IsBle. Any other value, including the default 0 when the setting is
+            // BLE sets IsBle. Any other value, including the default Bluetooth when the setting is
             // unset, clears it.
-            byte iType = Acr.Settings.Settings.Current.Get<byte>("ModemType", 0);
+            byte iType = Acr.Settings.Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
 
-            if (iType == 1)
+            if (iType == (byte)ModemTypes.BLE)
                 _service.IsBle = true;
             else
                 _service.IsBle = false;
@@ -334,7 +334,7 @@ namespace DaltaNor
 
         private static void BTBytesReceived(byte[] bytes)
         {
-            App.Hart.ReceiveBytesFromBluetooth(bytes);
+            App.Hart.ReceiveBytesFromModem(bytes);
         }
 
         private void SNDataReceived(string strSN)

@@ -62,7 +62,7 @@ namespace DaltaNor.ViewModels
 
         readonly string[] _languages = { "System Language", "English", "German", "French", "Italian", "Japanese", "Spanish", "Portuguese", "Russian", "Chinese", "Korean" };
         readonly string[] _modemTypes = { "Bluetooth", "Bluetooth LE", "TCP/IP", "USB" };
-        readonly byte _hartipModem = 2;
+        readonly byte _hartipModem = (byte)ModemTypes.TCPIP;
 
 		#endregion
 
@@ -159,10 +159,7 @@ namespace DaltaNor.ViewModels
 
                 // The value must be the polling address label, a space and a number. Any other
                 // text makes Convert.ToByte throw.
-                string temp = value.Replace(TextResource.SettingsPage_PollingAddressID+ " ", "");
-                byte polladdr = Convert.ToByte(temp);
-
-                _pollAddress = polladdr;
+                _pollAddress = Convert.ToByte(value.Replace(TextResource.SettingsPage_PollingAddressID + " ", ""));
 
                 // Address 63 is stored as 16 so that _pollAddress stays a valid index into
                 // Addresses, which has 17 entries (0 to 15, then 63).
@@ -428,9 +425,9 @@ namespace DaltaNor.ViewModels
             _mac = string.Empty;
 
 			if (Settings.Current.Contains("ModemType"))
-				_modemType = Settings.Current.Get<byte>("ModemType", 0);
+				_modemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
 			else
-				_modemType = 0;
+				_modemType = (byte)ModemTypes.Bluetooth;
 
 			if (Settings.Current.Contains("DefaultModem"))
 			{
@@ -449,12 +446,11 @@ namespace DaltaNor.ViewModels
                     else
                     {
                         _modem = list[0];
-                        // For Bluetooth LE (type 1), a stored SNModem value takes the place of the
-                        // MAC half of the pair.
-                        if (Settings.Current.Contains ("SNModem") && _modemType == 1)
+                        // For Bluetooth LE, a stored SNModem value takes the place of the MAC half of
+                        // the pair.
+                        if (Settings.Current.Contains ("SNModem") && _modemType == (byte)ModemTypes.BLE)
                         {
-                            string SN = Settings.Current.Get<string>("SNModem", null);
-                            _mac = SN;
+                            _mac = Settings.Current.Get<string>("SNModem", null);
                         }
                         else
                             _mac = list[1];
@@ -505,7 +501,7 @@ namespace DaltaNor.ViewModels
 			// This clamps a stored modem type that is out of range back to Bluetooth, so
 			// SelectedModemType never indexes past the end of _modemTypes.
 			if (_modemType >= _modemTypes.Length)
-				_modemType = 0;
+				_modemType = (byte)ModemTypes.Bluetooth;
 
 			// The IP setup entry is enabled only when the HART-IP (TCP/IP) modem type is selected.
 			if (_modemType == _hartipModem)
@@ -582,9 +578,9 @@ namespace DaltaNor.ViewModels
 			}
 			byte type;
 			if (Settings.Current.Contains("ModemType"))
-				type = Settings.Current.Get<byte>("ModemType", 0);
+				type = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
 			else
-				type = 0;
+				type = (byte)ModemTypes.Bluetooth;
 
 			// This compares the choice with the stored type before the new type is written below.
 			// That order decides whether the connections are reset further down. A type that IP
@@ -598,7 +594,7 @@ namespace DaltaNor.ViewModels
             // Switching to Bluetooth LE on a device without BLE support brings back the stored
             // type and returns early. Everything saved above this point stays saved, but modem
             // type, HART-IP and the connection reset are skipped.
-            if ((_modemChanged == true) && (_modemType == 1)) //BLE modem selected
+            if ((_modemChanged == true) && (_modemType == (byte)ModemTypes.BLE))
 			{
                 App.Bluetooth.Service.IsBle = true;
                 if (App.Bluetooth.Service.IsBleSupported == false)
@@ -621,8 +617,8 @@ namespace DaltaNor.ViewModels
 			else
 			{
 				Settings.Current.Set("HARTIPEnabled", false);
-				// Type 3 is USB. Choosing it clears the ismobiLink flag.
-				if (_modemType == 3)
+				// Choosing USB clears the ismobiLink flag.
+				if (_modemType == (byte)ModemTypes.USB)
 					Settings.Current.Set("ismobiLink", false);
             }
 
@@ -690,8 +686,8 @@ namespace DaltaNor.ViewModels
 					else
 						App.Hart.bTCPIP = false;
 
-					byte modemType = Settings.Current.Get<byte> ("ModemType", 0);
-					if (modemType == 1)
+					byte modemType = Settings.Current.Get<byte> ("ModemType", (byte)ModemTypes.Bluetooth);
+					if (modemType == (byte)ModemTypes.BLE)
 						App.Bluetooth.Service.IsBle = true;
 					else
 						App.Bluetooth.Service.IsBle = false;
@@ -734,10 +730,9 @@ namespace DaltaNor.ViewModels
 			_mac = string.Empty;
 
 			// Set saved values
-			string emptyName = (string.Empty);
 			// Storing an empty string, not removing the key, still counts as "no modem" on load
 			// because it has no '|'.
-			Settings.Current.Set ("DefaultModem", emptyName);
+			Settings.Current.Set ("DefaultModem", string.Empty);
 
 			// Refresh
 			RaisePropertyChanged (() => this.Modem);
@@ -827,7 +822,7 @@ namespace DaltaNor.ViewModels
 			if (_ipVisible)
 			{
 				byte type;
-				type = Settings.Current.Get<byte>("ModemType", 0);
+				type = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
 				// IP setup saves the pending modem type at once, because the IP setup page works
 				// with the stored HART-IP setting, not this page's unsaved state.
 				if (type != _modemType)

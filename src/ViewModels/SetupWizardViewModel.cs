@@ -24,7 +24,7 @@ namespace DaltaNor.ViewModels
         public static SetupWizardViewModel Instance;
 
         /// <summary>
-        /// Modem link code: 0 Bluetooth, 1 Bluetooth LE, 2 TCP/IP, 3 USB. Stored as "ModemType" by
+        /// Modem link code, a ModemTypes value. Stored as "ModemType" by
         /// Continue and used there to pick the next page.
         /// </summary>
         private byte _modemType;
@@ -45,7 +45,7 @@ namespace DaltaNor.ViewModels
         {
             // Only the most recently constructed wizard view model is reachable through Instance.
             Instance = this;
-            _modemType = 0;
+            _modemType = (byte)ModemTypes.Bluetooth;
 
             ContinueCommand = new Command(Continue);
         }
@@ -59,13 +59,13 @@ namespace DaltaNor.ViewModels
         {
             // The four Checked properties share _modemType, so exactly one of them reads true at a
             // time.
-            get { return _modemType == 0; }
+            get { return _modemType == (byte)ModemTypes.Bluetooth; }
             set
             {
                 // Setting false leaves _modemType unchanged; only a true value moves the
                 // selection. The other three properties are raised so their bindings re-read the
                 // shared field.
-                if (value) _modemType = 0;
+                if (value) _modemType = (byte)ModemTypes.Bluetooth;
 
                 // Update bindings, no broadcast
                 RaisePropertyChanged(() => BluetoothLEChecked);
@@ -76,10 +76,10 @@ namespace DaltaNor.ViewModels
 
         public bool BluetoothLEChecked
         {
-            get { return _modemType == 1; }
+            get { return _modemType == (byte)ModemTypes.BLE; }
             set
             {
-                if (value) _modemType = 1;
+                if (value) _modemType = (byte)ModemTypes.BLE;
 
                 // Update bindings, no broadcast
                 RaisePropertyChanged(() => BluetoothChecked);
@@ -90,10 +90,10 @@ namespace DaltaNor.ViewModels
 
         public bool USBChecked
         {
-            get { return _modemType == 3; }
+            get { return _modemType == (byte)ModemTypes.USB; }
             set
             {
-                if (value) _modemType = 3;
+                if (value) _modemType = (byte)ModemTypes.USB;
 
                 // Update bindings, no broadcast
                 RaisePropertyChanged(() => BluetoothChecked);
@@ -104,10 +104,10 @@ namespace DaltaNor.ViewModels
 
         public bool TCPIPChecked
         {
-            get { return _modemType == 2; }
+            get { return _modemType == (byte)ModemTypes.TCPIP; }
             set
             {
-                if (value) _modemType = 2;
+                if (value) _modemType = (byte)ModemTypes.TCPIP;
 
                 // Update bindings, no broadcast
                 RaisePropertyChanged(() => BluetoothChecked);
@@ -155,7 +155,7 @@ namespace DaltaNor.ViewModels
             // when the BLE check fails.
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
 
-            if (_modemType == 1)
+            if (_modemType == (byte)ModemTypes.BLE)
             {
 
                 // IsBle is set before the support check and set back to false if the check fails.
@@ -176,7 +176,7 @@ namespace DaltaNor.ViewModels
             Settings.Current.Set("ModemType", _modemType);
 
             //Check if radio has TCP/IP and reset state of HARTIPEnabled
-            if (_modemType == 2)
+            if (_modemType == (byte)ModemTypes.TCPIP)
             {
                 Settings.Current.Set("HARTIPEnabled", true);
             }
@@ -186,7 +186,7 @@ namespace DaltaNor.ViewModels
                 Settings.Current.Set("HARTIPEnabled", false);
 
                 //if USB mobiLink modem set the state so user does not need to set it manually
-                if(_modemType == 3)
+                if(_modemType == (byte)ModemTypes.USB)
                     Settings.Current.Set("ismobiLink", false);
 
             }
@@ -209,17 +209,17 @@ namespace DaltaNor.ViewModels
             {
                 switch (_modemType)
                 {
-                    case 0: //Bluetooth
-                    case 1: //BTLE
+                    case (byte)ModemTypes.Bluetooth:
+                    case (byte)ModemTypes.BLE:
                         HomePage.Instance.SetDetailPage(HomePage.MenuPages.BluetoothDevices);
                         break;
-                    case 2: //TCP/IP
+                    case (byte)ModemTypes.TCPIP:
                         HomePage.Instance.SetDetailPage(HomePage.MenuPages.IPSetup);
                         break;
-                    case 3://USB mobiLink
+                    case (byte)ModemTypes.USB: //USB mobiLink
                         HomePage.Instance.SetDetailPage(HomePage.MenuPages.DeviceExplorer);
                         break;
-                    // Unreachable through the radio properties, which set only 0 to 3.
+                    // Unreachable through the radio properties, which set only the four ModemTypes.
                     default: //Not Defined
                         break;
 
