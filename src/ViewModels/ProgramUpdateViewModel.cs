@@ -295,7 +295,7 @@ namespace DaltaNor.ViewModels
         private void InstallTask()
         {
             MessagingCenter.Subscribe<DownloadProgressMessage>(this, "DownloadProgressMessage", (message) => {
-                UpdateDownloadProgess(message.Percentage);
+                UpdateDownloadProgress(message.Percentage);
             });
 
             MessagingCenter.Subscribe<DownloadFinishedMessage, bool>(this, "DownloadFinishedMessage", (sender, arg) => {
@@ -426,7 +426,7 @@ namespace DaltaNor.ViewModels
             return true;
         }
 
-        private void UpdateDownloadProgess(double dvalue)
+        private void UpdateDownloadProgress(double dvalue)
         {
             ProgressValue = dvalue;
             RaisePropertyChanged(() => ProgressValue);
