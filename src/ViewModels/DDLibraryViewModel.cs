@@ -72,7 +72,7 @@ namespace DaltaNor.ViewModels
         {
             get
             {
-                return _ddFunctionVisible; ;
+                return _ddFunctionVisible;
             }
         }
         public bool SDCardVisible
@@ -162,8 +162,8 @@ namespace DaltaNor.ViewModels
 
             LibraryInstallCommand = new Xamarin.Forms.Command(LibraryInstall);
 
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-            string extPath = DDPath.ExternalStoragePath;
+            IFileServices fileServices = DependencyService.Get<IFileServices>();
+            string extPath = fileServices.ExternalStoragePath;
             // The initial library location is always internal storage.
             libraryPath = extPath + StringResources.DDLibraryDirectory;
             App.Hart.Service.SetStoragePath(libraryPath);
@@ -186,12 +186,12 @@ namespace DaltaNor.ViewModels
             DDLibraryLocation = libraryPath;
             RaisePropertyChanged(() => DDLibraryLocation);
 
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
+            IFileServices fileServices = DependencyService.Get<IFileServices>();
             
             DDLibraryLocation = libraryPath;
             RaisePropertyChanged(() => DDLibraryLocation);
 
-            string sdCardPath = DDPath.sdCardPath();
+            string sdCardPath = fileServices.sdCardPath();
             if (sdCardPath != "")
             {
                 _sdCardVisible = true;
@@ -388,8 +388,6 @@ namespace DaltaNor.ViewModels
         {
             string revStr = string.Empty;
 
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-            
             string filePath = libraryPath + "/DD Library Rev.dvm";
 
             if(! FileSystem.Current.AppData.FileExists(filePath))
@@ -456,8 +454,8 @@ namespace DaltaNor.ViewModels
             }
             else if (_ddFunctionText == TextResource.DDLibraryPage_DefaultID)
             {
-                IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-                string extPath = DDPath.ExternalStoragePath;
+                IFileServices fileServices = DependencyService.Get<IFileServices>();
+                string extPath = fileServices.ExternalStoragePath;
                 libraryPath = extPath + StringResources.DDLibraryDirectory;
                 Settings.Current.Set("DDLibraryPath", libraryPath);
                 App.Hart.Service.SetStoragePath(libraryPath);
@@ -473,8 +471,8 @@ namespace DaltaNor.ViewModels
         //  Download the DD Library app
         private void DDwMsg()
         {
-            INativeServices nativeServices = DependencyService.Get<INativeServices>() as INativeServices;
-            bool success = nativeServices.DownloadDDLibraryApp();
+            INativeServices nativeServices = DependencyService.Get<INativeServices>();
+            nativeServices.DownloadDDLibraryApp();
         }   
 
         ///////////////////////////////////////////////////////////////////////////////////////////////////
@@ -539,10 +537,9 @@ namespace DaltaNor.ViewModels
         // 
         private void LibChange()
         {
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-            string sdCardPath = DDPath.sdCardPath();
-            string extPath = DDPath.ExternalStoragePath;
-            bool fileExist;
+            IFileServices fileServices = DependencyService.Get<IFileServices>();
+            string sdCardPath = fileServices.sdCardPath();
+            string extPath = fileServices.ExternalStoragePath;
 
 
             // Toggles between the SD-card folder and internal storage by comparing full paths. If
@@ -567,8 +564,7 @@ namespace DaltaNor.ViewModels
             // The move itself is kept even when the revision file is missing at the new location.
             // Only the alert text differs, chosen by which side the path now points at.
             string filePath = libraryPath + "/DD Library Rev.dvm";
-            fileExist = DDPath.FileExist(filePath);
-            if (!fileExist)
+            if (!fileServices.FileExist(filePath))
             {
                 if (sdCardPath + StringResources.DDLibraryDirectory == libraryPath)
                 { 
@@ -697,12 +693,12 @@ namespace DaltaNor.ViewModels
             // These subscriptions feed the background-download path: progress updates the bar, and
             // the finished message calls unZip. unZip removes both subscriptions.
             MessagingCenter.Subscribe<FormsBackgrounding.Messages.DownloadProgressMessage>
-                (this, "DownloadProgressMessage", (message) => UpdateDownloadProgess(message.Percentage));
+                (this, "DownloadProgressMessage", (message) => UpdateDownloadProgress(message.Percentage));
             MessagingCenter.Subscribe<FormsBackgrounding.Messages.DownloadFinishedMessage, bool>
                 (this, "DownloadFinishedMessage", (message, success) => unZip(success));
 
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-            string doclibdir = DDPath.ExternalStoragePath;
+            IFileServices fileServices = DependencyService.Get<IFileServices>();
+            string doclibdir = fileServices.ExternalStoragePath;
             doclibdir += StringResources.DocumentDeviceDirectory; 
 
 
@@ -749,7 +745,6 @@ namespace DaltaNor.ViewModels
 
             var stream1 = nativeServices.OpenWebStream(url, ref length);
 
-            var dirName = doclibdir;
             var zipInputStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(stream1);
             // The length string comes back from OpenWebStream. Convert.ToInt32 throws on a
             // non-numeric value and returns 0 for null. Anything under 1000 bytes is taken as an
@@ -769,7 +764,7 @@ namespace DaltaNor.ViewModels
             }
             else
             {
-                long currentuncompressed = 0;
+                long currentcompressed = 0;
                 var zipEntry = zipInputStream.GetNextEntry();
                 byte[] bData = new byte[4096];
 
@@ -781,7 +776,7 @@ namespace DaltaNor.ViewModels
                     {
                         // The value is computed at the top of each loop, so the last entry's share
                         // is never shown. The bar is hidden once the loop ends.
-                        ProgressValue = (double)currentuncompressed / totalsize;
+                        ProgressValue = (double)currentcompressed / totalsize;
                         RaisePropertyChanged(() => ProgressValue);
 
                         var entryFileName = zipEntry.Name;
@@ -793,7 +788,7 @@ namespace DaltaNor.ViewModels
                             zipEntry = zipInputStream.GetNextEntry();
                             continue;
                         }
-                        var fullZipToPath = System.IO.Path.Combine(dirName, entryFileName);
+                        var fullZipToPath = System.IO.Path.Combine(doclibdir, entryFileName);
 
                         if (zipEntry.IsDirectory)
                         {
@@ -817,7 +812,7 @@ namespace DaltaNor.ViewModels
                         // stream, so the ratio stays at or under about 1. For example, 3 MB of
                         // entries read out of a 12 MB download shows 0.25. Note that it is updated
                         // before the file is copied.
-                        currentuncompressed += zipEntry.CompressedSize;
+                        currentcompressed += zipEntry.CompressedSize;
 
                         // Existing files are kept untouched, except for names containing ".dct" or
                         // ".dvm", which are always rewritten. The revision file "DD Library
@@ -855,15 +850,15 @@ namespace DaltaNor.ViewModels
 
                 ProgressVisible = false;
                 RaisePropertyChanged(() => ProgressVisible);
-                // Despite its name, notFound holds whether the library existed before this install
-                // began, and it is read before DDVersion refreshes the flag. Only a first install
+                // wasFound holds whether the library existed before this install began, and it is
+                // read before DDVersion refreshes the flag. Only a first install
                 // (nothing there before) shows the completion alert and moves on to the setup
                 // wizard.
-                bool notFound = _ddLibraryFound;
+                bool wasFound = _ddLibraryFound;
                 RaisePropertyChanged(() => DDVersion);
                 nativeServices.DisableIdleTimer(false);
 
-                if (!notFound)
+                if (!wasFound)
                 {
                     UserDialogs.Instance.Alert(TextResource.DDLibraryPage_InstallCompleteMsgID);
                     Device.BeginInvokeOnMainThread(() => HomePage.Instance.SetDetailPage(HomePage.MenuPages.SetupWizard));
@@ -895,7 +890,7 @@ namespace DaltaNor.ViewModels
             return true;
         }
 
-        private void UpdateDownloadProgess(double dvalue)
+        private void UpdateDownloadProgress(double dvalue)
         {
             ProgressValue = dvalue;
 
@@ -904,17 +899,17 @@ namespace DaltaNor.ViewModels
 
         ///////////////////////////////////////////////////////////////////////////////////////////////////
         //
-        private void unZip(bool flag)
+        private void unZip(bool success)
         {
             ///////////
             // Cleanup
             MessagingCenter.Unsubscribe<FormsBackgrounding.Messages.DownloadFinishedMessage>(this, "DownloadFinishedMessage");
             MessagingCenter.Unsubscribe<FormsBackgrounding.Messages.DownloadProgressMessage>(this, "DownloadProgressMessage");
 
-            IFileServices DDPath = DependencyService.Get<IFileServices>() as IFileServices;
-            INativeServices nativeServices = DependencyService.Get<INativeServices>() as INativeServices;
+            IFileServices fileServices = DependencyService.Get<IFileServices>();
+            INativeServices nativeServices = DependencyService.Get<INativeServices>();
 
-            string doclibdir = DDPath.ExternalStoragePath;
+            string doclibdir = fileServices.ExternalStoragePath;
             // This unpacks into a different folder from InstallTask, which uses
             // DocumentDeviceDirectory.
             doclibdir += "/ZenroTra/";
@@ -932,14 +927,14 @@ namespace DaltaNor.ViewModels
 
             // A failed download only shows an alert. Processing continues, and the missing-zip
             // check below decides whether anything gets unpacked.
-            if (!flag)
+            if (!success)
             {
                 nativeServices.DisableIdleTimer(false);
                 UserDialogs.Instance.Alert("Error downloading DD Library.  Try again");
             }
 
             // Zip file
-            IFile f2 = FileSystem.Current.Public.GetFile(DDPath.ExternalStoragePath + "/DDLibrary.zip");
+            IFile f2 = FileSystem.Current.Public.GetFile(fileServices.ExternalStoragePath + "/DDLibrary.zip");
 
             if (f2.Exists == false)
             {
@@ -955,13 +950,12 @@ namespace DaltaNor.ViewModels
 
             var stream1 = f2.OpenRead();
 
-            var dirName = doclibdir;
             var zipInputStream = new ICSharpCode.SharpZipLib.Zip.ZipInputStream(stream1);
 
             // Progress here is measured against the length of the zip file on disk, using the same
             // compressed-size sum as InstallTask.
             long totalsize = stream1.Length;
-            long currentuncompressed = 0;
+            long currentcompressed = 0;
 
             var zipEntry = zipInputStream.GetNextEntry();
 
@@ -973,7 +967,7 @@ namespace DaltaNor.ViewModels
             {
                 while (zipEntry != null)
                 {
-                    ProgressValue = (double)currentuncompressed / totalsize;
+                    ProgressValue = (double)currentcompressed / totalsize;
                     RaisePropertyChanged(() => ProgressValue);
 
                     var entryFileName = zipEntry.Name;
@@ -982,7 +976,7 @@ namespace DaltaNor.ViewModels
                         zipEntry = zipInputStream.GetNextEntry();
                         continue;
                     }
-                    var fullZipToPath = System.IO.Path.Combine(dirName, entryFileName);
+                    var fullZipToPath = System.IO.Path.Combine(doclibdir, entryFileName);
 
                     if (zipEntry.IsDirectory)
                     {
@@ -1002,7 +996,7 @@ namespace DaltaNor.ViewModels
                     }
 
                     IFile f = FileSystem.Current.GetFile(fullZipToPath);
-                    currentuncompressed += zipEntry.CompressedSize;
+                    currentcompressed += zipEntry.CompressedSize;
 
                     // Unlike InstallTask, every file is overwritten, whether or not it already
                     // exists.
@@ -1041,12 +1035,12 @@ namespace DaltaNor.ViewModels
             // As in InstallTask, this records whether a library was present before unpacking,
             // because raising DDVersion re-runs GetDDLibraryRev and overwrites _ddLibraryFound.
             // Only a first install goes on to the Bluetooth device page.
-            bool notFound = _ddLibraryFound;
+            bool wasFound = _ddLibraryFound;
             RaisePropertyChanged(() => DDVersion);
             nativeServices.DisableIdleTimer(false);
 
             // Notify the user that the update completed
-            if (!notFound)
+            if (!wasFound)
             {
                 UserDialogs.Instance.Alert(TextResource.DDLibraryPage_InstallCompleteMsgID);
                 Device.BeginInvokeOnMainThread(() => HomePage.Instance.SetDetailPage(HomePage.MenuPages.BluetoothDevices));
