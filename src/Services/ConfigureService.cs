@@ -172,10 +172,7 @@ namespace DaltaNor.Services
             // Resave first line
             if (str == "L>Variable,V>Value,U>Units")
                 str = TextResource.ConfigHeader_ColumnID;
-            string str2 = str.Replace ("L>", "");
-            string str3 = str2.Replace (",V>", ",");
-            string str4 = str3.Replace (",U>", ",");
-            dbFileStream.WriteLine (str4);
+            dbFileStream.WriteLine (str.Replace ("L>", "").Replace (",V>", ",").Replace (",U>", ","));
             dbFileStream.Flush();
             dbFileStreamPdf.WriteLine (str);
             dbFileStreamPdf.Flush();
@@ -185,9 +182,7 @@ namespace DaltaNor.Services
         // Some configuration values in DC file
         public static void ConfigWriteData(string str)
         {
-            string str2 = str.Replace ("L>", "");
-            string str3 = str2.Replace (",V>", ",");
-            dbFileStreamDC.WriteLine (str3);
+            dbFileStreamDC.WriteLine (str.Replace ("L>", "").Replace (",V>", ","));
             dbFileStreamDC.Flush();
         }
 
@@ -340,7 +335,7 @@ namespace DaltaNor.Services
             if (copyLocal != 0 || !cloudLicense) {
                 _currentDir = FileSystem.Current.GetDirectory(FilePath + databasePath);
                 if (!_currentDir.Exists)  _currentDir.Create();
-                bool converttojson = false;
+                bool commaSeparated = false;
                 StreamWriter dbFile;
                 IFile file = FileSystem.Current.GetFile(FilePath + databasePath + "ConfigurationData.txt");
                 if (file.Exists) {
@@ -350,7 +345,7 @@ namespace DaltaNor.Services
                         // A first character other than "{" marks an older comma-separated index,
                         // so new records stay in that format rather than mixing JSON into it.
                         if (txt.Substring (0, 1) != "{")
-                            converttojson = true;
+                            commaSeparated = true;
                     }
                     sr.Dispose();
                     // No BOM...
@@ -366,7 +361,7 @@ namespace DaltaNor.Services
                 // Comma-separated form of the same record, used only for an index already in that
                 // format; a comma inside notes or the long tag is not escaped.
                 str = _tag + "," + _model + "," + _date + "," + _longTag + "," + _fileName + "," + _notes;
-                if (converttojson)
+                if (commaSeparated)
                     dbFile.WriteLine (str);
                 else {
                     string convJson = JsonConvert.SerializeObject (configData);
@@ -514,8 +509,8 @@ namespace DaltaNor.Services
 				footer = Settings.Current.Get<string>("Footer");
             // Get SD card file location
 			string fileNamePdf = string.Empty;
-			IFileServices native = DependencyService.Get<IFileServices>();
-			FilePath = native.ExternalStoragePath;
+			IFileServices fileService = DependencyService.Get<IFileServices>();
+			FilePath = fileService.ExternalStoragePath;
 			if (Settings.Current.Contains ("FileLocation"))
                 fileNamePdf = FilePath + Settings.Current.Get<string> ("FileLocation");
 
@@ -538,7 +533,7 @@ namespace DaltaNor.Services
             var reader = new StreamReader(FileSystem.Current.AppData.GetFile(fileNamePdf + "pdfinput.txt").OpenRead());
             // Create the document, add a page and content
             PdfFixedDocument document = new PdfFixedDocument();
-            PdfPage page1 = document.Pages.Add();
+            PdfPage pdfPage = document.Pages.Add();
 
             // set defaults.. reset based on language
             PdfStandardFont font1 = new PdfStandardFont(PdfStandardFontFace.Helvetica, 12);
@@ -587,9 +582,9 @@ namespace DaltaNor.Services
                 dataFont = pdfTrueTypeFontLite;
                 break;
             case (byte)LanguageType.S_Chinese:
-                Stream robotoStreamLite2 = GetEmbeddedResourceStream ("NotoSansCJKtc-Regular.ttf");
-                PdfUnicodeTrueTypeFont pdfTrueTypeFontLite2 = new PdfUnicodeTrueTypeFont (robotoStreamLite2, 12.0, true);
-                dataFont = pdfTrueTypeFontLite2;
+                Stream notoStream = GetEmbeddedResourceStream ("NotoSansCJKtc-Regular.ttf");
+                PdfUnicodeTrueTypeFont pdfTrueTypeFontNoto = new PdfUnicodeTrueTypeFont (notoStream, 12.0, true);
+                dataFont = pdfTrueTypeFontNoto;
                 break;
             default:
                 dataFont = font1;
@@ -619,13 +614,13 @@ namespace DaltaNor.Services
                         dataFont = pdfTrueTypeFontLite;   // Russian font
                     break;
                 case "zh": // Font for translations of various languages and data
-                    Stream robotoStreamLite2 = GetEmbeddedResourceStream ("NotoSansCJKtc-Regular.ttf");
-                    PdfUnicodeTrueTypeFont pdfTrueTypeFontLite2 = new PdfUnicodeTrueTypeFont (robotoStreamLite2, 12.0, true);
-                    boldfont = pdfTrueTypeFontLite2;
-                    bodyfont = pdfTrueTypeFontLite2;
-                    footerfont = pdfTrueTypeFontLite2;
+                    Stream notoStream = GetEmbeddedResourceStream ("NotoSansCJKtc-Regular.ttf");
+                    PdfUnicodeTrueTypeFont pdfTrueTypeFontNoto = new PdfUnicodeTrueTypeFont (notoStream, 12.0, true);
+                    boldfont = pdfTrueTypeFontNoto;
+                    bodyfont = pdfTrueTypeFontNoto;
+                    footerfont = pdfTrueTypeFontNoto;
                     if (lang == (byte)LanguageType.FromDevice)
-                        dataFont = pdfTrueTypeFontLite2;
+                        dataFont = pdfTrueTypeFontNoto;
                     break;
                 default:
                     // Defaults
@@ -636,7 +631,7 @@ namespace DaltaNor.Services
                 }
 
             appearanceOptions.Font = footerfont;
-            page1.Graphics.DrawString(header, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(header, appearanceOptions, layoutOptions);
 
             appearanceOptions.Font = boldfont;
 
@@ -645,68 +640,68 @@ namespace DaltaNor.Services
 
             string titleLine = reader.ReadLine();
 
-            page1.Graphics.DrawString(titleLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(titleLine, appearanceOptions, layoutOptions);
             layoutOptions.HorizontalAlign = PdfStringHorizontalAlign.Left;
 
             // The title rule sits at y=65. The header lines start at 78 and step 13, so the 10th
             // header line lands at 195.
-            page1.Graphics.DrawLine (pen, 25, 65, 590, 65);
+            pdfPage.Graphics.DrawLine (pen, 25, 65, 590, 65);
             layoutOptions.X = 25;
             curHeight = curHeight + 65;
             layoutOptions.Y = curHeight;
-            string firstLine = reader.ReadLine();
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
-            firstLine = reader.ReadLine();
+            string line = reader.ReadLine();
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
-            firstLine = reader.ReadLine();
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
-            firstLine = reader.ReadLine();
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
-            firstLine = reader.ReadLine();
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
-            firstLine = reader.ReadLine();
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
-            firstLine = reader.ReadLine();
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
-            firstLine = reader.ReadLine();
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
-            firstLine = reader.ReadLine();
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
-            firstLine = reader.ReadLine();
+            line = reader.ReadLine();
             curHeight = curHeight + 13;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstLine, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(line, appearanceOptions, layoutOptions);
 
             curHeight = curHeight + 13; // add a blank line
             appearanceOptions.Font = footerfont;
 
-            firstLine = reader.ReadLine();
-            int pos = firstLine.IndexOf (",");
+            line = reader.ReadLine();
+            int pos = line.IndexOf (",");
             // Each part drops its 2-character prefix. For "L>Variable,V>Value,U>Units", the parts
             // are Variable, Value and Units, drawn at x 25, 250 and 470.
-            string firstPart = firstLine.Substring (2, pos - 2);
-            string nextPart = firstLine.Substring (pos + 1);
+            string firstPart = line.Substring (2, pos - 2);
+            string nextPart = line.Substring (pos + 1);
             // Next is Value
             int pos2 = nextPart.IndexOf (",");
             string secondPart = nextPart.Substring (2, pos2 - 2);
@@ -717,16 +712,16 @@ namespace DaltaNor.Services
             curHeight = curHeight + 13;
             layoutOptions.X = 25;
             layoutOptions.Y = curHeight;
-            page1.Graphics.DrawString(firstPart, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(firstPart, appearanceOptions, layoutOptions);
             layoutOptions.X = 250;
-            page1.Graphics.DrawString(secondPart, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(secondPart, appearanceOptions, layoutOptions);
             layoutOptions.X = 470;
-            page1.Graphics.DrawString(thirdPart, appearanceOptions, layoutOptions);
+            pdfPage.Graphics.DrawString(thirdPart, appearanceOptions, layoutOptions);
             // Need underline:
             curHeight = curHeight + 13;
-            page1.Graphics.DrawLine (pen, 25, curHeight, 73, curHeight);
-            page1.Graphics.DrawLine (pen, 250, curHeight, 284, curHeight);
-            page1.Graphics.DrawLine (pen, 470, curHeight, 500, curHeight);
+            pdfPage.Graphics.DrawLine (pen, 25, curHeight, 73, curHeight);
+            pdfPage.Graphics.DrawLine (pen, 250, curHeight, 284, curHeight);
+            pdfPage.Graphics.DrawLine (pen, 470, curHeight, 500, curHeight);
 
             appearanceOptions.Font = dataFont;
             // Pulls back 10 so the first data row, after its +13, lands 3 points below the
@@ -736,25 +731,25 @@ namespace DaltaNor.Services
             // Now go through loop until 'xxxxx'
             while (true)
             {
-                firstLine = reader.ReadLine ();
-                if (firstLine == "xxxxx") {
+                line = reader.ReadLine ();
+                if (line == "xxxxx") {
                     // print footer and the end of the file
                     curHeight = ftHeight;
                     layoutOptions.Y = curHeight;
                     layoutOptions.X = 25;
                     appearanceOptions.Font = bodyfont;
-                    page1.Graphics.DrawString(footer, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(footer, appearanceOptions, layoutOptions);
                     layoutOptions.X = 470;
                     // page number
-                    page1.Graphics.DrawString(string.Format (TextResource.Configure_PageID, page), appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(string.Format (TextResource.Configure_PageID, page), appearanceOptions, layoutOptions);
                     break;
                 }
 
                 // Ordinal search for the marker, so a comma inside a label does not split it. A
                 // row without ",V>" or ",U>" makes Substring throw.
-                pos = firstLine.IndexOf (",V>", StringComparison.Ordinal);
-                string labelPart = firstLine.Substring (2, pos - 2);
-                nextPart = firstLine.Substring (pos + 1);
+                pos = line.IndexOf (",V>", StringComparison.Ordinal);
+                string labelPart = line.Substring (2, pos - 2);
+                nextPart = line.Substring (pos + 1);
                 // Next is Value
                 pos2 = nextPart.IndexOf (",U>", StringComparison.Ordinal);
                 string valuePart = nextPart.Substring (2, pos2 - 2);
@@ -769,19 +764,19 @@ namespace DaltaNor.Services
                 if (labelPart.Length > 38) {
                     // Need substring
                     string st = labelPart.Substring (0, 38);
-                    page1.Graphics.DrawString(st + "»", appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(st + "»", appearanceOptions, layoutOptions);
                 } else 
-                    page1.Graphics.DrawString(labelPart, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(labelPart, appearanceOptions, layoutOptions);
                 layoutOptions.X = 250;
                 if (valuePart.Length > 50) {
                     // Need substring
                     string st = valuePart.Substring (0, 50);
-                    page1.Graphics.DrawString(st + "»", appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(st + "»", appearanceOptions, layoutOptions);
                 } else
-                    page1.Graphics.DrawString(valuePart.Trim(), appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(valuePart.Trim(), appearanceOptions, layoutOptions);
 
                 layoutOptions.X = 470;
-                page1.Graphics.DrawString(unitsPart, appearanceOptions, layoutOptions);
+                pdfPage.Graphics.DrawString(unitsPart, appearanceOptions, layoutOptions);
 
                 locVariable++;
 
@@ -794,14 +789,14 @@ namespace DaltaNor.Services
                     layoutOptions.Y = curHeight;
                     layoutOptions.X = 25;
                     appearanceOptions.Font = bodyfont;
-                    page1.Graphics.DrawString(footer, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(footer, appearanceOptions, layoutOptions);
                     layoutOptions.X = 470;
                         // page number
-                    page1.Graphics.DrawString(string.Format (TextResource.Configure_PageID, page), appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(string.Format (TextResource.Configure_PageID, page), appearanceOptions, layoutOptions);
                     page++;
-                    page1.Graphics.CompressAndClose();
+                    pdfPage.Graphics.CompressAndClose();
 
-                    page1 = document.Pages.Add();
+                    pdfPage = document.Pages.Add();
                     curHeight = 13;
 
                     layoutOptions.HorizontalAlign = PdfStringHorizontalAlign.Center;
@@ -810,28 +805,28 @@ namespace DaltaNor.Services
                     layoutOptions.X = 305;
                     layoutOptions.Y = curHeight;
                     appearanceOptions.Font = footerfont;
-                    page1.Graphics.DrawString(header, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(header, appearanceOptions, layoutOptions);
                     appearanceOptions.Font = boldfont;
                     layoutOptions.Y = curHeight + 25;
-                    page1.Graphics.DrawString(titleLine, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(titleLine, appearanceOptions, layoutOptions);
 
-                    page1.Graphics.DrawLine (pen, 25, 65, 590, 65);
+                    pdfPage.Graphics.DrawLine (pen, 25, 65, 590, 65);
                     layoutOptions.HorizontalAlign = PdfStringHorizontalAlign.Left;
                     appearanceOptions.Font = footerfont;
                     curHeight = curHeight + 65;
 
                     layoutOptions.X = 25;
                     layoutOptions.Y = curHeight;
-                    page1.Graphics.DrawString(firstPart, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(firstPart, appearanceOptions, layoutOptions);
                     layoutOptions.X = 250;
-                    page1.Graphics.DrawString(secondPart, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(secondPart, appearanceOptions, layoutOptions);
                     layoutOptions.X = 470;
-                    page1.Graphics.DrawString(thirdPart, appearanceOptions, layoutOptions);
+                    pdfPage.Graphics.DrawString(thirdPart, appearanceOptions, layoutOptions);
                     // Need underline:
                     curHeight = curHeight + 13;
-                    page1.Graphics.DrawLine (pen, 25, curHeight, 73, curHeight);
-                    page1.Graphics.DrawLine (pen, 250, curHeight, 284, curHeight);
-                    page1.Graphics.DrawLine (pen, 470, curHeight, 500, curHeight);
+                    pdfPage.Graphics.DrawLine (pen, 25, curHeight, 73, curHeight);
+                    pdfPage.Graphics.DrawLine (pen, 250, curHeight, 284, curHeight);
+                    pdfPage.Graphics.DrawLine (pen, 470, curHeight, 500, curHeight);
 
                     // On continuation pages the first data row lands at 83 + 13 = 96, below the
                     // repeated column header and its underline.
@@ -843,7 +838,7 @@ namespace DaltaNor.Services
             }
 
             // The last page is closed here; earlier pages were closed at their page breaks.
-            page1.Graphics.CompressAndClose();
+            pdfPage.Graphics.CompressAndClose();
             // Save pdf to path
             IFile flePdf;
             flePdf = FileSystem.Current.Public.GetFile(fileNamePdf + ".pdf");
