@@ -289,9 +289,7 @@ namespace DaltaNor.ViewModels
         {
             // This guard stops the command from doing anything while nothing is selected, since
             // the button binding alone may not block it.
-            bool ProceedWithSave = ButtonEnabled;
-
-            if (ProceedWithSave)
+            if (ButtonEnabled)
             {
                 string tag = string.Empty;
                 string model = string.Empty;
@@ -301,7 +299,6 @@ namespace DaltaNor.ViewModels
                 string saveDate = string.Empty;
                 string filename;
                 string shortDocPath;
-                string TempFileName;
                 bool MissFilesError = false;
 
                 IFile docFile = _selectedItem.File;
@@ -313,7 +310,6 @@ namespace DaltaNor.ViewModels
                 int pos = filename.LastIndexOf('.');
                 if (pos >= 0)
                     filename = filename.Substring(0, pos);
-                TempFileName = filename;
 
                 longDocPath = docFile.FullName;
                 // The full source path also loses its extension, so the .pdf, .dc and .txt

@@ -75,8 +75,8 @@ namespace DaltaNor.ViewModels
 
 			//store databasePath (used for iOS)
 			//Build the path for both iOS and Android (both have /ZenroTra/ext)
-			IFileServices native = DependencyService.Get<IFileServices>();
-			var path = native.ExternalStoragePath;
+			IFileServices fileServices = DependencyService.Get<IFileServices>();
+			var path = fileServices.ExternalStoragePath;
 			// This is the folder holding the ConfigurationData.txt index of local records.
 			databasePath = path + "/ZenroTra/";
 					
@@ -303,7 +303,6 @@ namespace DaltaNor.ViewModels
 				return new Command((object e) =>
 				{
 					var item = e as DirFile;
-					var file = item.Tag;
 					if (_manageMode)
 					{
 						// Only a row that exists in one place acts, and only while cloud is
@@ -604,8 +603,7 @@ namespace DaltaNor.ViewModels
 				filePath += "]}";
 				filePath = filePath.Replace(Environment.NewLine, "");
 
-				var configFile = new ConfigListLocal();
-				configFile = JsonConvert.DeserializeObject<ConfigListLocal>(filePath);
+				var configFile = JsonConvert.DeserializeObject<ConfigListLocal>(filePath);
 				for (int i = 0; i < configFile.configDBData.Count; i++)
 				{
 					// Only the part after the last '/' is kept as the file name. This keeps local
@@ -768,9 +766,7 @@ namespace DaltaNor.ViewModels
 
 			UserDialogs.Instance.ShowLoading("Deleting files...");
 			var tempItems = _items.OrderBy(o => o.Index).ToList();
-			var q = 0;
-			bool success = true;
-			for (q = 0; q < tempItems.Count; q++)
+			for (int q = 0; q < tempItems.Count; q++)
 			{
 				tempItem = new DirFile("0", tempItems[q].Tag, tempItems[q].LongTag, tempItems[q].DeviceModel, tempItems[q].Date, tempItems[q].FileName, tempItems[q].Notes, false, "0", true);
 				//delete local
@@ -930,8 +926,7 @@ namespace DaltaNor.ViewModels
 			//Cloud
 			if (item.Cloud && !item.Local)
 			{
-				string index = item.CloudIndex;
-				bool completed = await CloudDelete(index, false);
+				await CloudDelete(item.CloudIndex, false);
 			}
 			
 			Update();
@@ -949,8 +944,8 @@ namespace DaltaNor.ViewModels
 				tfile.Delete();
 
 			//first get the file path without extension (if not included by list, check for full path first) from selected item
-			IFileServices native = DependencyService.Get<IFileServices>();
-			var path = native.ExternalStoragePath;
+			IFileServices fileServices = DependencyService.Get<IFileServices>();
+			var path = fileServices.ExternalStoragePath;
 			filePath = path + StringResources.DocumentDeviceDirectory;
 			// Stored names may be bare or full paths. A bare name is placed under the device
 			// directory.
@@ -1072,8 +1067,7 @@ namespace DaltaNor.ViewModels
 			{
 				//cloud (1 call)
 				//remove cloud and update
-				string index2 = tempItem.CloudIndex;
-				bool completed = await CloudDelete(index2, false);
+				await CloudDelete(tempItem.CloudIndex, false);
 			}
 				
 
@@ -1089,8 +1083,7 @@ namespace DaltaNor.ViewModels
 			{
 				// Both: the cloud copy is deleted first, then the local copy whatever the cloud
 				// result. Each step shows its own alert.
-				string index2 = tempItem.CloudIndex;
-				bool completed = await CloudDelete(index2, false);
+				await CloudDelete(tempItem.CloudIndex, false);
 				LocalDelete(tempItem, false);
 			}
 			
@@ -1171,8 +1164,8 @@ namespace DaltaNor.ViewModels
 
 			//download all files from cloud to App internal storage
 			
-			IFileServices native2 = DependencyService.Get<IFileServices>();
-			var path = native2.ExternalStoragePath;
+			IFileServices fileServices = DependencyService.Get<IFileServices>();
+			var path = fileServices.ExternalStoragePath;
 			string CloudDirect = path + StringResources.DocumentDeviceDirectory;
 
 			var bResult = false;
@@ -1292,8 +1285,8 @@ namespace DaltaNor.ViewModels
 			var index = item.FileName.LastIndexOf('/');
 			var nameOnly = item.FileName.Substring(index + 1);
 
-			IFileServices native2 = DependencyService.Get<IFileServices>();
-			var path = native2.ExternalStoragePath;
+			IFileServices fileServices = DependencyService.Get<IFileServices>();
+			var path = fileServices.ExternalStoragePath;
 			string CloudDirect = path + StringResources.DocumentDeviceDirectory;
 
 			string SourceFile = CloudDirect + nameOnly;
@@ -1375,8 +1368,8 @@ namespace DaltaNor.ViewModels
 
 		void UpdateDB()
 		{
-			IFileServices native = DependencyService.Get<IFileServices>();
-			var path = native.ExternalStoragePath;
+			IFileServices fileServices = DependencyService.Get<IFileServices>();
+			var path = fileServices.ExternalStoragePath;
 			databasePath = path + "/ZenroTra/";
 
 			//fix old list

@@ -198,18 +198,18 @@ namespace DaltaNor.ViewModels
                 BackVisible = true;
                 // The items are sorted again after collection because the library order cannot be
                 // counted on to be alphabetical.
-                var index = _items.OrderBy(o => o.Manufacturer).ToList();
+                var sorted = _items.OrderBy(o => o.Manufacturer).ToList();
                 _items.Clear();
-                foreach (DirFile tempFile1 in index)
-                    _items.Add(tempFile1);
+                foreach (DirFile item in sorted)
+                    _items.Add(item);
             }
             else
             {
                 CurrentPathShort = _currentManuf;
-                var index = _items.OrderBy(o => o.DeviceName1).ToList();
+                var sorted = _items.OrderBy(o => o.DeviceName1).ToList();
                 _items.Clear();
-                foreach (DirFile tempFile2 in index)
-                    _items.Add(tempFile2);
+                foreach (DirFile item in sorted)
+                    _items.Add(item);
             }
 
             _selectedItem = null;

@@ -61,8 +61,7 @@ namespace DaltaNor.ViewModels
             var assembly = typeof(EulaViewModel).GetTypeInfo().Assembly;
             string[] names = assembly.GetManifestResourceNames();
             string[] matches = names.Where(x => x.EndsWith(resourceFileName, System.StringComparison.OrdinalIgnoreCase)).ToArray();
-            Stream inputStream = assembly.GetManifestResourceStream(matches.Single());
-            return inputStream;
+            return assembly.GetManifestResourceStream(matches.Single());
         }
     }
 }
