@@ -11,45 +11,45 @@ namespace DaltaNor.ViewModels
     public abstract class BaseMenuItemViewModel : ViewModelBase
     {
         protected readonly IMenuItem _mi;
-        protected readonly IDeviceExplorerServices _deviceExploerServices;
+        protected readonly IDeviceExplorerServices _deviceExplorerServices;
 
-        protected BaseMenuItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
+        protected BaseMenuItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
         {
             _mi = mi;
-            _deviceExploerServices = deviceExploerServices;
+            _deviceExplorerServices = deviceExplorerServices;
         }
 
         /// <summary>
         /// The row view model for a menu item: a button for a menu, edit display or method, else one
         /// by the variable's format
         /// </summary>
-        public static BaseMenuItemViewModel CreateMenuItem(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
+        public static BaseMenuItemViewModel CreateMenuItem(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
         {
             switch (mi.ItemType)
             {
                 case ItemType.Menu:
                 case ItemType.EditDisplay:
                 case ItemType.Method:
-                    return new ButtonItemViewModel(mi, deviceExploerServices);
+                    return new ButtonItemViewModel(mi, deviceExplorerServices);
             }
             switch (mi.FormatType)
             {
                 case FieldType.Bit:
-                    return new BitItemViewModel(mi, deviceExploerServices);
+                    return new BitItemViewModel(mi, deviceExplorerServices);
                 case FieldType.BitEnumerated:
-                    return new BitEnumItemViewModel(mi, deviceExploerServices);
+                    return new BitEnumItemViewModel(mi, deviceExplorerServices);
                 case FieldType.Enumerated:
-                    return new PickerItemViewModel(mi, deviceExploerServices);
+                    return new PickerItemViewModel(mi, deviceExplorerServices);
                 case FieldType.Date:
-                    return new DateTimeItemViewModel(mi, deviceExploerServices);
+                    return new DateTimeItemViewModel(mi, deviceExplorerServices);
                 case FieldType.UnsignedInt:
                 case FieldType.SignedInt:
                 case FieldType.Float:
                 case FieldType.Double:
                 case FieldType.Hex:
-                    return new EditTextItemViewModel(mi, deviceExploerServices);
+                    return new EditTextItemViewModel(mi, deviceExplorerServices);
                 default:
-                    return new StringItemViewModel(mi, deviceExploerServices);
+                    return new StringItemViewModel(mi, deviceExplorerServices);
             }
         }
 

@@ -19,8 +19,8 @@ namespace DaltaNor.ViewModels
         /// </summary>
         public static Dictionary<uint, uint> EnumSavedValues = new Dictionary<uint, uint>();
 
-        public BitEnumItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public BitEnumItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
             ClickCommand = new Command(Click);
         }
@@ -36,10 +36,9 @@ namespace DaltaNor.ViewModels
         {
             // The edit is bracketed by PreEdit and PostEdit on the current menu. A nonzero PreEdit
             // check aborts before any value is written.
-            var retval = _deviceExploerServices.CurrentMenu.PreEdit(_mi.ExternalId);
+            var retval = _deviceExplorerServices.CurrentMenu.PreEdit(_mi.ExternalId);
             if (CheckPreEdit(retval, true) != 0x0) return;
-            var newVal = value;
-            retval = _deviceExploerServices.CurrentMenu.PostEdit(_mi.ExternalId, newVal);
+            retval = _deviceExplorerServices.CurrentMenu.PostEdit(_mi.ExternalId, value);
             CheckPostEdit(retval, true);
             Refresh();
         }
@@ -77,7 +76,7 @@ namespace DaltaNor.ViewModels
             for (var i = 0; i < _mi.NumEnums; i++)
                 ebvms.Add(new EnumItemViewModel(_mi, _mi.EnumItem(i), savedVal));
             // Each EnumItemViewModel gets the saved value, while the popup gets the current value.
-            _deviceExploerServices.DisplayBitEnum(ebvms, _mi.Val, LabelText, _mi.ExternalId);
+            _deviceExplorerServices.DisplayBitEnum(ebvms, _mi.Val, LabelText, _mi.ExternalId);
         }
 
         private string GetButtonText()

@@ -11,8 +11,8 @@ namespace DaltaNor.ViewModels
     /// </summary>
     public class BitItemViewModel : BaseMenuItemViewModel
     {
-        public BitItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public BitItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
             ClickCommand = new Command(Clicked);
         }
@@ -56,13 +56,13 @@ namespace DaltaNor.ViewModels
 
         private void Clicked()
         {
-            _deviceExploerServices.CurrentMenu.PreEdit(ExternalId);
+            _deviceExplorerServices.CurrentMenu.PreEdit(ExternalId);
             // Toggles between 0 and 1, so any nonzero value becomes 0. The PreEdit and PostEdit
             // results are not checked here, unlike BitEnumItemViewModel.PostEdit.
             _mi.Val = (uint) (_mi.Val == 0 ? 1 : 0);
             // No Refresh here, so the button text and color update only when Refresh is called
             // elsewhere.
-            _deviceExploerServices.CurrentMenu.PostEdit(ExternalId, _mi.Val);
+            _deviceExplorerServices.CurrentMenu.PostEdit(ExternalId, _mi.Val);
         }
     }
 }

@@ -12,8 +12,8 @@ namespace DaltaNor.ViewModels
     /// </summary>
     public class ButtonItemViewModel : BaseMenuItemViewModel
     {
-        public ButtonItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public ButtonItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
             ClickCommand = new Command(Click);
         }
@@ -85,13 +85,13 @@ namespace DaltaNor.ViewModels
             switch (_mi.ItemType)
             {
                 case ItemType.Menu:
-                    _deviceExploerServices.ExecuteNewMenu(InternalId);
+                    _deviceExplorerServices.ExecuteNewMenu(InternalId);
                     break;
                 case ItemType.EditDisplay:
-                    _deviceExploerServices.ExecuteEditDisplay(InternalId);
+                    _deviceExplorerServices.ExecuteEditDisplay(InternalId);
                     break;
                 case ItemType.Method:
-                    _deviceExploerServices.ExecuteMethod(InternalId);
+                    _deviceExplorerServices.ExecuteMethod(InternalId);
                     break;
                 default:
                     throw new Exception("Invalid type " + _mi.ItemType.ToString() + " in Button Click");

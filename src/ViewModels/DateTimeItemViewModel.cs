@@ -10,8 +10,8 @@ namespace DaltaNor.ViewModels
     /// </summary>
     public class DateTimeItemViewModel : BaseMenuItemViewModel
     {
-        public DateTimeItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public DateTimeItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
         }
 
@@ -26,7 +26,7 @@ namespace DaltaNor.ViewModels
         /// </summary>
         public string EditText => _mi.Value;
 
-        public IDeviceExplorerServices VmDeviceExploerServices => _deviceExploerServices;
+        public IDeviceExplorerServices VmDeviceExplorerServices => _deviceExplorerServices;
 
         public GridLength LabelWidth =>
             Device.Idiom == TargetIdiom.Tablet

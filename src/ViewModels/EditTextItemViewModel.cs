@@ -10,8 +10,8 @@ namespace DaltaNor.ViewModels
     /// </summary>
     public class EditTextItemViewModel : BaseMenuItemViewModel
     {
-        public EditTextItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public EditTextItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
             // Reset later by GetKeyboard whenever the Keyboard binding is read.
             DisableKeyboard = false;
@@ -35,8 +35,7 @@ namespace DaltaNor.ViewModels
         {
             get
             {
-                var maxWidth = _mi.FormatMaxWidth == 0 ? 1024 : _mi.FormatMaxWidth;
-                return maxWidth;
+                return _mi.FormatMaxWidth == 0 ? 1024 : _mi.FormatMaxWidth;
             }
         }
 
@@ -44,7 +43,7 @@ namespace DaltaNor.ViewModels
 
         public Keyboard Keyboard => GetKeyboard();
 
-        public IDeviceExplorerServices VmDeviceExploerServices => _deviceExploerServices;
+        public IDeviceExplorerServices VmDeviceExplorerServices => _deviceExplorerServices;
 
         public GridLength LabelWidth =>
             Device.Idiom == TargetIdiom.Tablet

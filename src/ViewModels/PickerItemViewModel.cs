@@ -11,8 +11,8 @@ namespace DaltaNor.ViewModels
     /// </summary>
     public class PickerItemViewModel : BaseMenuItemViewModel
     {
-        public PickerItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices)
-            : base(mi, deviceExploerServices)
+        public PickerItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices)
+            : base(mi, deviceExplorerServices)
         {
             ClickCommand = new Command(Click);
         }
@@ -29,9 +29,9 @@ namespace DaltaNor.ViewModels
         /// </summary>
         public override void PostEdit(uint index)
         {
-            var retval = _deviceExploerServices.CurrentMenu.PreEdit(_mi.ExternalId);
+            var retval = _deviceExplorerServices.CurrentMenu.PreEdit(_mi.ExternalId);
             if (CheckPreEdit(retval, true) != 0x0) return;
-            retval = _deviceExploerServices.CurrentMenu.PostEdit(_mi.ExternalId, _mi.EnumItem((int)index).Value);
+            retval = _deviceExplorerServices.CurrentMenu.PostEdit(_mi.ExternalId, _mi.EnumItem((int)index).Value);
             CheckPostEdit(retval, true);
             Refresh();
         }
@@ -77,7 +77,7 @@ namespace DaltaNor.ViewModels
                 if (e.Value == _mi.Val) index = (uint)i;
                 items.Add(e.Description);
             }
-            _deviceExploerServices.DisplayPicker(items, index, LabelText, _mi.ExternalId);
+            _deviceExplorerServices.DisplayPicker(items, index, LabelText, _mi.ExternalId);
         }
     }
 }

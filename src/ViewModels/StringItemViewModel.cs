@@ -18,8 +18,8 @@ namespace DaltaNor.ViewModels
         /// Set the model for the viewmodel node
         /// </summary>
         /// <param name="mi">The Model for this viewmodel node</param>
-        /// <param name="deviceExploerServices"></param>
-        public StringItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExploerServices) : base(mi, deviceExploerServices)
+        /// <param name="deviceExplorerServices"></param>
+        public StringItemViewModel(IMenuItem mi, IDeviceExplorerServices deviceExplorerServices) : base(mi, deviceExplorerServices)
         {
             DisableKeyboard = false;
         }
@@ -56,8 +56,7 @@ namespace DaltaNor.ViewModels
             {
                 // A FormatMaxWidth of 0 means no limit was given, so 1024 characters is used
                 // instead.
-                var maxWidth = _mi.FormatMaxWidth == 0 ? 1024 : _mi.FormatMaxWidth;
-                return maxWidth;
+                return _mi.FormatMaxWidth == 0 ? 1024 : _mi.FormatMaxWidth;
             }
         }
 
@@ -74,7 +73,7 @@ namespace DaltaNor.ViewModels
         /// <summary>
         /// Get the DeviceServices for this stringItem
         /// </summary>
-        public IDeviceExplorerServices VmDeviceExploerServices => _deviceExploerServices;
+        public IDeviceExplorerServices VmDeviceExplorerServices => _deviceExplorerServices;
 
         public GridLength LabelWidth => Device.Idiom == TargetIdiom.Tablet ? new GridLength(0.2, GridUnitType.Star) : new GridLength(0.3, GridUnitType.Star);
         public GridLength DataWidth => Device.Idiom == TargetIdiom.Tablet ? new GridLength(0.6, GridUnitType.Star) : new GridLength(0.5, GridUnitType.Star);

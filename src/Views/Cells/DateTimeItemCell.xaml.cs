@@ -28,9 +28,9 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in DateTimeItemViewModel");
             
-            if (vm.VmDeviceExploerServices.CurrentMenu != null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu != null)
             {
-                var interfaceStatus = vm.VmDeviceExploerServices.CurrentMenu.PreEdit(vm.ExternalId);
+                var interfaceStatus = vm.VmDeviceExplorerServices.CurrentMenu.PreEdit(vm.ExternalId);
 
                 // A nonzero pre-edit check stores an empty snapshot, so a later rejected post-edit
                 // blanks the entry.
@@ -53,7 +53,7 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in DateTimeItemViewModel");
             
-            if (vm.VmDeviceExploerServices.CurrentMenu == null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu == null)
             {
                 vm.Value = entry.Text;
 
@@ -66,7 +66,7 @@ namespace DaltaNor.Views.Cells
                 if (_originalValue == (entry.Text ?? String.Empty))
                     return;
 
-                var interfaceStatus = vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length);
+                var interfaceStatus = vm.VmDeviceExplorerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length);
 
                 if (vm.CheckPostEdit(interfaceStatus, true) != 0)
                     entry.Text = _originalValue;

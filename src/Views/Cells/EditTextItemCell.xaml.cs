@@ -26,11 +26,11 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in EditTextItemCell");
 
-            if (vm.VmDeviceExploerServices.CurrentMenu != null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu != null)
             {
                 // When the service runs the WaoId menu, no snapshot is stored, so the matching
                 // unfocus does nothing.
-                if(vm.WaoId != 0 && vm.VmDeviceExploerServices.ExecuteWaoMenu(vm.WaoId))
+                if(vm.WaoId != 0 && vm.VmDeviceExplorerServices.ExecuteWaoMenu(vm.WaoId))
                     return;
 
                 // Pre-edit runs on a worker thread and is waited for, so the check below gets the
@@ -59,7 +59,7 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in EditTextItemCell");
 
-            if (vm.VmDeviceExploerServices.CurrentMenu == null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu == null)
             {
                 vm.Value = entry.Text;
 
@@ -83,12 +83,12 @@ namespace DaltaNor.Views.Cells
 
         int EditTextPreEdit(EditTextItemViewModel vm)        
         {
-            return Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PreEdit(vm.ExternalId)).Result;
+            return Task.Run(() => vm.VmDeviceExplorerServices.CurrentMenu.PreEdit(vm.ExternalId)).Result;
         }
 
         int EditTextPostEdit(EditTextItemViewModel vm, string text)
         {
-            return Task.Run(() => vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, text, text.Length)).Result;
+            return Task.Run(() => vm.VmDeviceExplorerServices.CurrentMenu.PostEdit(vm.ExternalId, text, text.Length)).Result;
         }
     }
 }

@@ -27,9 +27,9 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in StringItemCell");
 
-            if (vm.VmDeviceExploerServices.CurrentMenu != null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu != null)
             {
-                var interfaceStatus = vm.VmDeviceExploerServices.CurrentMenu.PreEdit(vm.ExternalId);
+                var interfaceStatus = vm.VmDeviceExplorerServices.CurrentMenu.PreEdit(vm.ExternalId);
 
                 _originalValue = (vm.CheckPreEdit(interfaceStatus, true) == 0 ? entry.Text : String.Empty);
             }
@@ -50,7 +50,7 @@ namespace DaltaNor.Views.Cells
             if (vm == null || entry == null)
                 throw new Exception("Invalid Context or Entry in StringItemCell");
 
-            if (vm.VmDeviceExploerServices.CurrentMenu == null)
+            if (vm.VmDeviceExplorerServices.CurrentMenu == null)
             {
                 vm.Value = entry.Text;
 
@@ -61,7 +61,7 @@ namespace DaltaNor.Views.Cells
                 if (_originalValue == entry.Text)
                     return;
 
-                var interfaceStatus = vm.VmDeviceExploerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length);
+                var interfaceStatus = vm.VmDeviceExplorerServices.CurrentMenu.PostEdit(vm.ExternalId, entry.Text, entry.Text.Length);
 
                 if (vm.CheckPostEdit(interfaceStatus, true) != 0)
                     entry.Text = _originalValue;
