@@ -187,8 +187,8 @@ namespace DaltaNor.ViewModels
                 else
                     bTCPIP = false;
 
-                byte index = Settings.Current.Get<byte>("ModemType", 0);
-                if (index == 3)
+                byte modemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
+                if (modemType == (byte)ModemTypes.USB)
                     bUSB = true;
                 else
                     bUSB = false;
@@ -284,10 +284,8 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged<Color>(() => CommitCancelTextColor);
         }
 
-        public void SNModemReceived(string SNData)
+        public void SNModemReceived(string strSN)
         {
-            string strSN = SNData;
-
             if (Settings.Current.Contains("SNModem"))
             {
                 string strValue = Settings.Current.Get<string>("SNModem");
@@ -357,10 +355,10 @@ namespace DaltaNor.ViewModels
             bool _ret;
 
             bool _ismobiLink;
-            // ModemType 3 is USB. The ismobiLink setting only matters for Bluetooth modems, so a
-            // value left from an earlier Bluetooth session is ignored here.
-            byte index = Settings.Current.Get<byte>("ModemType", 0);
-            if (index == 3)
+            // The ismobiLink setting only matters for Bluetooth modems, so with USB a value left
+            // from an earlier Bluetooth session is ignored here.
+            byte modemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
+            if (modemType == (byte)ModemTypes.USB)
                 _ismobiLink = false;
             else
                 _ismobiLink = Settings.Current.Get<bool>("ismobiLink", false);
@@ -468,9 +466,7 @@ namespace DaltaNor.ViewModels
         public static bool SetLibraryPath()
         {
             var fileServices = DependencyService.Get<DaltaNor.DependencyObjects.IFileServices>();
-            string path;
-            string storagePath = fileServices.ExternalStoragePath; 
-            path = storagePath + StringResources.DDLibraryDirectory;
+            string path = fileServices.ExternalStoragePath + StringResources.DDLibraryDirectory;
 
             // Only this index file is checked for. Other library contents are not validated here.
             string file = path + "/DD Library Rev.dvm";
@@ -619,7 +615,7 @@ namespace DaltaNor.ViewModels
                     else if (messageText.Contains("Loading SDC base DD"))
                     {
                         string ct = messageText.Remove(0, 19);
-                        messageText = string.Format(messageText = TextResource.Message_LoadingSDCID, ct);
+                        messageText = string.Format(TextResource.Message_LoadingSDCID, ct);
                     }
                      
                     // Unrecognised status texts are shown unchanged. An empty text hides the
@@ -951,14 +947,12 @@ namespace DaltaNor.ViewModels
         /// </summary>
         public bool ReconnectModem()
         {
-            byte ModemType = Settings.Current.Get<byte>("ModemType", 0);
-            if (ModemType == 3) // USB
+            byte ModemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
+            if (ModemType == (byte)ModemTypes.USB)
             {
                 App.USBPort.Service.Disconnect();
 
-                bool ret = App.USBPort.Service.Connect();
-
-                return ret;
+                return App.USBPort.Service.Connect();
             }
             else
             {
@@ -976,7 +970,7 @@ namespace DaltaNor.ViewModels
 
                         IBTDevice device = null;
 
-                        if (ModemType == 1) // mobiLink
+                        if (ModemType == (byte)ModemTypes.BLE) // mobiLink
                         {
                             device = App.Bluetooth.Service.CreateNativeDevice(name, address, address);
                         }
@@ -1010,8 +1004,8 @@ namespace DaltaNor.ViewModels
 
             await Task.Delay(500);
 
-            byte ModemType = Settings.Current.Get<byte>("ModemType", 0);
-            if (ModemType == 3) // USB
+            byte ModemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
+            if (ModemType == (byte)ModemTypes.USB)
             {
                 await Task.Delay(1500);
                 App.USBPort.Service.Connect();
@@ -1020,7 +1014,7 @@ namespace DaltaNor.ViewModels
             {
                 IBTDevice device = null;
 
-                if (ModemType == 1) // mobiLink
+                if (ModemType == (byte)ModemTypes.BLE) // mobiLink
                 {
                     device = App.Bluetooth.Service.CreateNativeDevice(name, address, address);
                 }
@@ -1090,7 +1084,7 @@ namespace DaltaNor.ViewModels
             UserDialogs.Instance.ShowLoading(TextResource.StartingMethodID);
             OrigmenuID = CurrentMenu.Id;
             bMenuDialogWasRun = false;
-            Task<int> ret = Task.Run<int>(() => CurrentMenu.ExecuteMethod(id));
+            Task.Run(() => CurrentMenu.ExecuteMethod(id));
         }
 
         public void ExecuteEditDisplay(uint id)
@@ -1256,7 +1250,7 @@ namespace DaltaNor.ViewModels
         public void MethodData(IMethodData data)
         {
          
-            switch ((MethodDlgCodes)data.Op)
+            switch (data.Op)
             {
                 case MethodDlgCodes.MethodDialog:
                     MethodViewModel.methodData = data;

@@ -265,16 +265,16 @@ namespace DaltaNor.ViewModels
         //---------------------------------------------------------------------
         private void StatusMessage(string message)
 		{
-            // Messages arrive as "type|text". A message without a '|' makes str[1] throw, and a
-            // non-numeric type makes Convert throw.
-            string[] str = message.Split('|');
-            int type = Convert.ToInt32(str[0]);
-            string str2 = str[1];
+            // Messages arrive as "type|text". A message without a '|' makes statusMessage[1] throw,
+            // and a non-numeric type makes Convert throw.
+            string[] statusMessage = message.Split('|');
+            int type = Convert.ToInt32(statusMessage[0]);
+            string messageText = statusMessage[1];
 
             switch ((StatusTypes)type)
 			{ 
                 case StatusTypes.Generic:
-                    string alert = string.Format(TextResource.CantFindDDErrorID, str2);
+                    string alert = string.Format(TextResource.CantFindDDErrorID, messageText);
                     UserDialogs.Instance.Alert(alert, TextResource.WarningID);
                     break;
 
@@ -283,45 +283,45 @@ namespace DaltaNor.ViewModels
                     // a localized template. The prefix must sit at position 0. For example,
                     // "Reading Critical Parameters" is 27 characters, so Remove(0, 27) keeps only
                     // what follows it.
-                    if (str2.Contains("Reading Critical Parameters"))
+                    if (messageText.Contains("Reading Critical Parameters"))
                     {
-                        var criticalParam = str2.Remove(0, 27);
-                        str2 = string.Format(TextResource.Message_CriticalParamID, criticalParam);
+                        var criticalParam = messageText.Remove(0, 27);
+                        messageText = string.Format(TextResource.Message_CriticalParamID, criticalParam);
 
                     }
-                    else if (str2.Contains("ERROR: No device at address"))
+                    else if (messageText.Contains("ERROR: No device at address"))
                     {
-                        var device = str2.Remove(0, 27);
-                        str2 = string.Format(TextResource.Message_NoDeviceID, device);
+                        var device = messageText.Remove(0, 27);
+                        messageText = string.Format(TextResource.Message_NoDeviceID, device);
 
                     }
-                    else if (str2.Contains("Looking for device..."))
+                    else if (messageText.Contains("Looking for device..."))
                    {
-                        var device2 = str2.Remove(0, 21);
-                        str2 = string.Format(TextResource.Message_LookingID,device2);
+                        var device2 = messageText.Remove(0, 21);
+                        messageText = string.Format(TextResource.Message_LookingID,device2);
 
                     }
-                    else if (str2.Contains("Getting Device's Description"))
+                    else if (messageText.Contains("Getting Device's Description"))
                     {
-                        var description = str2.Remove(0, 28);
-                        str2 = string.Format(TextResource.Message_GettingDDID, description);
+                        var description = messageText.Remove(0, 28);
+                        messageText = string.Format(TextResource.Message_GettingDDID, description);
 
                     }
-                    else if (str2.Contains("Generating device"))
+                    else if (messageText.Contains("Generating device"))
                     {
-                        var generating = str2.Remove(0, 17);
-                        str2 = string.Format(TextResource.Message_GeneratingDeviceID, generating);
+                        var generating = messageText.Remove(0, 17);
+                        messageText = string.Format(TextResource.Message_GeneratingDeviceID, generating);
                     }
-                    else if (str2.Contains("Loading SDC base DD"))
+                    else if (messageText.Contains("Loading SDC base DD"))
                     {
-                        var loading = str2.Remove(0, 19);
-                        str2 = str2 = string.Format(TextResource.Message_LoadingSDCID, loading);
+                        var loading = messageText.Remove(0, 19);
+                        messageText = string.Format(TextResource.Message_LoadingSDCID, loading);
                     }
 
 
-                    StatusText = str2;
+                    StatusText = messageText;
                     // An empty status hides the coloured strip by making it transparent.
-                    StatusBackgroundColor = string.IsNullOrEmpty(str2) ? Color.Transparent : ColorResources.StatusBackground;
+                    StatusBackgroundColor = string.IsNullOrEmpty(messageText) ? Color.Transparent : ColorResources.StatusBackground;
 
                     RaisePropertyChanged(() => StatusText);
                     RaisePropertyChanged(() => StatusBackgroundColor);
@@ -814,9 +814,9 @@ namespace DaltaNor.ViewModels
                 CancelAction = PickerCancel
             };
 
-            var cspPopup = new PickerPopup(pvm);
+            var popup = new PickerPopup(pvm);
 
-            await Xamarin.Forms.Application.Current.MainPage.Navigation.PushPopupAsync(cspPopup);
+            await Xamarin.Forms.Application.Current.MainPage.Navigation.PushPopupAsync(popup);
         }
 
         private async void PickerOk(uint id, uint index)
@@ -857,9 +857,9 @@ namespace DaltaNor.ViewModels
                 CancelAction = BitEnumCancel
             };
 
-            var e = new EnumPopup(pvm);
+            var popup = new EnumPopup(pvm);
 
-            await Xamarin.Forms.Application.Current.MainPage.Navigation.PushPopupAsync(e);
+            await Xamarin.Forms.Application.Current.MainPage.Navigation.PushPopupAsync(popup);
         }
 
         private async void BitEnumOk(uint id, uint value)

@@ -243,7 +243,7 @@ namespace DaltaNor.ViewModels
 
         private void MethodData(IMethodData data)
         {
-            switch ((MethodDlgCodes)data.Op)
+            switch (data.Op)
             {
                 case MethodDlgCodes.EndDialog:
 
@@ -340,8 +340,8 @@ namespace DaltaNor.ViewModels
                 Items = items,
                 Index = index,
                 Title = title,
-                OkAction = new Action<uint, uint>(PickerOk),
-                CancelAction = new Action(PickerCancel),
+                OkAction = PickerOk,
+                CancelAction = PickerCancel,
             };
 
             var page = new PickerPopup(p);
@@ -373,8 +373,8 @@ namespace DaltaNor.ViewModels
                 OriginalValue = value,
                 Items = items,
                 Title = title,
-                OkAction = new Action<uint, uint>(BitEnumOk),
-                CancelAction = new Action(BitEnumCancel),
+                OkAction = BitEnumOk,
+                CancelAction = BitEnumCancel,
             };
 
             var page = new EnumPopup(p);

@@ -18,13 +18,13 @@ namespace DaltaNor.Views.Pages
 
         void ListView_OnItemSelected(object sender, Xamarin.Forms.SelectedItemChangedEventArgs e)
         {
-            var selcted = e.SelectedItem as EnumItemViewModel;
+            var selected = e.SelectedItem as EnumItemViewModel;
 
-            if (selcted == null)
+            if (selected == null)
                 return;
 
-            if (selcted.LabelColor != DaltaNor.Style.ColorResources.ReadonlyText)
-                selcted.On = !selcted.On;
+            if (selected.LabelColor != DaltaNor.Style.ColorResources.ReadonlyText)
+                selected.On = !selected.On;
 
             // Clearing the selection lets the same row be tapped again to toggle it back, since
             // ItemSelected fires only when the selection changes.
