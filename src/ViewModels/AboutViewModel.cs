@@ -36,7 +36,7 @@ namespace DaltaNor.ViewModels
         /// <summary>
         /// Program Version
         /// </summary>
-        public string Version { get { return string.Format(TextResource.AbouPaget_ProgramRevisionID, CrossVersion.Current.Version); } }
+        public string Version { get { return string.Format(TextResource.AboutPage_ProgramRevisionID, CrossVersion.Current.Version); } }
 
         /// <summary>
         /// Data Dictionary Version

@@ -32,7 +32,7 @@ namespace DaltaNor.ViewModels
     {
         public override GridLength MainBodyHeight => new GridLength(0.73, GridUnitType.Star);
 
-        public string AppVersion { get { return String.Format(TextResources.TextResource.AbouPaget_ProgramRevisionID, CrossVersion.Current.Version); } }
+        public string AppVersion { get { return String.Format(TextResources.TextResource.AboutPage_ProgramRevisionID, CrossVersion.Current.Version); } }
 
         private bool _ddFunctionVisible = false;
 
@@ -345,8 +345,8 @@ namespace DaltaNor.ViewModels
             IFile file = FileSystem.Current.GetFile(filePath);
             Stream destStream = file.Create();
 
-            int length1 = Convert.ToInt32(length);
-            if (length1 < 1000)
+            int contentLength = Convert.ToInt32(length);
+            if (contentLength < 1000)
             {
                 inf.DisableIdleTimer(false);
 
@@ -369,7 +369,7 @@ namespace DaltaNor.ViewModels
                     while (!end)
                     {
                         // Update the Progress Bar
-                        ProgressValue = (double)total_bytes / (double)length1;
+                        ProgressValue = (double)total_bytes / contentLength;
                         RaisePropertyChanged(() => ProgressValue);
                         bytesRead = webStream.Read(buffer, 0, 4096);
                         if (bytesRead == 0)
@@ -433,7 +433,7 @@ namespace DaltaNor.ViewModels
 
         }
 
-        private void unZip(bool flag)
+        private void unZip(bool success)
         {
 
             MessagingCenter.Unsubscribe<DownloadFinishedMessage>(this, "DownloadFinishedMessage");
@@ -453,7 +453,7 @@ namespace DaltaNor.ViewModels
             RaisePropertyChanged(() => ProgressVisible);
             RaisePropertyChanged(() => InstallVisible);
             RaisePropertyChanged(() => StatusVisible);
-            if (!flag)
+            if (!success)
             {
                 inf.DisableIdleTimer(false);
                 UserDialogs.Instance.Alert("Error downloading DD Library.  Try again");
@@ -491,7 +491,7 @@ namespace DaltaNor.ViewModels
                 while ((theEntry = s.GetNextEntry()) != null)
                 {
                     // Update the Progress Bar
-                    ProgressValue = (double)bytesCount / (double)lengthZip;
+                    ProgressValue = (double)bytesCount / lengthZip;
                     RaisePropertyChanged(() => ProgressValue);
 
                     string filename = theEntry.Name;

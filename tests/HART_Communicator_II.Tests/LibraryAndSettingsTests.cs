@@ -416,7 +416,7 @@ namespace HART_Communicator_II.Tests
             var mail = CrossMessaging.Current.EmailMessenger;
             mail.Sent.Clear();
 
-            Assert.Equal(string.Format(TextResource.AbouPaget_ProgramRevisionID, typeof(App).Assembly.GetName().Version), about.Version);
+            Assert.Equal(string.Format(TextResource.AboutPage_ProgramRevisionID, typeof(App).Assembly.GetName().Version), about.Version);
             Assert.Equal(string.Format(TextResource.AboutPage_DDRevisionID, "5.1"), about.DDVersion);
             Assert.Equal(TextResource.AboutPage_PhoneID, about.PhoneNumber);
             Assert.Equal(TextResource.AboutPage_WebID, about.WebPage);
