@@ -112,20 +112,20 @@ namespace DaltaNor.Views
             }
             else
             {
-                bool IsEnabled = false;
+                bool hartIpEnabled = false;
                 byte ModemType = 99;
 
                 // A missing HARTIPEnabled counts as false. Without a stored ModemType, the next
                 // line opens the setup wizard and returns early.
-                if (Settings.Current.Contains("HARTIPEnabled")) { IsEnabled = Settings.Current.Get<bool>("HARTIPEnabled", false); }
+                if (Settings.Current.Contains("HARTIPEnabled")) { hartIpEnabled = Settings.Current.Get<bool>("HARTIPEnabled", false); }
 
                 // Checking for Ignition setup wizard
-                if (Settings.Current.Contains("ModemType")) { ModemType = Settings.Current.Get<byte>("ModemType", 0); } else { SetDetailPage(MenuPages.SetupWizard); return; }
-                // Only ModemType 3 counts as Ignition.
-                bool IsIgnition = ModemType == 3 ? true : false;
+                if (Settings.Current.Contains("ModemType")) { ModemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth); } else { SetDetailPage(MenuPages.SetupWizard); return; }
+                // Only the USB modem type counts as Ignition.
+                bool IsIgnition = ModemType == (byte)ModemTypes.USB ? true : false;
 
                 // If user disabled the bluetooth or connects through ethernet directly to the gateway
-                if (IsEnabled || IsIgnition)
+                if (hartIpEnabled || IsIgnition)
                 {
                     SetDetailPage(MenuPages.DeviceExplorer);
                 }
@@ -163,12 +163,12 @@ namespace DaltaNor.Views
 
                             // Only the first line is read. It is split on '|', and the second
                             // field is the address, so the line must hold at least one '|'.
-                            string temp = sr.ReadLine();
+                            string line = sr.ReadLine();
                             sr.Dispose();
-                            string[] temps = temp.Split('|');
+                            string[] fields = line.Split('|');
 
                             // Check if the modem is in the registered list
-                            address = temps[1];
+                            address = fields[1];
 
                             // Get the device with that address
                             IBTDevice dev = App.Bluetooth.Service.Devices.SingleOrDefault(z => z.Address.Equals(address));
@@ -217,8 +217,8 @@ namespace DaltaNor.Views
             bool waitScreenTime = true;
             while (waitScreenTime)
             {
-                DateTime startWantToDie = StartingTime.AddSeconds(60);
-                if (DateTime.Now > startWantToDie)
+                DateTime deadline = StartingTime.AddSeconds(60);
+                if (DateTime.Now > deadline)
                 {
                     waitScreenTime = false;
                 }
@@ -323,7 +323,7 @@ namespace DaltaNor.Views
 
             // The old page's view model is told it is inactive before the switch. CurrentPage is
             // null until the first page is set.
-            var mpb = ((Page)CurrentPage)?.BindingContext as BaseMenuPageViewModel;
+            var mpb = CurrentPage?.BindingContext as BaseMenuPageViewModel;
             mpb?.Inactive();
             // Must be read before SelectedPage is overwritten below. It is true when leaving the
             // Method page, and the new page's view model then gets Refresh.
@@ -345,11 +345,11 @@ namespace DaltaNor.Views
                         // Check which they selected before opening
                         int ModemType;
                         if (Settings.Current.Contains("ModemType"))
-                        { ModemType = Settings.Current.Get<byte>("ModemType", 0); } else { ModemType = 0; }
+                        { ModemType = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth); } else { ModemType = (byte)ModemTypes.Bluetooth; }
 
-                        // ModemType 1 selects BLE. Any other value, or no stored setting, selects
+                        // The BLE type selects BLE. Any other value, or no stored setting, selects
                         // Classic.
-                        if (ModemType == 1)
+                        if (ModemType == (byte)ModemTypes.BLE)
                         {
                             // The service mode is set to match the page being built.
                             App.Bluetooth.Service.IsBle = true;
@@ -501,7 +501,7 @@ namespace DaltaNor.Views
             SelectedPage = menuPage;
             CurrentPage = _pages[index];
             // Active is called before the page becomes Detail.
-            var mp = ((Page)CurrentPage).BindingContext as BaseMenuPageViewModel;
+            var mp = CurrentPage.BindingContext as BaseMenuPageViewModel;
 
             mp?.Active();
 
