@@ -47,8 +47,7 @@ namespace DaltaNor.ViewModels
             // Single throws unless exactly one manifest resource name ends with the given name,
             // ignoring case, so a name that is the suffix of another resource is ambiguous.
             string[] matches = names.Where(x => x.EndsWith(resourceFileName, System.StringComparison.OrdinalIgnoreCase)).ToArray();
-            Stream inputStream = assembly.GetManifestResourceStream(matches.Single());
-            return inputStream;
+            return assembly.GetManifestResourceStream(matches.Single());
         }
     }
 }

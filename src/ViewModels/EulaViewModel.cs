@@ -82,8 +82,7 @@ namespace DaltaNor.ViewModels
             // Manifest names carry a namespace prefix, so the resource is matched by suffix.
             // Single throws if no name matches or if more than one does.
             var resname = resources.Where(x => x.EndsWith(resourceFileName, StringComparison.CurrentCultureIgnoreCase)).ToArray();
-            var stream = assembly.GetManifestResourceStream(resname.Single());
-            return stream;
+            return assembly.GetManifestResourceStream(resname.Single());
         }
     }
 }

@@ -273,15 +273,11 @@ namespace DaltaNor.ViewModels
             {
                 if (_state)
                 {
-                    string _enable = "User " + this.UserEmail + " Enabled";
-                    UserDialogs.Instance.Alert(_enable, "Group Admin");
-                    _enable = null;
+                    UserDialogs.Instance.Alert("User " + this.UserEmail + " Enabled", "Group Admin");
                 }
                 else
                 {
-                    string _disable = "User " + this.UserEmail + " Disabled";
-                    UserDialogs.Instance.Alert(_disable, "Group Admin");
-                    _disable = null;
+                    UserDialogs.Instance.Alert("User " + this.UserEmail + " Disabled", "Group Admin");
                 }
             }
             // State has no setter and _state is a plain field, so the label only refreshes when it
@@ -313,12 +309,10 @@ namespace DaltaNor.ViewModels
                 }
                 else
                 {
-                    string _result = "User " + this.UserEmail + " removed from " + GroupName;
-                    UserDialogs.Instance.Alert(_result, "Group Admin");
+                    UserDialogs.Instance.Alert("User " + this.UserEmail + " removed from " + GroupName, "Group Admin");
                     // A removed member no longer belongs on this screen, so the page navigates
                     // back to the user list.
                     Return();
-                    _result = null;
                 }
                 _mexresults = null;
             }
@@ -337,10 +331,8 @@ namespace DaltaNor.ViewModels
                 }
                 else
                 {
-                    string _result = "User " + this.UserEmail + " removed from " + GroupName;
-                    UserDialogs.Instance.Alert(_result, "Group Admin");
+                    UserDialogs.Instance.Alert("User " + this.UserEmail + " removed from " + GroupName, "Group Admin");
                     Return();
-                    _result = null;
                 }
                 _mexresults = null;
             }
@@ -367,13 +359,11 @@ namespace DaltaNor.ViewModels
             }
             else
             {
-                string _enable = "User " + this.UserEmail + " accepted into " + GroupName;
-                UserDialogs.Instance.Alert(_enable, "Group Admin");
+                UserDialogs.Instance.Alert("User " + this.UserEmail + " accepted into " + GroupName, "Group Admin");
                 // Once accepted, the member is no longer pending, so the accept and reject-style
                 // controls tied to IsPendingVisible are hidden.
                 _pending = false;
                 RaisePropertyChanged(() => IsPendingVisible);
-                _enable = null;
             }
         }
 

@@ -249,10 +249,7 @@ namespace DaltaNor.ViewModels
 
             // The native call runs on a worker thread. The await brings the result back before any
             // UI or property updates.
-            string request = await Task.Run(() => native.GroupInfo(Email, Password, RequestGroupID));
-
-           
-            string json = request;
+            string json = await Task.Run(() => native.GroupInfo(Email, Password, RequestGroupID));
             // in the event of an error, display it and return
             if (!json.Contains("errors\":[]"))
             {
@@ -311,9 +308,7 @@ namespace DaltaNor.ViewModels
                 else
                 {
                     // request creation of the group
-                    string request = await Task.Run(() => native.RequestGroupMembership(Email, Password, Email, GrpName, "yes"));
-
-                    string json = request;
+                    string json = await Task.Run(() => native.RequestGroupMembership(Email, Password, Email, GrpName, "yes"));
                     if (!json.Contains("errors\":[]"))
                     {
                         // find the error message
@@ -330,8 +325,7 @@ namespace DaltaNor.ViewModels
                     // This is only reached with the raw reply when the errors list was empty.
                     if (json != "0")
                     {
-                        string final = "Group " + GrpName + " created";
-                        UserDialogs.Instance.Alert(final, "Group Managment");
+                        UserDialogs.Instance.Alert("Group " + GrpName + " created", "Group Managment");
                         // The local and shared state is set to "member", so the page and the user
                         // screen both show the new group without a reload.
                         GroupName = GrpName;
@@ -347,7 +341,6 @@ namespace DaltaNor.ViewModels
                         UserViewModel.Instance._membershipRequested = false;
                         UserViewModel.Instance._adminWait = false;
                         UserViewModel.Instance.GroupName = GroupName;
-                        final = null;
 
                     }
                 }
@@ -394,10 +387,7 @@ namespace DaltaNor.ViewModels
                 else
                 {
                     // request membership of the group
-                    string request = await Task.Run(() => native.RequestGroupMembership(Email, Password, "", GrpName, "no"));
-
-
-                    string json = request;
+                    string json = await Task.Run(() => native.RequestGroupMembership(Email, Password, "", GrpName, "no"));
                     if (!json.Contains("errors\":[]"))
                     {
                         // Check for GroupChange
@@ -421,13 +411,11 @@ namespace DaltaNor.ViewModels
                     }
                     else
                     {
-                        string final = GrpName + " join requested";
-                        UserDialogs.Instance.Alert(final, "Group Managment");
+                        UserDialogs.Instance.Alert(GrpName + " join requested", "Group Managment");
                         GroupName = GrpName;
                         // After a successful request, the page closes. State 2 is set by Active
                         // the next time the page opens, from the user screen's flags.
                         Return();
-                        final = null;
                     }
 
                    
@@ -441,10 +429,7 @@ namespace DaltaNor.ViewModels
 
             // Accepting uses RequestGroupID, so that value must be set before this state is
             // reached.
-            string request = await Task.Run(() => native.AcceptMembership(Email, Password, RequestGroupID, "yes"));
-
-
-            string json = request;
+            string json = await Task.Run(() => native.AcceptMembership(Email, Password, RequestGroupID, "yes"));
             // in the event of an error, display it and return
             if (!json.Contains("errors\":[]"))
             {
@@ -459,8 +444,7 @@ namespace DaltaNor.ViewModels
             else
             {
 
-                string final = GroupName + " join accepted";
-                UserDialogs.Instance.Alert(final, "Group Managment");
+                UserDialogs.Instance.Alert(GroupName + " join accepted", "Group Managment");
                 // Only the request flag is cleared here. _adminWait is left as it was.
                 UserViewModel.Instance._membershipRequested = false;
                 Status = "";
@@ -471,7 +455,6 @@ namespace DaltaNor.ViewModels
                 RaisePropertyChanged(() => GroupFunction1);
                 RaisePropertyChanged(() => GroupFunction2);
                 RaisePropertyChanged(() => Status);
-                final = null;
 
             }
         }
@@ -483,10 +466,7 @@ namespace DaltaNor.ViewModels
             if (GroupName != "")
             {
                 INativeServices native = DependencyService.Get<INativeServices>();
-
-                string request = await Task.Run(() => native.LeaveGroup(Email, Password));
-
-                string json = request;
+                string json = await Task.Run(() => native.LeaveGroup(Email, Password));
                 // in the event of an error, display it and return
                 if (!json.Contains("errors\":[]"))
                 {
@@ -501,12 +481,10 @@ namespace DaltaNor.ViewModels
                 else
                 {
                     // no error means success
-                    string final = "No longer a member of " + GroupName;
-                    UserDialogs.Instance.Alert(final, "Group Managment");
+                    UserDialogs.Instance.Alert("No longer a member of " + GroupName, "Group Managment");
                     // The page returns to user management instead of refreshing the buttons in
                     // place.
                     Return();
-                    final = null;
                 }
             }
             else
@@ -524,11 +502,7 @@ namespace DaltaNor.ViewModels
         private async void CheckGroupForUser()
         {
             INativeServices native = DependencyService.Get<INativeServices>();
-
-            string request = await Task.Run(() => native.GetGroupMembersAsync(Email, Password));
-
-
-            string json = request;
+            string json = await Task.Run(() => native.GetGroupMembersAsync(Email, Password));
             int i = 0;
             int j = 0;
             // in the event of an error, display it and return

@@ -378,8 +378,8 @@ namespace DaltaNor.ViewModels
                 if (response != "0")
                 {
                     var cloudList = JsonConvert.DeserializeObject<CloudUsers>(response);
-                    var present = false;
-                    var pending = false;
+                    var enabled = false;
+                    var listed = false;
                     string value;
                     var i = 0;
                     for(var x=0;x<cloudList.DataData.Count;++x)
@@ -389,19 +389,19 @@ namespace DaltaNor.ViewModels
                         // disabled.
                         if (GroupUsers != null)
                         {
-                            pending = GroupUsers.TryGetValue(cloudList.DataData[x].UserId.ToString(), out value);
-                            if (pending)
+                            listed = GroupUsers.TryGetValue(cloudList.DataData[x].UserId.ToString(), out value);
+                            if (listed)
                             {
                                 if (value == "yes")
-                                    present = true;
+                                    enabled = true;
                                 else
-                                    present = false;
+                                    enabled = false;
                             }
                             else
-                                present = false;
+                                enabled = false;
                         }
                         else
-                            present = false;
+                            enabled = false;
 
                         // This is overwritten on every row, so after the loop GroupID holds the group
                         // of the last member listed. It stays unchanged when the list is empty.
@@ -409,7 +409,7 @@ namespace DaltaNor.ViewModels
                         // The row index is the loop position padded to two digits, so 0 becomes "00"
                         // and 7 becomes "07". Member rows are never marked pending.
                         _items.Add(new DirFile(x.ToString("D2"), cloudList.DataData[x].UserId, cloudList.DataData[x].Email, cloudList.DataData[x].ConfigurationsInuse, 
-                            cloudList.DataData[x].TrendsInuse, present, false, _isAdmin));
+                            cloudList.DataData[x].TrendsInuse, enabled, false, _isAdmin));
                         ++i;
                     }
                 }
@@ -419,35 +419,35 @@ namespace DaltaNor.ViewModels
                 if (_isAdmin)
                 {
                     //Run in background thread
-                    var response1 = await Task.Run(() => native.GetPendingJoinRequests(Email, Password));
-                    if (!response1.Contains("errors\":[]"))
+                    var pendingResponse = await Task.Run(() => native.GetPendingJoinRequests(Email, Password));
+                    if (!pendingResponse.Contains("errors\":[]"))
                     {
-                        var s1 = response1.IndexOf("errors\":[");
-                        var s2 = s1 < 0 ? -1 : response1.IndexOf("],", s1 + 9);
-                        var s3 = s2 < s1 + 11 ? response1 : response1.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                        var s1 = pendingResponse.IndexOf("errors\":[");
+                        var s2 = s1 < 0 ? -1 : pendingResponse.IndexOf("],", s1 + 9);
+                        var s3 = s2 < s1 + 11 ? pendingResponse : pendingResponse.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                         UserDialogs.Instance.Alert(s3, "User List");
                     }
                     else
                     {
-                        var ulPending = JsonConvert.DeserializeObject<PendingRequests>(response1);
+                        var ulPending = JsonConvert.DeserializeObject<PendingRequests>(pendingResponse);
                         // Each request needs its own user lookup, and these are awaited one after
                         // another. A failed lookup shows an alert and skips that request, while the
                         // rest continue.
                         for (var m = 0; m < ulPending.DataData.Count; ++m)
                         {
                             //Run in background thread
-                            var response2 = await Task.Run(() => native.GetUserAsync(Email, Password, ulPending.DataData[m].UserId.ToString()));
+                            var userResponse = await Task.Run(() => native.GetUserAsync(Email, Password, ulPending.DataData[m].UserId.ToString()));
 
-                            if (!response2.Contains("errors\":[]"))
+                            if (!userResponse.Contains("errors\":[]"))
                             {
-                                var s1 = response2.IndexOf("errors\":[");
-                                var s2 = s1 < 0 ? -1 : response2.IndexOf("],", s1 + 9);
-                                var s3 = s2 < s1 + 11 ? response2 : response2.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
+                                var s1 = userResponse.IndexOf("errors\":[");
+                                var s2 = s1 < 0 ? -1 : userResponse.IndexOf("],", s1 + 9);
+                                var s3 = s2 < s1 + 11 ? userResponse : userResponse.Substring(s1 + 10, (s2) - (s1 + 10) - 1);
                                 UserDialogs.Instance.Alert(s3, "User List");
                             }
                             else
                             {
-                                var ulUser = JsonConvert.DeserializeObject<UserData>(response2);
+                                var ulUser = JsonConvert.DeserializeObject<UserData>(userResponse);
                                 // Pending rows continue the numbering from the current item count. For
                                 // example, with 3 members the first pending row is "03". Pending rows
                                 // are always shown as enabled, pending and admin.
