@@ -138,9 +138,9 @@ namespace DaltaNor.ViewModels
 
         public void Update()
         {
-            string scratch, sread, sexpected, srv, sav, spv, sRV, dev, sunit, errorcalc, read, expected, sbits;
+            string scratch, sread, sreadAO, surv, slrv, spoints, sunit, errorcalc, read, readAO, sformat;
             string appuifolder;
-            float RV, AOV, f, fperbits, PV, AO, error1, error2;
+            float RV, AOV, pvStep, aoStep, PV, AO, errorPV, errorAO;
             double v;
             int index, AOindex, decIndex, calIndex, pointIndex;
             bool bErrorPV, bErrorAO, bFirstLine;
@@ -179,7 +179,7 @@ namespace DaltaNor.ViewModels
                 FileFolder = String.Concat(appuifolder, Settings.Current.Get<string>("FileLocation"));
 
 
-            DisplayLanguageCode = 0;
+            DisplayLanguageCode = (byte)LanguageType.FromDevice;
             if (Settings.Current.Contains("DDLanguage"))
                 DisplayLanguageCode = Settings.Current.Get<byte>("DDLanguage");
 
@@ -191,26 +191,26 @@ namespace DaltaNor.ViewModels
             stdfontKozMin = new PdfStandardFont(PdfStandardFontFace.KozMinProRegular, 12);
             // The font for record text follows the device display-language setting, numbered as
             // LanguageType and the Settings page list it. The culture switch below may replace
-            // it, but only while that setting is 0.
+            // it, but only while that setting is FromDevice.
             switch(DisplayLanguageCode)
             {
-                case 1:      // English
-                case 2:      // German
-                case 3:      // French
-                case 4:      // Italian
-                case 6:      // Spanish
-                case 7:      // Portuguese
+                case (byte)LanguageType.English:
+                case (byte)LanguageType.German:
+                case (byte)LanguageType.French:
+                case (byte)LanguageType.Italian:
+                case (byte)LanguageType.Spanish:
+                case (byte)LanguageType.P_Portuguese:
                     fontUser = stdfontRegular;
                     break;
-                case 5:      // Japanese
+                case (byte)LanguageType.Japanese:
                     fontUser = stdfontHeiseiMin;
                     break;
-                case 8:         // Russian
+                case (byte)LanguageType.Russian:
                     stream = GetEmbeddedResourceStream("Roboto-Light.ttf");
                     ttfFont = new PdfUnicodeTrueTypeFont(stream, 12, true);
                     fontUser = ttfFont;
                     break;
-                case 9:         // Chinese
+                case (byte)LanguageType.S_Chinese:
                     stream = GetEmbeddedResourceStream("NotoSansCJKtc-Regular.ttf");
                     ttfFont = new PdfUnicodeTrueTypeFont(stream, 12, true);
                     fontUser = ttfFont;
@@ -229,7 +229,7 @@ namespace DaltaNor.ViewModels
                     fontHeader = stdfontHeiseiMin;
                     fontSignature = stdfontHeiseiKakuGothic;
                     fontFooter = stdfontKozMin;
-                    if (DisplayLanguageCode == 0)
+                    if (DisplayLanguageCode == (byte)LanguageType.FromDevice)
                         fontUser = stdfontHeiseiMin;
                     break;
                 case "ru":
@@ -238,7 +238,7 @@ namespace DaltaNor.ViewModels
                     fontHeader = ttfFont;
                     fontSignature = ttfFont;
                     fontFooter = ttfFont;
-                    if (DisplayLanguageCode == 0)
+                    if (DisplayLanguageCode == (byte)LanguageType.FromDevice)
                         fontUser = ttfFont;
                     break;
                 case "zh":      // Chinese
@@ -247,7 +247,7 @@ namespace DaltaNor.ViewModels
                     fontHeader = ttfFont;
                     fontSignature = ttfFont;
                     fontFooter = ttfFont;
-                    if (DisplayLanguageCode == 0)
+                    if (DisplayLanguageCode == (byte)LanguageType.FromDevice)
                         fontUser = ttfFont;
                     break;
                 default:
@@ -329,41 +329,40 @@ namespace DaltaNor.ViewModels
             }
 
             scratch = reader.ReadLine();
-            sRV = scratch;
             // When this line lacks "URV:", the next line is read and parsed instead, so one extra
             // line is skipped. The value is the text two characters after the first ':' up to the
             // next space.
-            index = sRV.IndexOf("URV:");
+            index = scratch.IndexOf("URV:");
             if (index == -1)
             {              
                 scratch = reader.ReadLine();
             }
-            srv = scratch;
-            index = srv.IndexOf(':');
-            srv = srv.Substring(index + 2);
-            index = srv.IndexOf(' ');
+            surv = scratch;
+            index = surv.IndexOf(':');
+            surv = surv.Substring(index + 2);
+            index = surv.IndexOf(' ');
             if (index != -1)
-                srv = srv.Substring(0, index);
+                surv = surv.Substring(0, index);
 
             v += 13;
             pdflayout.Y = v;
             pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);                
 
             scratch = reader.ReadLine();
-            sav = scratch;
-            index = sav.IndexOf(':');
-            sav = sav.Substring(index + 2);
-            index = sav.IndexOf(' ');
+            slrv = scratch;
+            index = slrv.IndexOf(':');
+            slrv = slrv.Substring(index + 2);
+            index = slrv.IndexOf(' ');
             if (index != -1)
-                sav = sav.Substring(0, index);
+                slrv = slrv.Substring(0, index);
             v += 13;
             pdflayout.Y = v;
             pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);                
 
             scratch = reader.ReadLine();              // Number of point
-            spv = scratch;
-            index = spv.IndexOf(':');
-            spv = spv.Substring(index + 2);
+            spoints = scratch;
+            index = spoints.IndexOf(':');
+            spoints = spoints.Substring(index + 2);
             v += 13;
             pdflayout.Y = v;
             pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);                
@@ -383,10 +382,9 @@ namespace DaltaNor.ViewModels
             }
             else
             {
-                dev = "Calibrator: ";
                 v += 13;
                 pdflayout.Y = v;
-                pdfpage.Graphics.DrawString(dev, pdfappearance, pdflayout);                
+                pdfpage.Graphics.DrawString("Calibrator: ", pdfappearance, pdflayout);                
             }
 
             var provider = new System.Globalization.CultureInfo("en-US");
@@ -394,16 +392,16 @@ namespace DaltaNor.ViewModels
             // The span is the upper value minus the lower value, both parsed with en-US rules so a
             // '.' decimal in the record reads the same whatever the device culture is. For
             // example, URV 100 and LRV 0 give RV = 100.
-            RV = Convert.ToSingle(srv, provider) - Convert.ToSingle(sav, provider);
+            RV = Convert.ToSingle(surv, provider) - Convert.ToSingle(slrv, provider);
             // The step in process value between points is spread over (points - 1) intervals, so
             // the first point sits at the lower value and the last at the upper. For example, RV
-            // 100 with 5 points gives f = 25, so the expected values are 0, 25, 50, 75, 100. A
-            // point count of 1 makes the divisor zero.
-            f = ( RV / (Convert.ToInt16(spv) - 1));
+            // 100 with 5 points gives pvStep = 25, so the expected values are 0, 25, 50, 75,
+            // 100. A point count of 1 makes the divisor zero.
+            pvStep = ( RV / (Convert.ToInt16(spoints) - 1));
             AOV = 16;
             // The 4–20 mA output spans 16 mA, so with 5 points each step is 16 / 4 = 4 mA. The
             // expected outputs are then 4, 8, 12, 16, 20 mA.
-            fperbits = AOV / (Convert.ToInt16(spv) - 1);
+            aoStep = AOV / (Convert.ToInt16(spoints) - 1);
 
             v += 13;
             v += 13;
@@ -488,12 +486,12 @@ namespace DaltaNor.ViewModels
                 sread = scratch;
                 index = sread.IndexOf(',');
                 sread = sread.Substring(3,(index - 3));
-                sexpected = scratch;
-                sexpected = sexpected.Substring(index + 4);
+                sreadAO = scratch;
+                sreadAO = sreadAO.Substring(index + 4);
                 index = sread.IndexOf(' ');
                 read = sread.Substring(0, index);
-                index = sexpected.IndexOf(' ');
-                expected = sexpected.Substring(0, index);
+                index = sreadAO.IndexOf(' ');
+                readAO = sreadAO.Substring(0, index);
 
                 // Try to get units
                 AOindex = scratch.IndexOf("AO");
@@ -507,7 +505,7 @@ namespace DaltaNor.ViewModels
                 // If the first '.' lies past "AO", the process reading has no decimal point. The
                 // expected value is then shown with no decimals.
                 if (decIndex > AOindex)
-                    sbits = "0";
+                    sformat = "0";
                 else
                 {
                     // The number of characters after the '.', up to the first space, sets the
@@ -515,21 +513,21 @@ namespace DaltaNor.ViewModels
                     // Anything over 6 is capped at 6 decimals.
                     switch (scratch.Substring(decIndex, index - decIndex).Length - 1)
                     {
-                        case 0: sbits = "0";
+                        case 0: sformat = "0";
                                 break;
-                        case 1: sbits = "0.0";
+                        case 1: sformat = "0.0";
                                 break;
-                        case 2: sbits = "0.00";
+                        case 2: sformat = "0.00";
                                 break;
-                        case 3: sbits = "0.000";
+                        case 3: sformat = "0.000";
                                 break;
-                        case 4: sbits = "0.0000";
+                        case 4: sformat = "0.0000";
                                 break;
-                        case 5: sbits = "0.00000";
+                        case 5: sformat = "0.00000";
                                 break;
-                        case 6: sbits = "0.000000";
+                        case 6: sformat = "0.000000";
                                 break;
-                        default: sbits = "0.000000";
+                        default: sformat = "0.000000";
                                 break;
                     }
                 }
@@ -537,10 +535,10 @@ namespace DaltaNor.ViewModels
                 // The expected process value for this point is the lower value plus pointIndex
                 // steps. pointIndex is still zero-based here because it is only incremented
                 // further down.
-                PV = Convert.ToSingle(sav, provider) + pointIndex * f;
+                PV = Convert.ToSingle(slrv, provider) + pointIndex * pvStep;
                 // The expected output for this point is 4 mA plus pointIndex steps. For example,
                 // the third point (pointIndex 2) gives 4 + 2 * 4 = 12 mA.
-                AO = 4 + pointIndex * fperbits;
+                AO = 4 + pointIndex * aoStep;
 
                 bErrorPV = false;
                 bErrorAO = false;
@@ -548,30 +546,30 @@ namespace DaltaNor.ViewModels
                 // A "nan" reading cannot be parsed, so the error is forced to 100 and the row
                 // shows "Calc Err" instead of a percentage.
                 if (read != "nan")
-                    error1 = Math.Abs((PV - Convert.ToSingle(read, provider))/RV*100);
+                    errorPV = Math.Abs((PV - Convert.ToSingle(read, provider))/RV*100);
                 else
                 {
-                    error1 = 100;
+                    errorPV = 100;
                     bErrorPV = true;
                 }
-                if (expected != "nan")
-                    error2 = Math.Abs((AO - Convert.ToSingle(expected, provider))/AOV*100);
+                if (readAO != "nan")
+                    errorAO = Math.Abs((AO - Convert.ToSingle(readAO, provider))/AOV*100);
                 else
                 {
-                    error2 = 100;
+                    errorAO = 100;
                     bErrorAO = true;
                 }
                 errorcalc = "Calc Err";
 
                 pointIndex += 1;
                 if (bErrorPV)
-                    _itemsPV.Add(new DirFile(pointIndex.ToString(), PV.ToString(sbits) + sunit, sread, errorcalc));
+                    _itemsPV.Add(new DirFile(pointIndex.ToString(), PV.ToString(sformat) + sunit, sread, errorcalc));
                 else
-                    _itemsPV.Add(new DirFile(pointIndex.ToString(), PV.ToString(sbits) + sunit, sread, error1.ToString("0.00") + "%"));
+                    _itemsPV.Add(new DirFile(pointIndex.ToString(), PV.ToString(sformat) + sunit, sread, errorPV.ToString("0.00") + "%"));
                 if (bErrorAO)
-                    _itemsAO.Add(new DirFile(pointIndex.ToString(), AO.ToString("0.000") + " mA", sexpected, errorcalc));
+                    _itemsAO.Add(new DirFile(pointIndex.ToString(), AO.ToString("0.000") + " mA", sreadAO, errorcalc));
                 else
-                    _itemsAO.Add(new DirFile(pointIndex.ToString(), AO.ToString("0.000") + " mA", sexpected, error2.ToString("0.00") + "%"));
+                    _itemsAO.Add(new DirFile(pointIndex.ToString(), AO.ToString("0.000") + " mA", sreadAO, errorAO.ToString("0.00") + "%"));
                     
                 // Draw the data line
                 v += 13;
@@ -581,7 +579,7 @@ namespace DaltaNor.ViewModels
                 pdflayout.X = 25;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);
 
-                scratch = PV.ToString(sbits) + sunit;
+                scratch = PV.ToString(sformat) + sunit;
                 pdflayout.X = 70;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);                
 
@@ -592,7 +590,7 @@ namespace DaltaNor.ViewModels
                 if (bErrorPV)
                     scratch = errorcalc;
                 else
-                    scratch = error1.ToString("0.00") + "%";
+                    scratch = errorPV.ToString("0.00") + "%";
                 pdflayout.X = 270;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);
 
@@ -600,14 +598,14 @@ namespace DaltaNor.ViewModels
                 pdflayout.X = 350;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);
                 
-                scratch = sexpected;
+                scratch = sreadAO;
                 pdflayout.X = 430;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);
 
                 if (bErrorAO)
                     scratch = errorcalc;
                 else
-                    scratch = error2.ToString("0.00") + "%";
+                    scratch = errorAO.ToString("0.00") + "%";
                 pdflayout.X = 500;
                 pdfpage.Graphics.DrawString(scratch, pdfappearance, pdflayout);
             }
@@ -740,9 +738,7 @@ namespace DaltaNor.ViewModels
 
             string[] resourceNames = assembly.GetManifestResourceNames();
             string[] filteredResourceNames = resourceNames.Where(x => x.EndsWith(resourceFileName, StringComparison.OrdinalIgnoreCase)).ToArray();
-            Stream stream = assembly.GetManifestResourceStream(filteredResourceNames.Single());
-
-            return stream;
+            return assembly.GetManifestResourceStream(filteredResourceNames.Single());
         }
 
         /// <summary>
