@@ -376,14 +376,13 @@ namespace DaltaNor.ViewModels
             else
             {
                 string line;
-                string deviceModel;
-                string asFound;
+                string signature;
                 var reader = new StreamReader(FileSystem.Current.AppData.GetFile(databasePath + "CalibrationData.txt").OpenRead());
                 int pos;
                 for (int i = 0; !reader.EndOfStream; i++)
                 {
                     line = reader.ReadLine();
-                    string longtag = line;
+                    string tag = line;
                     // The first field is fixed width: 8 characters on the first line and 9 on
                     // every later line. The character right after it is taken to be the comma that
                     // ends it.
@@ -391,66 +390,64 @@ namespace DaltaNor.ViewModels
                         pos = 8;
                     else
                         pos = 9;
-                    longtag = longtag.Substring(0, pos);
-                    string date = line;
+                    tag = tag.Substring(0, pos);
+                    string model = line;
                     int start = pos;
                     // The search starts at pos + 1 so it skips the separator at pos. If no comma
                     // is found, pos becomes -1 and the Substring below throws.
+                    pos = model.IndexOf(',', pos + 1);
+                    model = model.Substring(start + 1, (pos - start) - 1);
+                    string date = line;
+                    start = pos;
                     pos = date.IndexOf(',', pos + 1);
                     date = date.Substring(start + 1, (pos - start) - 1);
-                    string index = line;
+                    string longTag = line;
                     start = pos;
-                    pos = index.IndexOf(',', pos + 1);
-                    index = index.Substring(start + 1, (pos - start) - 1);
-                    string name = line;
-                    start = pos;
-                    pos = name.IndexOf(',', pos + 1);
-                    name = name.Substring(start + 1, (pos - start) - 1);
-                    // A name may contain one comma. If the first part is under 32 characters and
-                    // the next comma is also under 32 characters further on, both parts are joined
-                    // into the name. For example, "Pump, A" gives "Pump" and " A", which are
-                    // merged into "Pump, A". The record's file path, which follows the name and
-                    // starts with '/', is never merged, however short.
-                    if (name.Length < 32) //30 Char name Max + (,100,100,100)
+                    pos = longTag.IndexOf(',', pos + 1);
+                    longTag = longTag.Substring(start + 1, (pos - start) - 1);
+                    // A long tag may contain one comma. If the first part is under 32 characters
+                    // and the next comma is also under 32 characters further on, both parts are
+                    // joined into the long tag. For example, "Pump, A" gives "Pump" and " A",
+                    // which are merged into "Pump, A". The record's file path, which follows the
+                    // long tag and starts with '/', is never merged, however short.
+                    if (longTag.Length < 32) //30 Char name Max + (,100,100,100)
                     {
                         int at = line.IndexOf(',', pos + 1);
                         if ((at - pos) < 32 && line[pos + 1] != '/')
                         {
-                            name = line.Substring(start + 1, (at - start) - 1);
+                            longTag = line.Substring(start + 1, (at - start) - 1);
                             pos = at;
                         }
                     }
+                    string file = line;
+                    start = pos;
+                    pos = file.IndexOf(',', pos + 1);
+                    file = file.Substring(start + 1, (pos - start) - 1);
                     string notes = line;
                     start = pos;
                     pos = notes.IndexOf(',', pos + 1);
                     notes = notes.Substring(start + 1, (pos - start) - 1);
-                    string remarks = line;
+                    string asFound = line;
                     start = pos;
-                    pos = remarks.IndexOf(',', pos + 1);
-                    remarks = remarks.Substring(start + 1, (pos - start) - 1);
-                    string file = line;
-                    start = pos;
-                    pos = file.IndexOf(',', pos + 1);
+                    pos = asFound.IndexOf(',', pos + 1);
                     // The last separator is optional. With no further comma, the rest of the line
-                    // is the file and the record gets "Not Signed". Otherwise everything after the
-                    // comma, including any further commas, is kept as one value.
+                    // is the calibration type and the record gets "Not Signed". Otherwise everything
+                    // after the comma, including any further commas, is kept as one value.
                     if (pos == -1)
                     {
-                        file = file.Substring(start + 1);
-                        asFound = "Not Signed";
+                        asFound = asFound.Substring(start + 1);
+                        signature = "Not Signed";
                     }
                     else
                     {
-                        file = file.Substring(start + 1, (pos - start) - 1);
-                        deviceModel = line;
+                        asFound = asFound.Substring(start + 1, (pos - start) - 1);
                         start = pos;
-                        deviceModel = deviceModel.Substring(start + 1);
-                        asFound = deviceModel;
+                        signature = line.Substring(start + 1);
                     }
                     // Arguments bind to DirFile's constructor by position only, so reordering
                     // either the parsed fields or the constructor parameters changes which
                     // property shows which field. The row number i becomes the Index.
-                    _items.Add(new DirFile(i.ToString(), longtag, name, date, index, notes, remarks, file, asFound));
+                    _items.Add(new DirFile(i.ToString(), tag, longTag, model, date, file, notes, asFound, signature));
                 }
                 reader.Dispose();
 

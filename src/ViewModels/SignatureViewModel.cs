@@ -118,7 +118,7 @@ namespace DaltaNor.ViewModels
             //strings to store calibration data
             string dataString;
             string line;
-            string field2, field3, field4, field5, date, field10;
+            string fileName, tag, longTag, model, date, notes;
 
 
             //get file 
@@ -146,16 +146,16 @@ namespace DaltaNor.ViewModels
             fc.ReadLine();
 
             line = fc.ReadLine();
-            field2 = ValueOf(line);
+            fileName = ValueOf(line);
 
             line = fc.ReadLine();
-            field3 = ValueOf(line);
+            tag = ValueOf(line);
 
             line = fc.ReadLine();
-            field4 = ValueOf(line);
+            longTag = ValueOf(line);
 
             line = fc.ReadLine();
-            field5 = ValueOf(line);
+            model = ValueOf(line);
 
             //line 6 is not used
             fc.ReadLine();
@@ -168,7 +168,7 @@ namespace DaltaNor.ViewModels
             fc.ReadLine();
 
             line = fc.ReadLine();
-            field10 = ValueOf(line);
+            notes = ValueOf(line);
 
             //write the data to a new file with the signature
             // Make sure folder exists,will not overwrite if it does so this in safe
@@ -177,20 +177,20 @@ namespace DaltaNor.ViewModels
             if (!_currentDir.Exists)
                 _currentDir.Create();
 
-            StreamWriter sw3;
+            StreamWriter indexWriter;
             // This is an Append stream, e.g. data will be appended to the end of the existing file
-            sw3 = new StreamWriter(FileSystem.Current.AppData.GetFile(ExternalStoragePath + folderPath + "CalibrationData.txt").OpenWrite(), System.Text.Encoding.UTF8);
+            indexWriter = new StreamWriter(FileSystem.Current.AppData.GetFile(ExternalStoragePath + folderPath + "CalibrationData.txt").OpenWrite(), System.Text.Encoding.UTF8);
 
             // Seeking to the end before writing makes this an append; OpenWrite alone would write
             // over the start of the file.
-            sw3.BaseStream.Seek(0, SeekOrigin.End);
+            indexWriter.BaseStream.Seek(0, SeekOrigin.End);
             
-            // Field order in the output is 3, 5, date, 4, 2, 10, asFound, signature. Values are
-            // not quoted, so a comma inside a value adds a column.
-            dataString = field3 + "," + field5 + "," + date + "," + field4 + "," + field2 + "," + field10 + "," + asFound + "," + SignatureName;
-            sw3.WriteLine(dataString);
-            sw3.Dispose();
-            sw3 = null;
+            // Field order in the output is tag, model, date, long tag, file name, notes, asFound,
+            // signature. Values are not quoted, so a comma inside a value adds a column.
+            dataString = tag + "," + model + "," + date + "," + longTag + "," + fileName + "," + notes + "," + asFound + "," + SignatureName;
+            indexWriter.WriteLine(dataString);
+            indexWriter.Dispose();
+            indexWriter = null;
             fc.Dispose();
             fc = null;
 
