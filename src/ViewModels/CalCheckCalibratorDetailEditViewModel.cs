@@ -24,7 +24,7 @@ namespace DaltaNor.ViewModels
             Instance = this;
             BackCommand = new Command(Return);
             DeleteCommand = new Command(DeleteIt);
-            EditCommand = new Command(SaveIt);
+            SaveCommand = new Command(SaveIt);
         }
 
         public override GridLength MainBodyHeight => new GridLength(0.8, GridUnitType.Star);
@@ -45,7 +45,7 @@ namespace DaltaNor.ViewModels
 
         public ICommand DeleteCommand { get; private set; }
 
-        public ICommand EditCommand { get; private set; }
+        public ICommand SaveCommand { get; private set; }
 
         /// <summary>
         /// Set by the constructor, so the last constructed instance is the one the detail screen

@@ -77,8 +77,7 @@ namespace DaltaNor.ViewModels
             // Stored as a display string, not as separate fields, so whatever reads
             // "CurrentCalibrator" gets this exact text.
             string strCalData = Manufacturer + " " + Model + ", SN: " + SerialNum + ", Cal Due: " + ExpDate;
-            ISettings SettingsData = Settings.Current;
-            SettingsData.Set<string>("CurrentCalibrator", strCalData);
+            Settings.Current.Set<string>("CurrentCalibrator", strCalData);
 
             MessagingCenter.Unsubscribe<App>(this, "BackPressed");
             HomePage.Instance.SetDetailPage(HomePage.MenuPages.CalCheckDefine);

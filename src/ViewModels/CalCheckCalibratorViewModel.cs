@@ -201,7 +201,7 @@ namespace DaltaNor.ViewModels
             // Subscribed on every activation and removed in Inactive, Back and selection. Without
             // the matching unsubscribe, a later Subscribe would register a second handler on the
             // same recipient.
-            MessagingCenter.Subscribe<App>(this, "BackPressed", hm);
+            MessagingCenter.Subscribe<App>(this, "BackPressed", OnBackPressed);
         }
 
         public override void Inactive()
@@ -320,7 +320,7 @@ namespace DaltaNor.ViewModels
         /// The handler for the app-wide "BackPressed" message behaves exactly like the on-screen
         /// Back command.
         /// </summary>
-        private void hm(App sender)
+        private void OnBackPressed(App sender)
         {
             Back();
         }

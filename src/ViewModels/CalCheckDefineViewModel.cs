@@ -191,12 +191,12 @@ namespace DaltaNor.ViewModels
             }
             else
             {
-                DateTime Today = DateTime.Now;
+                DateTime now = DateTime.Now;
 
                 // Gives yyyyMMdd and HHmmss, e.g. 2:05:09 PM on 3 Jan 2024 gives "20240103" and
                 // "140509".
-                string str = string.Format("{0:0000}{1:00}{2:00}", Today.Year, Today.Month, Today.Day);
-                string str2 = string.Format("{0:00}{1:00}{2:00}", Today.Hour, Today.Minute, Today.Second);
+                string strDate = string.Format("{0:0000}{1:00}{2:00}", now.Year, now.Month, now.Day);
+                string strTime = string.Format("{0:00}{1:00}{2:00}", now.Hour, now.Minute, now.Second);
                 if (Settings.Current.Contains("Tech")) Tech = Settings.Current.Get<string>("Tech");
                 if (Settings.Current.Contains("Notes")) Notes = Settings.Current.Get<string>("Notes");
                 if (Settings.Current.Contains("NumPoints")) NumPoints = Settings.Current.Get<string>("NumPoints");
@@ -205,7 +205,7 @@ namespace DaltaNor.ViewModels
 
                 // The name is the device tag plus the date and time, e.g. "<tag>_20240103_140509",
                 // so a second check started within the same second gets the same name.
-                FileLocation = StringResources.DocumentDeviceDirectory + App.Hart.Tag + "_" + str + "_" + str2;
+                FileLocation = StringResources.DocumentDeviceDirectory + App.Hart.Tag + "_" + strDate + "_" + strTime;
                 RaisePropertyChanged(() => FileLocation);
 
                 // Each entry is "id,label,units".
@@ -263,11 +263,11 @@ namespace DaltaNor.ViewModels
 
         private void CreateCal()
         {
-            DependencyObjects.IFileServices pth = DependencyService.Get<DependencyObjects.IFileServices>();
-            string b = pth.ExternalStoragePath;
+            DependencyObjects.IFileServices fileServices = DependencyService.Get<DependencyObjects.IFileServices>();
+            string strBasePath = fileServices.ExternalStoragePath;
             // The existence check uses the same base path and the ".txt" name that a finished
             // check writes.
-            string locationstr = b + FileLocation + ".txt";
+            string locationstr = strBasePath + FileLocation + ".txt";
 
             // When a report with this name already exists, it is overwritten only after the user
             // agrees.
@@ -313,9 +313,7 @@ namespace DaltaNor.ViewModels
             {
                 SaveCalInfo();
                 // The storage path is the selected PV's ID prefixed with "#".
-                string str = "#" + _pvID[_pvIndex].ToString();
-
-                App.Hart.Service.SetStoragePath(str);
+                App.Hart.Service.SetStoragePath("#" + _pvID[_pvIndex].ToString());
                 HomePage.Instance.SetDetailPage(HomePage.MenuPages.CalCheck);
             }
         }

@@ -152,34 +152,34 @@ namespace DaltaNor.ViewModels
         /// </summary>
         private void DeleteCal()
         {
-            string calDataFile;
+            string calDataFolder;
             // Keeps the short name, because FileName may be widened to a full path below while
             // index lines are matched on the short form.
             string filetodelete = FileName;
 
-            DependencyObjects.IFileServices pth = DependencyService.Get<DependencyObjects.IFileServices>();
-            string b = pth.ExternalStoragePath;
-            calDataFile = b + "/ZenroTra/";
+            DependencyObjects.IFileServices fileServices = DependencyService.Get<DependencyObjects.IFileServices>();
+            string strBasePath = fileServices.ExternalStoragePath;
+            calDataFolder = strBasePath + "/ZenroTra/";
 
 
-            var tempfile = Acr.IO.FileSystem.Current.Public.GetFile(calDataFile + "CalibrationDataNew.txt");
+            var tempfile = Acr.IO.FileSystem.Current.Public.GetFile(calDataFolder + "CalibrationDataNew.txt");
             // Clears any rewrite left over from an earlier run, so the new index starts out empty.
             if (tempfile.Exists) tempfile.Delete();
 
-            string locationstr = b + StringResources.DocumentDeviceDirectory;
+            string locationstr = strBasePath + StringResources.DocumentDeviceDirectory;
             // A name without the storage base is taken to be relative to the device document
             // directory.
-            if (!FileName.Contains(b)) FileName = locationstr + FileName;
+            if (!FileName.Contains(strBasePath)) FileName = locationstr + FileName;
             tempfile = Acr.IO.FileSystem.Current.Public.GetFile(FileName + ".txt");
             if (tempfile.Exists) tempfile.Delete();
             tempfile = Acr.IO.FileSystem.Current.Public.GetFile(FileName + ".pdf");
             if (tempfile.Exists) tempfile.Delete();
 
             //modify the calibration data file to remove the reference to the deleted file
-            var f = Acr.IO.FileSystem.Current.AppData.GetFile(calDataFile + "CalibrationData.txt");
+            var f = Acr.IO.FileSystem.Current.AppData.GetFile(calDataFolder + "CalibrationData.txt");
             System.IO.StreamReader oldfile = new System.IO.StreamReader(f.OpenRead());
 
-            var f2 = Acr.IO.FileSystem.Current.AppData.GetFile(calDataFile + "CalibrationDataNew.txt");
+            var f2 = Acr.IO.FileSystem.Current.AppData.GetFile(calDataFolder + "CalibrationDataNew.txt");
             System.IO.StreamWriter newfile = new System.IO.StreamWriter(f2.OpenWrite(), System.Text.Encoding.UTF8);
 
             string line;
@@ -215,13 +215,13 @@ namespace DaltaNor.ViewModels
             newfile.Dispose();
             newfile = null;
 
-            var f3 = Acr.IO.FileSystem.Current.Public.GetFile(calDataFile + "CalibrationData.txt");
+            var f3 = Acr.IO.FileSystem.Current.Public.GetFile(calDataFolder + "CalibrationData.txt");
             f3.Delete();
 
-            Acr.IO.IFile tempFile1 = Acr.IO.FileSystem.Current.Public.GetFile(calDataFile + "CalibrationDataNew.txt");
+            Acr.IO.IFile tempFile1 = Acr.IO.FileSystem.Current.Public.GetFile(calDataFolder + "CalibrationDataNew.txt");
             // A rewrite of 3 bytes or fewer counts as empty; in that case no index is copied back
             // and the index file no longer exists.
-            if (tempFile1.Length > 3) tempFile1.CopyTo(calDataFile + "CalibrationData.txt");
+            if (tempFile1.Length > 3) tempFile1.CopyTo(calDataFolder + "CalibrationData.txt");
             tempFile1.Delete();
 
             UserDialogs.Instance.Alert("Delete successful", "Calibration Management");

@@ -112,9 +112,9 @@ namespace DaltaNor.ViewModels
             this.RaisePropertyChanged(() => this.AOReading);
             this.RaisePropertyChanged(() => this.Points);
 
-			// Modem type 3 selects the USB activity images.
-			byte bModem = Settings.Current.Get<byte>("ModemType", 0);
-			if (bModem == 3)bUSB = true;
+			// The USB modem type selects the USB activity images.
+			byte bModem = Settings.Current.Get<byte>("ModemType", (byte)ModemTypes.Bluetooth);
+			if (bModem == (byte)ModemTypes.USB)bUSB = true;
 			else bUSB = false;
 
 			string strP = Settings.Current.Get<string>("NumPoints", null);

@@ -96,12 +96,12 @@ namespace DaltaNor.ViewModels
         /// </summary>
         void StartCalibrator()
         {
-            var tegamBaud = Acr.Settings.Settings.Current.Get<string>("Calibrator", null);
-            if (!string.IsNullOrEmpty(tegamBaud))
+            var savedCalibrator = Acr.Settings.Settings.Current.Get<string>("Calibrator", null);
+            if (!string.IsNullOrEmpty(savedCalibrator))
             {
-                string[] saveTegam = tegamBaud.Split('|');
-                string deviceName = saveTegam[0];
-                string macAddress = saveTegam[1];
+                string[] calibratorParts = savedCalibrator.Split('|');
+                string deviceName = calibratorParts[0];
+                string macAddress = calibratorParts[1];
 
                 // The flag is set before the native device is created, so it stays set even if
                 // creation or connection fails.

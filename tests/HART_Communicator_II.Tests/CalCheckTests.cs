@@ -346,7 +346,7 @@ namespace HART_Communicator_II.Tests
             edit.Model = model;
             edit.SerialNum = serial;
             edit.ExpDate = due;
-            edit.EditCommand.Execute(null);
+            edit.SaveCommand.Execute(null);
             edit.Inactive();
             detail.Active();
             detail.BackCommand.Execute(null);
@@ -374,7 +374,7 @@ namespace HART_Communicator_II.Tests
             Tap(listPage, list.Items[1]);
             detail.EditCommand.Execute(null);
             edit.ExpDate = "2027-06-30";
-            edit.EditCommand.Execute(null);
+            edit.SaveCommand.Execute(null);
             list.Active();
             // The first one edited, then Back and Yes to save it: changed in place, the next whole
             Tap(listPage, list.Items[0]);
